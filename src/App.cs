@@ -15,7 +15,6 @@ using Sentry;
 using System.Net;
 using Core.Rest;
 using System.Collections.ObjectModel;
-using Core.ModalViews.DeleteConfirmationModal;
 using Core.Lang;
 using Core.Rest.Responses;
 using Duende.IdentityModel.OidcClient;
@@ -25,6 +24,7 @@ using Microsoft.Extensions.DependencyInjection;
 using System.Linq;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Dispatching;
+using ItemMaster = Core.Data.ItemMaster;
 
 namespace Core
 {
@@ -377,7 +377,39 @@ namespace Core
 
         public static async Task ReportException(Exception ex, string title = "", double timeElapsedInSeconds = 0, SentryLevel sentryLevel = SentryLevel.Info)
         {
+            if (ex == null)
+                return;
+
+            SentrySdk.CaptureException(ex, scope =>
+            {
+                scope.Level = sentryLevel;
+                if (!string.IsNullOrEmpty(title))
+                    scope.SetTag("title", title);
+                if (timeElapsedInSeconds > 0)
+                    scope.SetExtra("timeElapsedInSeconds", timeElapsedInSeconds);
+            });
+
+            // One line per exception; the log is what the settings page attaches to a support email.
+            var line = $"{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss} [{sentryLevel}] {title}: {ex.GetType().FullName}: {ex.Message}".Replace('\r', ' ').Replace('\n', ' ') + Environment.NewLine;
+            try
+            {
+                await errorLogLock.WaitAsync();
+                try
+                {
+                    await File.AppendAllTextAsync(GetErrorLogPath(), line);
+                }
+                finally
+                {
+                    errorLogLock.Release();
+                }
+            }
+            catch (Exception)
+            {
+                // A log that can't be written must not turn one error into another.
+            }
         }
+
+        private static readonly System.Threading.SemaphoreSlim errorLogLock = new System.Threading.SemaphoreSlim(1, 1);
 
         /// <summary>
         /// The error log lives in the app's local data folder under a fixed file name.

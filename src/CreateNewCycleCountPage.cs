@@ -133,7 +133,7 @@ public class CreateNewCycleCountPage : ContentPage
 	/// </summary>
 	private async Task changeComboData()
 	{
-		this.comboBoxItemMasterData = ItemMasterDataAccess.GetItemMasters(activeOnly: true);
+		this.comboBoxItemMasterData = ItemMasterDataAccess.GetItemMasters(true);
 		this.comboBoxInventoryData = LocationDataAccess.GetLocationsForWarehouse(App.LoggedInUser.whid);
 		await Dispatcher.DispatchAsync(() =>
 		{
@@ -144,7 +144,7 @@ public class CreateNewCycleCountPage : ContentPage
 			await Dispatcher.DispatchAsync(() =>
 			{
 				this.searchComboBox.OverrideDropDownView = false;
-				this.searchComboBox.ListItems = ItemMasterDataAccess.GetItemMastersForComboBox(activeOnly: true);             
+				this.searchComboBox.ListItems = ItemMasterDataAccess.GetItemMastersForComboBox(true);             
 				this.searchComboBox.SetFinalData();
 				this.searchComboBox.SearchBar.Placeholder = mScanOrSearchItems;
 			});
@@ -270,13 +270,13 @@ public class CreateNewCycleCountPage : ContentPage
 				{
 					await Dispatcher.DispatchAsync(() =>
 					{
-						searchComboBox.ListItems = ItemMasterDataAccess.GetFilteredItems(textToLower, activeOnly: false);
+						searchComboBox.ListItems = ItemMasterDataAccess.GetFilteredItems(textToLower);
 					});
 				}
 			}
 			else
 			{
-				ItemMaster item = ItemMasterDataAccess.GetItemByFilter(textToLower, active: false);
+				ItemMaster item = ItemMasterDataAccess.GetItemByFilter(textToLower);
 				if (item != null)
 				{
 					List<InventoryItemLocation> itemLoc = InventoryDataAccess.GetInventoryItemLocations(item.imasterid);

@@ -1,5 +1,4 @@
 using Core.Helpers;
-using Core.Interfaces;
 using Microsoft.Maui.Graphics;
 using Core.Elements;
 
@@ -86,6 +85,8 @@ namespace Core
         }
 
         #endregion
+
+        void AddWithSpan(IView view, int row, int column, int rowSpan, int columnSpan) => GridExtensions.AddWithSpan(this, view, row, column, rowSpan, columnSpan);
 
         /// <summary>
         /// Views are created and placed once here. Text, visibility and spans are filled in later

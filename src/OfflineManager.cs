@@ -10,7 +10,6 @@ using Microsoft.Maui.Storage;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Maui.ApplicationModel;
-using CommunityToolkit.Maui.Alerts;
 using CommunityToolkit.Maui.Core;
 using SQLite;
 using ZXing;
@@ -26,7 +25,7 @@ namespace Core
         /// <returns></returns>
         public static List<Order> GetOfflineOrders(bool fullyAllocated = true)
         {
-            var orders = CustomerOrderPickDataAccess.GetOfflineOrders(fullyAllocated: fullyAllocated);
+            var orders = CustomerOrderPickDataAccess.GetOfflineOrders(fullyAllocatedOnly: fullyAllocated);
             return orders;
         }
 
@@ -65,7 +64,7 @@ namespace Core
                 }
 
                 //Get offline availabe serials to compare too
-                var oAvailableSerials = CustomerOrderPickDataAccess.GetAvailableOfflineCustomerOrderSerials(orderId: order.CustomerOrderId);
+                var oAvailableSerials = CustomerOrderPickDataAccess.GetAvailableOfflineCustomerOrderSerials(customerOrderId: order.CustomerOrderId);
                 var oSerials = oAvailableSerials.SelectMany((x) =>
                 {
                     return (x.Value);
@@ -84,7 +83,7 @@ namespace Core
                     else
                     {
                         //Attempt to update serials in case they were updated
-                        CustomerOrderPickDataAccess.UpdateOfflineOrderSerial(s, customerOrderId: order.CustomerOrderId);
+                        CustomerOrderPickDataAccess.UpdateOfflineOrderSerial(s, coId: order.CustomerOrderId);
                     }
                 }
             }
@@ -130,7 +129,7 @@ namespace Core
                 }
 
                 //Get offline availabe serials to compare too
-                var oAvailableSerials = CustomerOrderPickDataAccess.GetAvailableOfflineTransferOrderSerials(orderId: order.TransferOrderId);
+                var oAvailableSerials = CustomerOrderPickDataAccess.GetAvailableOfflineTransferOrderSerials(transferOrderId: order.TransferOrderId);
                 var oSerials = oAvailableSerials.SelectMany((x) =>
                 {
                     return (x.Value);
@@ -149,7 +148,7 @@ namespace Core
                     else
                     {
                         //Attempt to update serials in case they were updated
-                        CustomerOrderPickDataAccess.UpdateOfflineOrderSerial(s, transferOrderId: order.TransferOrderId);
+                        CustomerOrderPickDataAccess.UpdateOfflineOrderSerial(s, toId: order.TransferOrderId);
                     }
                 }
             }
@@ -168,7 +167,7 @@ namespace Core
             if (App.Settings.enablepartialorders == 1)
                 ordersTask = PartialOrderManagement.RemoveUnallocatedOrders(true, true);
             else
-                ordersTask = RestManager.GetOrdersAysnc(operation: "pick", fetchCustomerOrders: false, fetchTransferOrders: true, offline: true);
+                ordersTask = RestManager.GetOrdersAysnc("pick", includeAllocation: true, includeItems: true);
             List<Order> orders = null;
 
             // Try to get orders from server
@@ -327,7 +326,7 @@ namespace Core
         {
             //Update the claimer of the order
             CustomerOrderPickDataAccess.UpdateClaimOnOrder(order, claimerId);
-            ClaimDataAccess.SaveClaimOffline(claimerId, customerOrderId: order.CustomerOrderId, transferOrderId: order.TransferOrderId);
+            ClaimDataAccess.SaveClaimOffline(claimerId, coid: order.CustomerOrderId, toid: order.TransferOrderId);
             //Return the claimer to be recooreded in the current class instance
             return GetClaimer(order);
         }
@@ -411,7 +410,7 @@ namespace Core
         /// <returns></returns>
         public static List<CycleCount> GetCycleCounts()
         {
-            return CycleCountLocationCountDataAccess.GetOfflineCycleCounts(claimed: false);
+            return CycleCountLocationCountDataAccess.GetOfflineCycleCounts(getNewOfflineCycleCounts: false);
         }
 
         /// <summary>
@@ -444,7 +443,7 @@ namespace Core
         {
             // Update the state of cycle count in offline data
             var cc = CycleCountLocationCountDataAccess.GetOfflineCycleCount(ccId, offCcId);
-            ClaimDataAccess.SaveClaimOffline(claimerId, cycleCountId: ccId, customerOrderId: 0, transferOrderId: 0); 
+            ClaimDataAccess.SaveClaimOffline(claimerId, ccid: ccId, coid: 0, toid: 0); 
             cc.ClaimerUserId = claimerId;
             cc.Claimed = true;
             UpdateCycleCount(cc);
@@ -502,7 +501,7 @@ namespace Core
             List<CycleCount> cycleCounts;
             try
             {
-                cycleCounts = await RestManager.GetCycleCountsAsync(fetchOpenCycleCounts: false, offline: true);
+                cycleCounts = await RestManager.GetCycleCountsAsync(includeLocations: true);
 
                 CycleCountLocationCountDataAccess.DeleteAllOfflineCycleCounts();
             }
@@ -694,7 +693,7 @@ namespace Core
             {
                 // Since some users have hundreds or even thousands of transfer order receives we need to get a count per page when we save offline for faster perfomance
                 var pages = await RestManager.GetTotalPagesForTransferOrderCount();
-                orders = await RestManager.GetReceivableTransferOrders(page: 0, pageSize: pages, offline: true);
+                orders = await RestManager.GetReceivableTransferOrders(totalPages: pages);
                 TransferOrderReceiveDataAccess.DeleteAllTransferOrderReceiveData();
             }
             catch

@@ -1,6 +1,5 @@
 using Core.Elements;
 using Core.Rest;
-using Core.SimpleApi;
 using Core.SimpleViews.CycleCount;
 using Core.SimpleViews.Inventory.Views;
 using Core.SimpleViews.MoveInventory;

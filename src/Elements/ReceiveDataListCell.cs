@@ -1,5 +1,4 @@
 using Core.Classes;
-using Core.CustomConverters;
 using Core.Helpers;
 using Core.Lang;
 using Core.Rest;

@@ -2,7 +2,7 @@ namespace Core.Helpers;
 
 public static class StringHelper
 {
-    public static bool StringContainsText(string str)
+    public static bool StringContainsText(this string str)
     {
         // The whitespace check already covers null and empty, so true means the text has at least
         // one non-whitespace character.

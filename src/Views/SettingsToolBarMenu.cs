@@ -21,7 +21,7 @@ public class SettingsToolBarMenu
     private string mSyncDatabase;
     private string mDisableOneToOne;
     private string mDisableBarcodeScanner;
-    public void AddSettingsToolBar(ContentPage contentPage, bool includeOneToOne = true, bool excludeChangeWarehouse = false)
+    public void AddSettingsToolBar(ContentPage contentPage, bool includeOneToOne = true, bool excludeChangeWarehouse = false, bool isDeleteable = false, bool showGearIcon = false, bool canRefresh = false)
     {
         if (DeviceInfo.Platform == DevicePlatform.iOS)
         {
@@ -71,7 +71,7 @@ public class SettingsToolBarMenu
         };
         return changeWarehouse;
     }
-    async void Warehouse_Clicked(object sender, EventArgs e, ContentPage page = null)
+    internal async void Warehouse_Clicked(object sender, EventArgs e, ContentPage page = null)
     {
         // Changing warehouse is refused without internet access; with no page there is nowhere to
         // show the alert, so it returns silently.
@@ -346,7 +346,7 @@ public class SettingsToolBarMenu
             }
 
             // Handle PickingPage
-            if (currentPage is PickingPage)
+            if (currentPage is Core.SimpleViews.Picking.Views.PickingPage)
             {
                 try
                 {
@@ -359,7 +359,7 @@ public class SettingsToolBarMenu
             }
 
             // Handle ReceivePage
-            if (currentPage is ReceivePage)
+            if (currentPage is Core.SimpleViews.Receiving.Views.ReceivePage)
             {
                 try
                 {
@@ -372,7 +372,7 @@ public class SettingsToolBarMenu
             }
         });
     }
-    private async void SyncSetting_Clicked(object sender, EventArgs e, ContentPage page = null)
+    internal async void SyncSetting_Clicked(object sender, EventArgs e, ContentPage page = null)
     {
         // A sync already running is left alone rather than started again.
         if(SyncManager.IsSyncing){

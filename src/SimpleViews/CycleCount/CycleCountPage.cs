@@ -178,7 +178,7 @@ public class CycleCountPage : ContentPage
                 var warehouseLocations = LocationDataAccess.GetLocationsForWarehouse(App.LoggedInUser.whid);
 
                 // Check for locations already in cycle counts (existing + pending)
-                var cycleCountLocations = CycleCountLocationCountDataAccess.GetOfflineCycleCountLocations(0, 0, onlyIncomplete: true, addAll: false);
+                var cycleCountLocations = CycleCountLocationCountDataAccess.GetOfflineCycleCountLocations(0, 0);
                 var completedButNotApproved = CycleCountLocationCountDataAccess.GetCompletedButNotApprovedLocations();
 
                 foreach (var location in warehouseLocations)

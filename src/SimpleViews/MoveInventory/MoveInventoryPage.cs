@@ -1,5 +1,4 @@
 using Core.Classes;
-using Core.Controls;
 using Core.Data;
 using Core.Elements;
 using Core.Views;

@@ -1,7 +1,5 @@
 using Core.Classes;
 using Core.Data;
-using Core.SimpleViews.Modals.SerialBatchExpiry;
-using Core.ViewModels;
 namespace Core.SimpleViews.MoveInventory;
 /// <summary>
 /// Despite the name, this returns true for any non-null value and false for null; it does not

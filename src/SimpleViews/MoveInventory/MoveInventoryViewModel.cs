@@ -5,6 +5,7 @@ using Core.Rest;
 using CommunityToolkit.Maui.Core.Extensions;
 using CommunityToolkit.Mvvm.Input;
 using Core.Helpers;
+using ItemMaster = Core.Data.ItemMaster;
 
 namespace Core.SimpleViews.MoveInventory;
 

@@ -1,7 +1,6 @@
 using Core.Classes;
 using Core.Data;
 using Core.Elements;
-using Core.SimpleViews.RequestTransferOrder.Models;
 using Core.Views;
 using Core.Views.Elements;
 using Core.Views.Elements.DataLists.Cells;

@@ -1,4 +1,3 @@
-using Core.Behavior;
 using Core.Classes;
 using Core.Data;
 using Core.Elements;

@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Extensions;
 using CommunityToolkit.Mvvm.Input;
 using Core.Classes;
 using Core.Data;
@@ -499,7 +498,7 @@ public class ReceiveDetailsPage : ContentPage
 			// For receiving lines, remaining is ordered minus received. For other sources it is
 			// PickedCount minus RemainingQuantity. Negatives clamp to 0. For example, ordered 10
 			// and received 4 shows "6 remaining".
-			double remaining = Math.Max(0, m.SourceType == ReceivableSourceType.Receiving ? m.OrderedQuantity - m.ReceivedQuantity : m.PickedCount - m.RemainingQuantity);
+			double remaining = Math.Max(0, m.SourceType == ReceivableSourceType.PurchaseOrder ? m.OrderedQuantity - m.ReceivedQuantity : m.PickedCount - m.RemainingQuantity);
 			var parts = new List<string> { m.Uom };
 			if (!string.IsNullOrEmpty(m.LocationName)) parts.Add(m.LocationName);
 			parts.Add($"{remaining:F0} remaining");

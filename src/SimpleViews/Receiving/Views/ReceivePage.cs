@@ -1,7 +1,6 @@
 using System.Globalization;
 using Core.Elements;
 using Core.Lang;
-using Core.SimpleViews.Receiving.Interfaces;
 using Core.SimpleViews.Receiving.Models;
 using Core.SimpleViews.Receiving.ViewModels;
 using Core.Views;
@@ -115,6 +114,9 @@ public class ReceivePage : ContentPage
 
     private async void OnLoaded(object? sender, EventArgs e)
     {
+        if (_loaded) return;
+        _loaded = true;
+        await _vm.LoadDataAsync();
     }
 
     private void BuildUI()

@@ -1,0 +1,48 @@
+using System;
+using Newtonsoft.Json;
+
+namespace Core.Rest
+{
+    /// <summary>
+    /// One allocation of a transfer order line at its origin warehouse: the line at one location
+    /// (and lot/expiry) with the quantities allocated and picked there. LineItemQuantity (picked +
+    /// allocated), the user fields and SerialsQtyMatchPickedQty are filled on the device.
+    /// </summary>
+    public class TransferOrderItemAllocation
+    {
+        public int TransferOrderItemId { get; set; }
+        public TransferOrderMini TransferOrder { get; set; }
+        public CompanyMini Company { get; set; }
+        public ItemMasterMini ItemMaster { get; set; }
+        public double Quantity { get; set; }
+        public string UOM { get; set; }
+        public int ColorIndex { get; set; }
+        public WarehouseMini Warehouse { get; set; }
+        public LocationMini Location { get; set; }
+        public double AllocatedQuantity { get; set; }
+        public double PickedQuantity { get; set; }
+        public string LotNumber { get; set; }
+        public DateTime? ExpirationDate { get; set; }
+        public bool Serialized { get; set; }
+
+        [JsonIgnore]
+        public double LineItemQuantity { get; set; }
+        [JsonIgnore]
+        public bool SerialsQtyMatchPickedQty { get; set; }
+        [JsonIgnore]
+        public string Userfield1 { get; set; }
+        [JsonIgnore]
+        public string Userfield2 { get; set; }
+        [JsonIgnore]
+        public string Userfield3 { get; set; }
+        [JsonIgnore]
+        public string Userfield4 { get; set; }
+        [JsonIgnore]
+        public string Userfield5 { get; set; }
+
+        public TransferOrderItemAllocation()
+        {
+
+        }
+    }
+}
