@@ -3,6 +3,7 @@ using Microsoft.Maui.Controls.Internals;
 using System.Reflection;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Animations;
 using Stubs.Device;
 using ZXing.Net.Maui;
 using ZXing.Net.Maui.Controls;
@@ -36,7 +37,12 @@ namespace PhoneHost
             {
                 phone.MauiApp = Core.MauiProgram.CreateMauiApp();
                 var app = phone.MauiApp.Services.GetRequiredService<IApplication>();
-                phone.Window = (Window)app.CreateWindow(new ActivationState(new MauiContext(phone.MauiApp.Services)));
+                var context = new MauiContext(new PhoneServices(phone.MauiApp.Services));
+                phone.Window = (Window)app.CreateWindow(new ActivationState(context));
+                // The phone's window: it animates views and tells the app it has started.
+                phone.Window.Handler = new WindowHandler(context);
+                ((IWindow)phone.Window).Created();
+                ((IWindow)phone.Window).Activated();
                 phone.SubscribeToAlerts();
                 phone.Window.DescendantAdded += (_, e) => EnablePlatform(e.Element);
                 phone.EnablePages();
@@ -152,6 +158,8 @@ namespace PhoneHost
                     foreach (var gesture in TapGestures(view))
                         SendTapped(gesture, view);
                     return "";
+                case Element inner when TappableAncestor(inner) is View ancestor:
+                    return await Tap(Number(ancestor).ToString());
                 case null:
                     return $"! nothing to tap called '{target}'";
                 default:
@@ -346,11 +354,11 @@ namespace PhoneHost
             {
                 case Label label:
                     var labelText = LabelText(label);
-                    if (!string.IsNullOrWhiteSpace(labelText))
+                    if (Readable(labelText))
                         text.AppendLine(indent + (TapGestures(label).Any() ? $"[{Number(label)}] " : "") + labelText);
                     return;
                 case Button button:
-                    text.AppendLine($"{indent}[{Number(button)}] ({button.Text ?? button.AutomationId}){(button.IsEnabled ? "" : " disabled")}");
+                    text.AppendLine($"{indent}[{Number(button)}] ({(Readable(button.Text) ? button.Text.Trim() : button.AutomationId)}){(button.IsEnabled ? "" : " disabled")}");
                     return;
                 case ImageButton imageButton:
                     text.AppendLine($"{indent}[{Number(imageButton)}] ({imageButton.AutomationId ?? "image button"})");
@@ -396,11 +404,12 @@ namespace PhoneHost
                     RenderList(listView, listView.ItemsSource, listView.ItemTemplate, text, depth);
                     return;
                 case View view when TapGestures(view).Any():
-                    text.AppendLine($"{indent}[{Number(view)}] (tappable {view.AutomationId ?? view.GetType().Name})");
-                    break;
+                    var inner = string.Join(" ", Descendants(view).OfType<Label>().Where(IsShown).Select(LabelText).Where(Readable).Select(t => t.Trim()));
+                    text.AppendLine($"{indent}[{Number(view)}] ({(inner.Length > 0 ? inner : view.AutomationId ?? view.GetType().Name)})");
+                    return;
             }
             foreach (var child in Children(element))
-                RenderElement(child, text, depth + (element is Layout ? 0 : 1));
+                RenderElement(child, text, depth + (element is Layout or ContentPage ? 0 : 1));
         }
 
         void RenderList(View list, IEnumerable source, DataTemplate template, StringBuilder text, int depth)
@@ -484,6 +493,9 @@ namespace PhoneHost
             _ => null,
         };
 
+        /// <summary>Text a person can read: not blank and not only icon-font glyphs (private use area).</summary>
+        static bool Readable(string text) => !string.IsNullOrWhiteSpace(text) && text.Any(ch => !char.IsWhiteSpace(ch) && (ch < '\uE000' || ch > '\uF8FF'));
+
         static string LabelText(Label label) =>
             label.FormattedText != null ? string.Concat(label.FormattedText.Spans.Select(s => s.Text)) : label.Text;
 
@@ -542,6 +554,14 @@ namespace PhoneHost
             }
         }
 
+        static View TappableAncestor(Element element)
+        {
+            for (var e = element.Parent; e != null && e is not Page; e = e.Parent)
+                if (e is Button || (e is View v && TapGestures(v).Any()))
+                    return (View)e;
+            return null;
+        }
+
         static IEnumerable<TapGestureRecognizer> TapGestures(View view) => view.GestureRecognizers.OfType<TapGestureRecognizer>();
 
         static void SendTapped(TapGestureRecognizer gesture, View view)
@@ -556,6 +576,7 @@ namespace PhoneHost
 
         void EnablePages()
         {
+            SubscribeToAlerts();
             EnablePlatform(Window.Page);
             foreach (var page in Window.Page.Navigation.NavigationStack.Concat(Window.Page.Navigation.ModalStack))
                 EnablePlatform(page);
@@ -569,18 +590,46 @@ namespace PhoneHost
                 typeof(VisualElement).GetProperty("IsPlatformEnabled", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.SetValue(visual, true);
         }
 
+        /// <summary>Receives the window's alerts; MAUI drops the subscription when the window's page changes,
+        /// so it is put back before each command.</summary>
         void SubscribeToAlerts()
         {
             var manager = typeof(Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Window);
+            var field = manager.GetType().GetField("_subscription", BindingFlags.Instance | BindingFlags.NonPublic);
+            if (field.GetValue(manager) is AlertSubscription)
+                return;
             var subscription = typeof(Window).Assembly.GetType("Microsoft.Maui.Controls.Platform.IAlertManagerSubscription");
             var proxy = DispatchProxy.Create(subscription, typeof(AlertSubscription));
             ((AlertSubscription)proxy).Phone = this;
-            manager.GetType().GetField("_subscription", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(manager, proxy);
+            field.SetValue(manager, proxy);
         }
 
         internal void Open(OpenAlert alert) => alerts.Add(alert);
 
         sealed record RowTarget(View List, object Item, int Index, View View, string Text);
+    }
+
+    /// <summary>The app's services, plus the animation clock that the phone's screen drives.</summary>
+    sealed class PhoneServices : IServiceProvider
+    {
+        readonly IServiceProvider app;
+        readonly IAnimationManager animations = new AnimationManager(new Ticker());
+        public PhoneServices(IServiceProvider app) => this.app = app;
+        public object GetService(Type serviceType) => serviceType == typeof(IAnimationManager) ? animations : app.GetService(serviceType);
+    }
+
+    /// <summary>Stands for the phone's native window, so that views find the window's services.</summary>
+    sealed class WindowHandler : IElementHandler
+    {
+        public WindowHandler(IMauiContext context) => MauiContext = context;
+        public object PlatformView => null;
+        public IElement VirtualView { get; private set; }
+        public IMauiContext MauiContext { get; private set; }
+        public void SetMauiContext(IMauiContext context) => MauiContext = context;
+        public void SetVirtualView(IElement view) => VirtualView = view;
+        public void UpdateValue(string property) { }
+        public void Invoke(string command, object args = null) { }
+        public void DisconnectHandler() { }
     }
 
     /// <summary>Receives the app's alerts, action sheets and prompts for the phone to show.</summary>

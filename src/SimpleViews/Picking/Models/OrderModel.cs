@@ -29,7 +29,7 @@ public class OrderModel : ZenModel
 
     public string CustomerName => OriginalOrder.CustomerFullName ?? "";
 
-    public string TypeDisplay => IsCustomerOrder ? Lexicon.GetConcept("CUSTOMERORDER") : ZenStrings.TransferOrder;
+    public string TypeDisplay => IsCustomerOrder ? Lexicon.GetConcept("CUSTOMERORDER", false) : ZenStrings.TransferOrder;
 
     public string DateDisplay => OriginalOrder.OrderedDate.HasValue ? OriginalOrder.OrderedDate.Value.ToString("MMM dd") : "";
 
