@@ -755,7 +755,7 @@ internal class CountModal : ContentPage, INotifyPropertyChanged
         ccItemMaster.ExpirationDate = datePicker.Date;
         // The "u" format puts the date first, for example "2024-05-01 00:00:00Z", so the first
         // part is the date in year-month-day order whatever the device culture.
-        ExpiryString = datePicker.Date.ToString("u").Split(" ")[0];
+        ExpiryString = datePicker.Date.Value.ToString("u").Split(" ")[0];
     }
 
     private void LotOrSerialSetup()
@@ -1274,7 +1274,7 @@ internal class CountModal : ContentPage, INotifyPropertyChanged
                     // A new perishable item starts with the picker's current date shown, but
                     // ccItemMaster.ExpirationDate is set only when DateSelected fires. Until then,
                     // Save reports the date as missing.
-                    ExpiryString = datePicker.Date.ToString("u").Split(" ")[0];
+                    ExpiryString = datePicker.Date.Value.ToString("u").Split(" ")[0];
                     dateGrid.IsVisible = true;
                 }
 

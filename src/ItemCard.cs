@@ -19,7 +19,7 @@ namespace Core
 
         public ItemCard()
         {
-            SetAppThemeColor(BackgroundColorProperty, ZenColor.GridCellBackground, ZenColor.GridCellBackgroundDark);
+            this.SetAppThemeColor(BackgroundColorProperty, ZenColor.GridCellBackground, ZenColor.GridCellBackgroundDark);
             HorizontalOptions = LayoutOptions.Fill;
             Padding = new Thickness(0, 5, 0, 0);
             HeightRequest = 120;

@@ -43,4 +43,16 @@ namespace Core
         public static ImprovedComboBox<TransferOrderItemAllocation> orderSearchBar;
         public static DataListLoadable<TransferOrderItemAllocation> TransferOrderItemList;
     }
+
+    /// <summary>
+    /// Legacy pick-list page, as Elements/PickDataListCell.cs reads it (that file names it
+    /// PickingPage): the list's screen mode and the orders seen fully picked. Named apart so it
+    /// doesn't shadow SimpleViews' PickingPage.
+    /// </summary>
+    public class LegacyPickingPage : ContentPage
+    {
+        public static string ScreenMode;
+        public static ZenObservableCollection<OrderProgress> percentComplete = new ZenObservableCollection<OrderProgress>();
+        public static ZenObservableCollection<OrderProgress> transferPercentComplete = new ZenObservableCollection<OrderProgress>();
+    }
 }

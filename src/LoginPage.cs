@@ -448,6 +448,21 @@ namespace Core
             if (Connectivity.NetworkAccess == NetworkAccess.Internet && await SyncManager.CheckValidWarehouse())
                 return;
 
+            // The orders, cycle counts and transfer orders to receive are kept offline from the
+            // start, as a sync does: the dashboard counts deliveries from them and offline work
+            // needs them.
+            if (Connectivity.NetworkAccess == NetworkAccess.Internet)
+            {
+                try
+                {
+                    await OfflineManager.SaveOfflineTableData();
+                }
+                catch (Exception ex)
+                {
+                    _ = App.ReportException(ex, "Failed to save data offline");
+                }
+            }
+
             Lexicon.Build();
             await MainThread.InvokeOnMainThreadAsync(() =>
             {

@@ -150,7 +150,7 @@ public class TransferOrderRequestPage : ContentPage, INotifyPropertyChanged
         InitLexicon();
         this.Title = mRequestWarehouseTransfer;
         Views.SettingsToolBarMenu stbm = new Views.SettingsToolBarMenu();
-        stbm.AddSettingsToolBar(this, showHomeButton: true, showLogoutButton: false);
+        stbm.AddSettingsToolBar(this, true, false);
         this.SetAppThemeColor(Page.BackgroundColorProperty, ZenColor.PageBackground, ZenColor.PageBackgroundDark);
         content = new Grid()
         {
@@ -548,7 +548,7 @@ public class TransferOrderRequestPage : ContentPage, INotifyPropertyChanged
             // Date and time are joined in invariant format and parsed back. For example, a date of
             // 7 March 2025 and a time of 14:30 give "03/07/2025 14:30:00", which becomes 7 March
             // 2025 at 14:30.
-            string datetimeString = string.Format("{0} {1}", this.datePicker.Date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), timePicker.Time.ToString());
+            string datetimeString = string.Format("{0} {1}", this.datePicker.Date.Value.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), timePicker.Time.ToString());
             DateTime dateTime = DateTime.Parse(datetimeString, CultureInfo.InvariantCulture);
             // The popup is closed before the detail page is pushed, so the detail page is pushed
             // onto the page's own navigation stack rather than over the modal.

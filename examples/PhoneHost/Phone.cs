@@ -41,6 +41,7 @@ namespace PhoneHost
                 phone.Window = (Window)app.CreateWindow(new ActivationState(context));
                 // The phone's window: it animates views and tells the app it has started.
                 phone.Window.Handler = new WindowHandler(context);
+                ((Application)app).Handler = new WindowHandler(context);
                 ((IWindow)phone.Window).Created();
                 ((IWindow)phone.Window).Activated();
                 phone.SubscribeToAlerts();
@@ -154,6 +155,9 @@ namespace PhoneHost
                 case Entry entry:
                     focused = entry;
                     return "";
+                case SwipeItemView swipeItem:
+                    ((Microsoft.Maui.ISwipeItem)swipeItem).OnInvoked();
+                    return "";
                 case View view when TapGestures(view).Any():
                     foreach (var gesture in TapGestures(view))
                         SendTapped(gesture, view);
@@ -180,9 +184,11 @@ namespace PhoneHost
                         ?.Invoke(listView, new object[] { row.Index, row.View?.Parent as Cell });
                     return Task.FromResult("");
             }
-            var gestures = row.View == null ? Enumerable.Empty<TapGestureRecognizer>() : Descendants(row.View).OfType<View>().SelectMany(TapGestures).ToList();
+            // A finger on the row lands on its outermost tappable part.
+            var tappable = row.View == null ? null : Descendants(row.View).Prepend(row.View).OfType<View>().FirstOrDefault(v => TapGestures(v).Any());
+            var gestures = tappable == null ? new List<TapGestureRecognizer>() : TapGestures(tappable).ToList();
             foreach (var gesture in gestures)
-                SendTapped(gesture, row.View);
+                SendTapped(gesture, tappable);
             return Task.FromResult(gestures.Any() ? "" : "! the row does nothing when tapped");
         }
 
@@ -356,6 +362,8 @@ namespace PhoneHost
                     var labelText = LabelText(label);
                     if (Readable(labelText))
                         text.AppendLine(indent + (TapGestures(label).Any() ? $"[{Number(label)}] " : "") + labelText);
+                    else if (TapGestures(label).Any())
+                        text.AppendLine($"{indent}[{Number(label)}] ({label.AutomationId ?? "icon"})");
                     return;
                 case Button button:
                     text.AppendLine($"{indent}[{Number(button)}] ({(Readable(button.Text) ? button.Text.Trim() : button.AutomationId)}){(button.IsEnabled ? "" : " disabled")}");
@@ -403,6 +411,15 @@ namespace PhoneHost
                 case ListView listView:
                     RenderList(listView, listView.ItemsSource, listView.ItemTemplate, text, depth);
                     return;
+                case SwipeItemView swipeItem:
+                    // A swiped row's action (swipe, then tap it).
+                    var action = string.Join(" ", Descendants(swipeItem).OfType<Label>().Select(LabelText).Where(Readable).Select(t => t.Trim()));
+                    text.AppendLine($"{indent}[{Number(swipeItem)}] <{action}>");
+                    return;
+                case View view when TapGestures(view).Any() && Descendants(view).Any(d => d is Button or InputView || (d is View inside && TapGestures(inside).Any())):
+                    // A tappable backdrop (a popup's dimmed area, a card) with controls or tappable parts on it: both can be tapped.
+                    text.AppendLine($"{indent}[{Number(view)}] ({view.AutomationId ?? "tap outside"})");
+                    break;
                 case View view when TapGestures(view).Any():
                     var inner = string.Join(" ", Descendants(view).OfType<Label>().Where(IsShown).Select(LabelText).Where(Readable).Select(t => t.Trim()));
                     text.AppendLine($"{indent}[{Number(view)}] ({(inner.Length > 0 ? inner : view.AutomationId ?? view.GetType().Name)})");

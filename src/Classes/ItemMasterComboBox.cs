@@ -1,7 +1,6 @@
 using Core.Views.Barcodes;
 using Core.Data;
 using Core.Views;
-using System.Reflection;
 
 namespace Core.Classes
 {
@@ -12,15 +11,11 @@ namespace Core.Classes
     /// item with that id.
     ///
     /// Scans (the camera, or a code submitted by a hardware scanner) go to the page when it
-    /// takes them: through BarcodeScanned when it subscribed, else through the page's own
-    /// OnBarcodeScanned(object, BarcodeResult) handler. An unmatched code no page took raises
-    /// RequestAlert, or shows the alert on the page when nobody listens to RequestAlert.
+    /// subscribed to BarcodeScanned. An unmatched code no page took raises RequestAlert, or
+    /// shows the alert on the page when nobody listens to RequestAlert.
     /// </summary>
     public class ItemMasterComboBox : MVVMComboBox
     {
-        private Page _handlerPage;
-        private EventHandler<BarcodeResult> _pageHandler;
-
         /// <summary>
         /// Asked to show an alert (title, message, cancel).
         /// </summary>
@@ -42,8 +37,6 @@ namespace Core.Classes
 
         protected override bool TreatSubmitAsScan => true;
 
-        protected override bool HasScanHandler => base.HasScanHandler || FindPageHandler() != null;
-
         /// <summary>
         /// After the SKU/UPC match, a unit barcode (a case or a box of the item) names its item.
         /// </summary>
@@ -63,18 +56,6 @@ namespace Core.Classes
             return AllItems().OfType<ItemMaster>().FirstOrDefault(im => im.imasterid == uom.imasterid);
         }
 
-        protected override void RaiseBarcodeScanned(BarcodeResult result)
-        {
-            if (base.HasScanHandler)
-            {
-                base.RaiseBarcodeScanned(result);
-            }
-            else
-            {
-                FindPageHandler()?.Invoke(this, result);
-            }
-        }
-
         protected override async void OnNoMatch(BarcodeResult result)
         {
             var title = "Not Found";
@@ -92,34 +73,6 @@ namespace Core.Classes
             {
                 await page.DisplayAlert(title, message, cancel);
             }
-        }
-
-        /// <summary>
-        /// The page's OnBarcodeScanned(object, BarcodeResult) handler, when the page that holds
-        /// this box has one.
-        /// </summary>
-        private EventHandler<BarcodeResult> FindPageHandler()
-        {
-            var page = CameraScanner.FindPage(this);
-            if (page == null)
-            {
-                return null;
-            }
-            if (ReferenceEquals(page, _handlerPage))
-            {
-                return _pageHandler;
-            }
-
-            _handlerPage = page;
-            _pageHandler = null;
-            var method = page.GetType().GetMethod("OnBarcodeScanned",
-                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
-                null, new[] { typeof(object), typeof(BarcodeResult) }, null);
-            if (method != null && method.ReturnType == typeof(void))
-            {
-                _pageHandler = (EventHandler<BarcodeResult>)Delegate.CreateDelegate(typeof(EventHandler<BarcodeResult>), page, method);
-            }
-            return _pageHandler;
         }
     }
 }

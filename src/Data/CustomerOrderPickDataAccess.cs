@@ -133,6 +133,44 @@ public class CustomerOrderPickDataAccess : BaseDataAccess
     }
 
 
+    /// <summary>
+    /// Saves a transfer order pick made offline (transferorderpick / transferorderpickserial), for
+    /// RestRecoveryManager to send once back online.
+    /// </summary>
+    public static void SaveTransferOrderPickOffline(int transferOrderId, List<TransferOrderItemPick> items)
+    {
+        lock (locker)
+        {
+            foreach (var item in items)
+            {
+                BaseConn.Insert(new TransferOrderPick
+                {
+                    userid = App.LoggedInUser.userid,
+                    transferorderid = transferOrderId,
+                    transferorderitemid = item.TransferOrderItemId,
+                    locationid = item.LocationId,
+                    lotnumber = item.LotNumber,
+                    expirationdate = item.ExpirationDate,
+                    quantity = item.Quantity,
+                    companyid = App.Settings.lastcompanyid,
+                    whid = App.LoggedInUser.whid
+                });
+                foreach (var serial in item.Serials ?? new List<string>())
+                {
+                    BaseConn.Insert(new TransferOrderPickSerial
+                    {
+                        transferorderid = transferOrderId,
+                        transferorderitemid = item.TransferOrderItemId,
+                        locationid = item.LocationId,
+                        serial = serial,
+                        companyid = App.Settings.lastcompanyid,
+                        whid = App.LoggedInUser.whid
+                    });
+                }
+            }
+        }
+    }
+
     #region Save batch offline orders
 
     /// <summary>

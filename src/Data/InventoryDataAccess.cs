@@ -521,9 +521,10 @@ namespace Core.Data
             {
                 try
                 {
-                    // Expiry is compared as text in this format; a null date is matched as the
-                    // DateTime.MinValue text, and a null lot as an empty string.
-                    var expiryText = expirationDate?.ToString("yyyy-MM-dd HH:mm:ss") ?? DateTime.MinValue.ToString("yyyy-MM-dd HH:mm:ss");
+                    // Expiry is bound as a DateTime, so it is compared as the connection stores
+                    // dates (ticks); a null date is matched as DateTime.MinValue, and a null lot
+                    // as an empty string.
+                    var expiry = expirationDate ?? DateTime.MinValue;
                     string query =
                         "select * from invitems where whid = ? and invlocationid = ? and imasterid = ? and lotnumber = ? and expirydate = ?";
 
@@ -533,7 +534,7 @@ namespace Core.Data
                             locationId,
                             imasterid,
                             lotnumber ?? "",
-                            expiryText)
+                            expiry)
                         .FirstOrDefault();
                 }
                 catch (Exception)

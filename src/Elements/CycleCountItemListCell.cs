@@ -6,6 +6,7 @@ using Core.Lang;
 using Core.Rest;
 using Core.ZenLocalization;
 using System;
+using CycleCountDetailPage = Core.SimpleViews.CycleCount.CycleCountItemPage; // the other version's count page: CycleCountItemPage counts a location now
 
 namespace Core.Elements
 {
@@ -199,7 +200,7 @@ namespace Core.Elements
         /// </summary>
         private void resetColor()
         {
-            grid.SetAppThemeColor(BackgroundColorProperty, ZenColor.GridCellBackground, ZenColor.GridCellBackgroundDark);
+            grid.SetAppThemeColor(VisualElement.BackgroundColorProperty, ZenColor.GridCellBackground, ZenColor.GridCellBackgroundDark);
 
             colOne.SetAppThemeColor(Label.TextColorProperty, Colors.Black, Colors.White);
             colOne.SetAppThemeColor(Label.BackgroundColorProperty, ZenColor.GridCellBackground, ZenColor.ListCellBackgroundEvenDark);

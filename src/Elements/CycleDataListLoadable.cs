@@ -2,6 +2,7 @@ using Core.AutomationIDs;
 using Core.Data;
 using Core.Lang;
 using Core.Rest;
+using Core.SimpleViews.CycleCount;
 
 namespace Core.Elements
 {

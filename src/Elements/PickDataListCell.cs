@@ -1,5 +1,6 @@
 using Core.Data;
 using Core.Rest;
+using PickingPage = Core.LegacyPickingPage; // the other version's pick list (src/LegacyPages.cs)
 
 namespace Core.Elements;
 

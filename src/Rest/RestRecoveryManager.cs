@@ -244,9 +244,22 @@ namespace Core.Rest
                 if (cycleCountId <= 0 || cycleCountLocationId <= 0)
                     continue;
 
+                await SendNotifyEmail(cycleCountId).ConfigureAwait(false);
                 if (await Send(() => RestManager.ProcessCycleCountLocationAsync(cycleCountId, cycleCountLocationId, counts.Value), "Failed to send offline cycle count location").ConfigureAwait(false))
                     CycleCountLocationCountDataAccess.RemoveCycleCountLocationCountsByIds(cycleCountId, cycleCountLocationId);
             }
+        }
+
+        /// <summary>
+        /// The notify email kept with a server-known count whose last location was completed or
+        /// removed offline; it goes before that location, so the server has it when the count
+        /// completes.
+        /// </summary>
+        private static async Task SendNotifyEmail(int cycleCountId)
+        {
+            var notifyEmail = CycleCountLocationCountDataAccess.GetOfflineCycleCount(cycleCountId)?.NotifyEmail;
+            if (!string.IsNullOrWhiteSpace(notifyEmail))
+                await Send(() => RestManager.UpdateNotifyEmailAsync(cycleCountId, notifyEmail), "Failed to send cycle count notify email").ConfigureAwait(false);
         }
 
         private static async Task SendRemovedCycleCountLocations()
@@ -261,6 +274,7 @@ namespace Core.Rest
                 if (removed.cycleCountId <= 0 || removed.cycleCountLocationId <= 0)
                     continue;
 
+                await SendNotifyEmail(removed.cycleCountId).ConfigureAwait(false);
                 allSent &= await Send(() => RestManager.RemoveCycleCountLocationAsync(removed.cycleCountId, removed.cycleCountLocationId), "Failed to send offline removed cycle count location").ConfigureAwait(false);
             }
 

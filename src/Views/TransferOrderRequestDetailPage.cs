@@ -4,7 +4,7 @@ using Core.Data;
 using Core.Helpers;
 using Core.Lang;
 using Core.Rest;
-using Core.Services;
+using ItemMaster = Core.Data.ItemMaster;
 using Core.Views.Elements;
 using Core.Views.Elements.DataLists.Cells;
 using Core.Elements;

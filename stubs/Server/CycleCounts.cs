@@ -65,12 +65,14 @@ namespace Server
                     return ToCycleCount(state, Count(state, id), false);
                 });
             });
-            app.MapDelete("/services/rest/cyclecounts/{id:int}/locations/{locationId:int}", (int id, int locationId) => Locked(state, () =>
+            app.MapDelete("/services/rest/cyclecounts/{id:int}/locations/{locationId:int}", (HttpContext c, int id, int locationId) => Locked(state, () =>
             {
                 var count = Count(state, id);
                 count.Locations.Remove(CountLocation(state, id, locationId));
                 if (count.Locations.Count == 0)
                     state.CycleCounts.Remove(count);
+                else
+                    FinishIfCounted(count, CurrentUser(c).Id);
                 state.InventoryVersion++;
                 return new { success = true };
             }));
@@ -144,8 +146,7 @@ namespace Server
                     .Select(s => new CountLineRow { ItemId = s.ItemId, Serial = s.Number, Expected = 1 }))
                 .ToList();
 
-        /// <summary>Stores a location's counted rows and sets its stock to what was found less what was damaged;
-        /// the count is complete when every location is, with the share of rows found as expected.</summary>
+        /// <summary>Stores a location's counted rows and sets its stock to what was found less what was damaged.</summary>
         static void CompleteLocation(State state, int userId, CycleCountRow count, CycleCountLocationRow location, List<CycleCountItemCount> results)
         {
             location.Results = results.Select(r => new CountLineRow
@@ -171,6 +172,13 @@ namespace Server
             }
             location.Completed = true;
             location.CompletedDate = DateTime.Now;
+            FinishIfCounted(count, userId);
+        }
+
+        /// <summary>The count is complete when every location is (the last one counted or the others removed), with
+        /// the share of rows found as expected.</summary>
+        static void FinishIfCounted(CycleCountRow count, int userId)
+        {
             if (count.Locations.All(l => l.Completed))
             {
                 var rows = count.Locations.SelectMany(l => l.Results).ToList();

@@ -139,7 +139,8 @@ namespace Server
             conn.CreateTable<SyncItem>();
             conn.Execute("create table if not exists cyclecountlocationhistory (invlocid integer, lastcompleted bigint, active integer)");
 
-            conn.InsertAll(state.Stock.Where(s => s.Quantity != 0).Select(s =>
+            // Records whose stock ran out stay, as in the real database: the app's show-zero-stock list reads them.
+            conn.InsertAll(state.Stock.Select(s =>
             {
                 var item = state.Item(s.ItemId);
                 return new InvItem

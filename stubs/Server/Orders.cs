@@ -104,7 +104,9 @@ namespace Server
             state.TransferOrders.FirstOrDefault(o => o.Id == id) ?? throw new ApiError(404, "TRANSFER_ORDER_NOT_FOUND", $"Transfer order {id} not found", id.ToString());
 
         /// <summary>An order is listed for its warehouse (or all with includeAllWarehouses); "pick" lists the
-        /// orders with stock still allocated to pick, "open" every order with something left to pick.</summary>
+        /// fully allocated orders with stock still allocated to pick (partially allocated orders are listed
+        /// only by "open", which the app asks for when partial orders are on), "open" every order with
+        /// something left to pick.</summary>
         static bool Listed(State state, UserRow user, int warehouseId, List<OrderLineRow> lines, HttpRequest request)
         {
             if (!Flag(request, "includeAllWarehouses") && warehouseId != user.WarehouseId)
@@ -112,7 +114,7 @@ namespace Server
             var status = request.Query["status"].FirstOrDefault() ?? "pick";
             return status == "open"
                 ? lines.Any(l => l.Picked < l.Quantity)
-                : lines.Any(l => l.Allocations.Any(a => a.Quantity - a.Picked > 0));
+                : !PartiallyAllocated(lines) && lines.Any(l => l.Allocations.Any(a => a.Quantity - a.Picked > 0));
         }
 
         static int Claim(int claimerId, int userId, string what)

@@ -163,6 +163,7 @@ namespace Core.SimpleViews.CycleCount
             // A selection can be an ItemMaster or some other object. Only ItemMaster is handled,
             // and everything else is ignored in OnItemMasterSelected.
             _searchComboBox.SelectionChanged += OnItemMasterSelected;
+            _searchComboBox.BarcodeScanned += OnBarcodeScanned;
 
             // ===== COLLECTION VIEW =====
             _itemsCollectionView = new CollectionView

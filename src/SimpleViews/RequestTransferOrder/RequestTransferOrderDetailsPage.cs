@@ -202,6 +202,7 @@ public class RequestTransferOrderDetailsPage : ContentPage
         _searchComboBox = new ItemMasterComboBox();
 
         _searchComboBox.SelectionChanged += OnItemSelected;
+        _searchComboBox.BarcodeScanned += OnBarcodeScanned;
 
         var searchContainer = new Grid
         {

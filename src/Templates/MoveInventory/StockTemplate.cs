@@ -3,7 +3,6 @@ using CommunityToolkit.Maui.Views;
 using CommunityToolkit.Mvvm.Collections;
 using CommunityToolkit.Mvvm.Messaging;
 using Core.AutomationIDs;
-using Core.Communication;
 using Core.Data;
 using Core.Elements;
 using Core.Helpers;
@@ -103,7 +102,7 @@ namespace Core.Templates.MoveInventory
 
             collection.ItemTemplate = new DataTemplate(() =>
             {
-                ImprovedItemCard card = new ImprovedItemCard(showEditButton: false);
+                ImprovedItemCard card = new ImprovedItemCard(false);
 
                 card.BindingContextChanged += (s,e)=>
                 {

@@ -1,3 +1,4 @@
+using Core.Data;
 using Core.Rest;
 using Core.SimpleViews.Picking.Models;
 
@@ -6,7 +7,7 @@ namespace Core.SimpleViews.Picking.Services;
 /// <summary>
 /// Claims, lists and picks the allocated lines of one customer order (customerOrderId > 0) or
 /// transfer order. Claims fall back to the offline store (replayed later by
-/// OfflineManager.ProcessClaims); a pick needs the web service.
+/// OfflineManager.ProcessClaims); picks made offline are saved and replayed by RestRecoveryManager.
 /// </summary>
 public class PickItemService : IPickItemService
 {
@@ -75,7 +76,7 @@ public class PickItemService : IPickItemService
 
     /// <summary>
     /// Sends every line picked in this session (quantity, location, lot, expiry and serials) in one
-    /// pick request. Lines with nothing picked are left out.
+    /// pick request, or saves it for replay when offline. Lines with nothing picked are left out.
     /// </summary>
     public async Task ConfirmPick(int customerOrderId, int transferOrderId, List<PickItemModel> items)
     {
@@ -95,7 +96,15 @@ public class PickItemService : IPickItemService
                 Serials = i.SessionSerials
             }).ToList();
 
-            await RestManager.PickCustomerOrderByIdAsync(customerOrderId, picks);
+            try
+            {
+                await RestManager.PickCustomerOrderByIdAsync(customerOrderId, picks);
+            }
+            catch (OfflineException)
+            {
+                // Kept in customerorderpick and sent by RestRecoveryManager once back online.
+                CustomerOrderPickDataAccess.SaveCustomerOrderPickFromRest(customerOrderId, picks);
+            }
         }
         else
         {
@@ -109,7 +118,14 @@ public class PickItemService : IPickItemService
                 Serials = i.SessionSerials
             }).ToList();
 
-            await RestManager.PickTransferOrderByIdAsync(transferOrderId, picks);
+            try
+            {
+                await RestManager.PickTransferOrderByIdAsync(transferOrderId, picks);
+            }
+            catch (OfflineException)
+            {
+                CustomerOrderPickDataAccess.SaveTransferOrderPickOffline(transferOrderId, picks);
+            }
         }
     }
 

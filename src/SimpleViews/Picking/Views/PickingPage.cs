@@ -81,7 +81,7 @@ namespace Core.SimpleViews.Picking.Views
                     // First try a case-insensitive match on the order number. If that fails, treat
                     // the text as a number and compare it with the customer id and then the
                     // transfer order id.
-                    if (order is not Order ord) return false;
+                    if ((order as OrderModel)?.OriginalOrder is not Order ord) return false;
                     if (string.Equals(ord.OrderNumber, text, StringComparison.OrdinalIgnoreCase))
                         return true;
                     // If the text does not parse, TryParse leaves id at 0. The next line then
@@ -111,7 +111,7 @@ namespace Core.SimpleViews.Picking.Views
                 // typing the same order number again still fires a new exact match and selection.
                 _searchCombo.Text = string.Empty; //subsequent ExactMatches should being working
                 // Only OrderModel selections open an order. Any other item type is dropped without
-                // a message, even though ExactMatchFunction matches on Order.
+                // a message.
                 if (selected is OrderModel orderValue)
                     _vm.OpenOrderCommand.Execute(orderValue);
             };

@@ -90,6 +90,7 @@ public class ReceiveDetailsPage : ContentPage
 			Margin = new Thickness(16, 8, 16, 0)
 		};
 		_searchComboBox.SelectionChanged += OnItemSelected;
+		_searchComboBox.BarcodeScanned += OnBarcodeScanned;
 
 		var transferLocationSection = new VerticalStackLayout
 		{
@@ -106,9 +107,8 @@ public class ReceiveDetailsPage : ContentPage
 			Margin = new Thickness(0, 0, 0, 2)
 		};
 
-		// Goods-in locations are looked up by user id, but the fallback below uses the warehouse
-		// id.
-		var goodsInLocations = LocationDataAccess.GetGoodsInLocationsForWarehouse(App.LoggedInUser.userid);
+		// Goods-in locations of the user's warehouse; the fallback below uses the same warehouse id.
+		var goodsInLocations = LocationDataAccess.GetGoodsInLocationsForWarehouse(App.LoggedInUser.whid);
 		if (goodsInLocations.Count == 0)
 		{
 			// fallback to all locations
