@@ -37,25 +37,6 @@ namespace Core.Classes
 
         protected override bool TreatSubmitAsScan => true;
 
-        /// <summary>
-        /// After the SKU/UPC match, a unit barcode (a case or a box of the item) names its item.
-        /// </summary>
-        protected override object FindExactMatch(string text)
-        {
-            var match = base.FindExactMatch(text);
-            if (match != null || string.IsNullOrWhiteSpace(text))
-            {
-                return match;
-            }
-
-            var uom = ItemMasterUOMDataAccess.GetItemMasterUOMByAltBarcode(text.Trim());
-            if (uom == null)
-            {
-                return null;
-            }
-            return AllItems().OfType<ItemMaster>().FirstOrDefault(im => im.imasterid == uom.imasterid);
-        }
-
         protected override async void OnNoMatch(BarcodeResult result)
         {
             var title = "Not Found";

@@ -61,8 +61,8 @@ namespace Core.Data
         }
 
         /// <summary>
-        /// True when the scanned or typed value is exactly this item's SKU or UPC, ignoring case
-        /// and surrounding blanks.
+        /// True when the scanned or typed value is exactly this item's SKU, UPC or the barcode of
+        /// one of its units, ignoring case and surrounding blanks.
         /// </summary>
         public bool MatchesExact(string rawValue)
         {
@@ -73,7 +73,8 @@ namespace Core.Data
 
             var value = rawValue.Trim();
             return string.Equals(imastersku?.Trim(), value, StringComparison.OrdinalIgnoreCase)
-                || string.Equals(imasterupc?.Trim(), value, StringComparison.OrdinalIgnoreCase);
+                || string.Equals(imasterupc?.Trim(), value, StringComparison.OrdinalIgnoreCase)
+                || Uoms.Any(u => string.Equals(u.barcode?.Trim(), value, StringComparison.OrdinalIgnoreCase));
         }
     }
 }

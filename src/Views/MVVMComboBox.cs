@@ -22,8 +22,9 @@ namespace Core.Views
     /// cleared (ClearTextAfterSelectionOrScan) or shows the selected item.
     ///
     /// A camera read is also handed to BarcodeScanned with the parsed BarcodeResult after the
-    /// matching. When a page handles scans itself (it subscribed to BarcodeScanned), a camera
-    /// read of an untyped code is left to that page instead of being matched here.
+    /// matching, unless it is a typed code that matched here. When a page handles scans itself
+    /// (it subscribed to BarcodeScanned), a camera read of an untyped code is left to that page
+    /// instead of being matched here.
     /// </summary>
     public class MVVMComboBox : ContentView
     {
@@ -74,8 +75,8 @@ namespace Core.Views
         public event EventHandler Completed;
 
         /// <summary>
-        /// Raised for each barcode read with the camera button, after the matching. The read
-        /// value is in Text while the handlers run.
+        /// Raised for each barcode read with the camera button, after the matching (not for a typed
+        /// code that matched). The read value is in Text while the handlers run.
         /// </summary>
         public event EventHandler<BarcodeResult> BarcodeScanned;
 
@@ -464,8 +465,14 @@ namespace Core.Views
             {
                 SelectItem(match);
             }
+            else if (pageHandlesScan && result.IsTypedBarcode)
+            {
+                // The page reads no selection as a typed code that nothing matched.
+                SelectedItem = null;
+            }
 
-            if (pageHandlesScan)
+            // A typed code that matched here is handled; the page takes the rest.
+            if (pageHandlesScan && !(result.IsTypedBarcode && match != null))
             {
                 RaiseBarcodeScanned(result);
             }

@@ -163,9 +163,16 @@ public class MoveInventoryTests
     }
 
     [Fact]
-    public async Task TheScannerPageReturnsACameraReadOrATypedCodeAndNothingWhenClosed()
+    public async Task TheScannerPageReturnsACameraReadOrATypedCodeAndNothingWhenClosedOrLeft()
     {
         await OpenAsync();
+
+        await app.Do("tap ComboBoxCamera");
+        await app.WaitFor(() => app.Phone.CurrentPage is BarcodeScannerPage);
+        await app.Do("back");
+        await app.Do("tap ComboBoxCamera");
+        Assert.IsType<BarcodeScannerPage>(app.Phone.CurrentPage);
+        await app.Do("back");
 
         await app.Do("tap ComboBoxCamera");
         var screen = await app.WaitFor(() => app.Phone.CurrentPage is BarcodeScannerPage);

@@ -149,6 +149,21 @@ public class ReceivingTests
         await Leave();
     }
 
+    /// <summary>A SKU shaped like a typed barcode opens its line, and no "Not Found" follows.</summary>
+    [Fact]
+    public async Task AScannedSkuOpensItsLine()
+    {
+        await OpenReceiving("admin", "admin123");
+        await OpenOrder("PO-1001");
+        await app.Do("focus Scan or search item...");
+
+        var screen = await app.Do("scan BOLT-10");
+
+        Assert.DoesNotContain("Not Found", screen);
+        Assert.Matches(@"Bolt 10 mm \|.*\| Quantity \|", screen);
+        await Leave();
+    }
+
     /// <summary>Quick receive fills each line that needs no serial, lot or expiry up to what remains;
     /// the serialized and the lot line stay empty.</summary>
     [Fact]

@@ -185,6 +185,24 @@ public class TransferOrderRequestTests
         await app.Do("back");
     }
 
+    /// <summary>A SKU shaped like a typed barcode and a unit's barcode open their item's editor; a code that names
+    /// nothing is not found.</summary>
+    [Fact]
+    public async Task AScannedSkuOrUnitBarcodeAddsItsItemAndAnUnknownCodeIsNotFound()
+    {
+        await OpenListAsync();
+        await NewRequestAsync("Manually");
+
+        Assert.Contains("Adjust Quantity", await app.Do("scan BOLT-10"));
+        await app.Do("back");
+        Assert.Contains("Adjust Quantity", await app.Do("scan BOLTBOX"));    // BOLT-10's box
+        await app.Do("back");
+        Assert.Equal(new[] { BoltId }, Details.FilteredItems.Select(r => r.ItemId));
+        Assert.Contains("Not Found: No item found for barcode: NOPE-7", await app.Do("scan NOPE-7"));
+        await app.Do("answer OK");
+        await app.Do("back");
+    }
+
     [Fact]
     public async Task EditingARequestsQuantityChangesTheServersRequest()
     {

@@ -24,8 +24,19 @@ namespace Core.Views.Barcodes
             };
             scanPage.BarcodeScanned += handler;
 
+            // A scanner page taken away without a read (the back button) counts as closed.
+            EventHandler<ModalPoppedEventArgs> popped = (_, e) =>
+            {
+                if (e.Modal == scanPage)
+                {
+                    scanned.TrySetResult(string.Empty);
+                }
+            };
+            Application.Current.ModalPopped += popped;
+
             await host.Navigation.PushModalAsync(scanPage, true);
             var code = await scanned.Task;
+            Application.Current.ModalPopped -= popped;
 
             // The scanner may report from another thread; the page is closed on the UI thread.
             await host.Dispatcher.DispatchAsync(async () =>
