@@ -356,6 +356,8 @@ namespace PhoneHost
             if (element is VisualElement visual && !visual.IsVisible)
                 return;
             var indent = new string(' ', depth * 2);
+            if (element is Layout { Opacity: > 0 and < 1 })
+                text.AppendLine(indent + "(dimmed)");
             switch (element)
             {
                 case Label label:

@@ -25,5 +25,13 @@ namespace Core.Data
         public bool AlreadyInCycleCount { get; set; }
         [Ignore]
         public DateTime LastCompletedDate { get; set; }
+
+        /// <summary>
+        /// A location already in a count is shown dimmed and without its add/remove button.
+        /// </summary>
+        [Ignore]
+        public double CellOpacity => AlreadyInCycleCount ? 0.5 : 1;
+        [Ignore]
+        public bool ShowAddOrRemoveButton => !AlreadyInCycleCount;
     }
 }

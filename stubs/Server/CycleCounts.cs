@@ -172,6 +172,7 @@ namespace Server
             }
             location.Completed = true;
             location.CompletedDate = DateTime.Now;
+            state.InventoryVersion++;   // the location's history in the inventory database
             FinishIfCounted(count, userId);
         }
 

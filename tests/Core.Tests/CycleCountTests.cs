@@ -270,6 +270,59 @@ public class CycleCountTests : IDisposable
         Assert.Equal(new[] { "B-01-1", "C-01" }, List.CycleCounts.Single(r => r.CycleCountId == count.Id).LocationNames);
     }
 
+    /// <summary>The new count's page dims A-01, still to count in count 1, and gives it no add button; A-02, counted,
+    /// comes first with its date once a sync has brought it.</summary>
+    [Fact]
+    public async Task TheNewCountPageDimsLocationsAlreadyInACountAndShowsWhenEachWasLastCounted()
+    {
+        var vm = await OpenLocationAsync("A-02");
+        await OnMain(() => { foreach (var item in vm.Items) item.Found = item.Expected; });
+        await CompleteAsync();
+        await app.Do("back");
+        await app.Do("tap Quick Sync");
+        await app.WaitFor(() => app.Phone.CurrentPage is CycleCountPage && !SyncManager.IsSyncing);
+
+        await app.Do("tap Add New Cycle Counts");
+        var screen = await app.WaitFor(() => app.Phone.CurrentPage is CreateNewCycleCountPage);
+
+        var counted = Server(s => Count.Locations.Single(l => l.LocationId == A02).CompletedDate.Value);
+        Assert.Matches($@"row 1: A-02 \| Last Completed: {counted:yyyy-MM-dd HH:mm:ss} \| \[\d+\] \(\+\)", screen);
+        Assert.Matches(@"row \d+: \(dimmed\) \| A-01 \| Last Completed: Never\n", screen);
+        await app.Do("tap Cancel");
+    }
+
+    /// <summary>Offline, a new count whose other location is removed once one is counted has nothing left to count
+    /// and leaves the list at once.</summary>
+    [Fact]
+    public async Task OfflineACountWithNothingLeftToCountLeavesTheList()
+    {
+        await OpenListAsync();
+        await app.Do("offline");
+        try
+        {
+            await SaveNewCountAsync();
+            await app.Do("tap Cycle Count (offline)");
+            await app.WaitFor(() => app.Phone.CurrentPage is CycleCountLocationPage && !LocationList.IsBusy && LocationList.Locations.Count == 2);
+            var vm = await OpenLocationAsync("B-01-1", fromList: false);
+            await OnMain(() => { foreach (var item in vm.Items) item.Found = item.Expected; });
+            await CompleteAsync();
+            await RemoveAsync("C-01");
+            await app.Do("answer OK");
+            while (app.Phone.CurrentPage is not CycleCountPage)
+                await app.Do("back");
+
+            var screen = await app.WaitFor(() => !List.IsBusy);
+
+            Assert.DoesNotContain("Cycle Count (offline)", screen);
+        }
+        finally
+        {
+            await app.Do("online");
+        }
+        await app.WaitFor(() => CycleCountLocationCountDataAccess.GetOfflineCycleCounts(getNewOfflineCycleCounts: true).Count == 0
+            && CycleCountLocationCountDataAccess.GetCycleCountLocationCountsForRest().Count == 0);
+    }
+
     [Fact]
     public async Task OfflineANewCountIsMadeFromLocalStockAndSentWhenBackOnline()
     {

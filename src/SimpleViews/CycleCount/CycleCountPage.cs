@@ -197,6 +197,7 @@ public class CycleCountPage : ContentPage
                     {
                         location.AlreadyInCycleCount = true;
                     }
+                    location.LastCompletedDate = CycleCountDataAccess.GetLastCompletedDateForLocation(location.ilid);
                 }
 
                 // The list is materialized inside the background task, so the modal page receives
