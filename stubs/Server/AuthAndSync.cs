@@ -125,7 +125,7 @@ namespace Server
                     continue;
                 var serials = upload.Serials.Where(s => s.polid == received.polid && s.invlocationid == received.invlocationid).Select(s => s.serialno).ToList();
                 line.Received += received.deliveredquantity;
-                state.Receive(userId, line.ItemId, received.invlocationid, received.lotnumber, UploadDate(received.expirydate), received.deliveredquantity, serials, "receipt " + po.Number);
+                state.Receive(userId, line.ItemId, received.invlocationid, received.lotnumber, UploadDate(received.expirydate), InSingleUnits(state, line.ItemId, received.delivereduom, received.deliveredquantity), serials, "receipt " + po.Number);
                 upload.Serials.RemoveAll(s => s.polid == received.polid && s.invlocationid == received.invlocationid);
                 po.Closed = po.Lines.All(l => l.Received >= l.Quantity);
             }
@@ -133,8 +133,15 @@ namespace Server
             {
                 var serials = upload.NoPoSerials.Where(s => s.receiptid == received.receiptid && s.imasterid == received.imasterid && s.invlocationid == received.invlocationid).Select(s => s.serialno).ToList();
                 var location = received.invtargetlocationid > 0 ? received.invtargetlocationid : received.invlocationid;
-                state.Receive(userId, received.imasterid, location, received.lotnumber, UploadDate(received.expirydate), received.deliveredquantity, serials, "receipt without PO " + received.ponumber);
+                state.Receive(userId, received.imasterid, location, received.lotnumber, UploadDate(received.expirydate), InSingleUnits(state, received.imasterid, received.delivereduom, received.deliveredquantity), serials, "receipt without PO " + received.ponumber);
             }
+        }
+
+        /// <summary>A quantity in a pack unit (a BOX of 10) as single units, by the item's unit table.</summary>
+        static double InSingleUnits(State state, int itemId, string uom, double quantity)
+        {
+            var unit = state.Uoms.FirstOrDefault(u => string.Equals(u.Name, uom, StringComparison.OrdinalIgnoreCase));
+            return quantity * (state.ItemUoms.FirstOrDefault(u => u.ItemId == itemId && u.UomId == unit?.Id)?.Quantity ?? 1);
         }
     }
 }

@@ -104,7 +104,7 @@ namespace Server
                         var counted = Math.Max(0, row.found - row.damaged);
                         if (item.Serialized && !string.IsNullOrWhiteSpace(row.serialNumber))
                         {
-                            var serial = state.Serials.FirstOrDefault(s => s.ItemId == item.Id && s.Number == row.serialNumber);
+                            var serial = state.Serials.FirstOrDefault(s => s.ItemId == item.Id && s.Is(row.serialNumber));
                             if (serial == null && counted > 0)
                                 state.Serials.Add(serial = new SerialRow { Id = state.NewId(), ItemId = item.Id, Number = row.serialNumber });
                             if (serial != null)
@@ -159,7 +159,7 @@ namespace Server
                 var serialized = state.Item(group.Key.ItemId)?.Serialized == true;
                 foreach (var row in group.Where(r => serialized && r.Serial != ""))
                 {
-                    var serial = state.Serials.FirstOrDefault(s => s.ItemId == row.ItemId && s.Number == row.Serial);
+                    var serial = state.Serials.FirstOrDefault(s => s.ItemId == row.ItemId && s.Is(row.Serial));
                     if (serial == null && row.Found > 0)
                         state.Serials.Add(serial = new SerialRow { Id = state.NewId(), ItemId = row.ItemId, Number = row.Serial });
                     if (serial != null)

@@ -223,7 +223,7 @@ namespace Server
             {
                 foreach (var number in serials ?? new())
                 {
-                    var serial = state.Serials.FirstOrDefault(s => s.ItemId == line.ItemId && s.Number == number && s.LocationId == locationId && !s.Picked)
+                    var serial = state.Serials.FirstOrDefault(s => s.ItemId == line.ItemId && s.Is(number) && s.LocationId == locationId && !s.Picked)
                         ?? throw new ApiError(409, "SERIAL_NOT_AT_LOCATION", $"Serial {number} is not at {state.Location(locationId)?.Name}", number);
                     var reservedElsewhere = transfer
                         ? serial.ReservedForOrderLine != 0 || (serial.ReservedForTransferLine != 0 && serial.ReservedForTransferLine != line.Id)

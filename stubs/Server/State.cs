@@ -34,7 +34,9 @@ namespace Server
     /// <summary>Stock of one item at one location, for one lot and expiry.</summary>
     public class StockRow { public int Id; public int ItemId; public int LocationId; public string Lot = ""; public DateTime? Expiry; public double Quantity; public double Allocated; }
 
-    public class SerialRow { public int Id; public int ItemId; public int LocationId; public string Number; public int ReservedForOrderLine; public int ReservedForTransferLine; public bool Picked; public bool Damaged; }
+    public class SerialRow { public int Id; public int ItemId; public int LocationId; public string Number; public int ReservedForOrderLine; public int ReservedForTransferLine; public bool Picked; public bool Damaged;
+        /// <summary>Serial numbers match as the app matches them, ignoring case.</summary>
+        public bool Is(string number) => string.Equals(Number, number, StringComparison.OrdinalIgnoreCase); }
 
     public class PurchaseOrderRow
     {
@@ -160,7 +162,7 @@ namespace Server
             {
                 foreach (var number in serialList)
                 {
-                    var serial = Serials.FirstOrDefault(s => s.ItemId == itemId && s.Number == number && s.LocationId == from && !s.Picked)
+                    var serial = Serials.FirstOrDefault(s => s.ItemId == itemId && s.Is(number) && s.LocationId == from && !s.Picked)
                         ?? throw new ApiError(409, "SERIAL_NOT_AT_LOCATION", $"Serial {number} is not at {Location(from)?.Name}", number);
                     serial.LocationId = to;
                 }
@@ -183,7 +185,7 @@ namespace Server
             {
                 if (string.IsNullOrWhiteSpace(number))
                     continue;
-                var serial = Serials.FirstOrDefault(s => s.ItemId == itemId && s.Number == number);
+                var serial = Serials.FirstOrDefault(s => s.ItemId == itemId && s.Is(number));
                 if (serial == null)
                     Serials.Add(serial = new SerialRow { Id = NewId(), ItemId = itemId, Number = number });
                 serial.LocationId = locationId;

@@ -221,6 +221,58 @@ public class PickingTests
         }
     }
 
+    /// <summary>A serial typed in lower case is picked: the server matches serial numbers as the app does.</summary>
+    [Fact]
+    public async Task ASerialTypedInLowerCaseIsPicked()
+    {
+        CustomerOrderRow order;
+        SerialRow serial;
+        double quantity, allocated;
+        lock (app.State.Lock)
+        {
+            var s = app.State;
+            order = new CustomerOrderRow { Id = s.NewId(), Number = "CO-SERIAL", Customer = "Case Co", WarehouseId = 1, OrderedDate = DateTime.Today, ClaimerId = AdminId };
+            order.Lines.Add(new OrderLineRow { Id = s.NewId(), ItemId = 102, Quantity = 1, Allocations = { new AllocationRow { Id = s.NewId(), LocationId = 13, Quantity = 1 } } });
+            s.CustomerOrders.Add(order);
+            s.Serials.Add(serial = new SerialRow { Id = s.NewId(), ItemId = 102, LocationId = 13, Number = "SN-CASE" });
+            (quantity, allocated) = (Stock(102, 13).Quantity, Stock(102, 13).Allocated);
+            s.InventoryChanged();
+        }
+        try
+        {
+            await Leave();
+            await app.LoginAsync("admin", "admin123");
+            await app.Do("tap Quick Sync");
+            await app.WaitFor(() => !SyncManager.IsSyncing);
+            await OpenOrders();
+            await OpenOrder("CO-SERIAL");
+            await app.Do("focus Scan or search items");
+            await app.Do("scan SCANNER-X");
+            await app.WaitFor(() => app.Phone.CurrentPage is SerialPickSheet);
+            await app.Do("type Serial sn-case");
+            await app.Do("tap Done");
+            await app.WaitFor(() => app.Phone.CurrentPage is PickItemPage);
+
+            var screen = await app.Do("tap Confirm Pick");
+
+            Assert.DoesNotContain("Pick Failed", screen);
+            await app.WaitFor(() => app.Phone.CurrentPage is PickingPage);
+            lock (app.State.Lock)
+                Assert.Equal((true, 1.0), (serial.Picked, order.Lines[0].Picked));
+        }
+        finally
+        {
+            lock (app.State.Lock)
+            {
+                app.State.CustomerOrders.Remove(order);
+                app.State.Serials.Remove(serial);
+                (Stock(102, 13).Quantity, Stock(102, 13).Allocated) = (quantity, allocated);
+                app.State.InventoryChanged();
+            }
+            await Leave();
+        }
+    }
+
     [Fact]
     public async Task WithPartialOrdersOnTheListAddsPartiallyAllocatedOrders()
     {

@@ -214,6 +214,27 @@ public class ReceivingTests
         await Leave();
     }
 
+    /// <summary>A box of BOLT-10 (its BOX unit holds 10) received without a PO is stocked as 10 bolts.</summary>
+    [Fact]
+    public async Task AReceiptInAPackUnitIsStockedAsSingleUnits()
+    {
+        double Bolts() { lock (app.State.Lock) return app.State.Stock.Where(s => s.ItemId == Bolt).Sum(s => s.Quantity); }
+        var before = Bolts();
+        await OpenReceiving("store", "store123");
+        await app.Do("tap RECEIVE WITHOUT");
+        await app.WaitFor(() => app.Phone.CurrentPage is ReceiveWithoutPOPage);
+        await app.Do("type \"Select supplier...\" Glue Inc");
+        await app.Do("focus Scan or search item to add...");
+        await app.Do("scan BOLTBOX");
+        Assert.Equal("BOX", NoPo.Items.Single().DefaultUom);
+
+        await app.Do("tap Accept Delivery");
+        await app.WaitFor(() => app.Phone.CurrentPage is ReceivePage);
+
+        Assert.Equal(before + 10, Bolts());
+        await Leave();
+    }
+
     /// <summary>The serial checks of a serialized purchase-order line: a serial already in stock (in
     /// any case) and a serial entered twice are refused.</summary>
     [Theory]
