@@ -22,7 +22,6 @@ public class CycleCountService : ICycleCountService
                 rows.RemoveAll(cc => cc.Claimed && cc.ClaimerUserId != 0 && cc.ClaimerUserId != App.LoggedInUser.userid);
             }
 
-            var nothingLeft = new HashSet<CycleCountRowVm>();
             foreach (var row in rows)
             {
                 var locations = CycleCountLocationCountDataAccess.GetCycleCountLocationsMVVM(row.CycleCountId, row.OfflineCycleCountId, includeCompleted: true);
@@ -32,13 +31,13 @@ public class CycleCountService : ICycleCountService
                     row.CompletedLocationCount = Math.Max(row.CompletedLocationCount, locations.Count(l => l.Completed));
                 }
                 row.LocationNames = locations.Select(l => l.LocationName).Where(n => !string.IsNullOrEmpty(n)).ToList();
+                // Every location counted or removed: nothing is left to count on the phone.
                 if (locations.Count > 0 && locations.All(l => l.Completed))
-                    nothingLeft.Add(row);
+                    row.Completed = true;
             }
 
-            // Finished counts (every location counted, or removed so that none is left to count on
-            // the phone) are not offered any more.
-            rows.RemoveAll(cc => cc.Completed || nothingLeft.Contains(cc) || (cc.LocationCount > 0 && cc.LocationCount <= cc.CompletedLocationCount));
+            // Finished counts (every location counted) are not offered any more.
+            rows.RemoveAll(cc => cc.Completed || (cc.LocationCount > 0 && cc.LocationCount <= cc.CompletedLocationCount));
 
             return rows.OrderByDescending(cc => cc.DateStarted).ToList();
         });
