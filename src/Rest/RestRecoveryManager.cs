@@ -54,9 +54,19 @@ namespace Core.Rest
                     {
                         return;
                     }
+                    catch (ApiException ex) when (!string.IsNullOrEmpty(ex.StatusCode))
+                    {
+                        // Refused: the server would refuse it again, so the count goes with its
+                        // completed location counts, which nothing else could send.
+                        await App.ReportException(ex, "Failed to send offline cycle count").ConfigureAwait(false);
+                        foreach (var count in CycleCountLocationCountDataAccess.GetCompletedLocationsByOfflineCycleCountId(offlineCycleCount.OfflineCycleCountId))
+                            CycleCountLocationCountDataAccess.RemoveCycleCountLocationCountsByIds(0, 0, count.offlinecyclecountid, count.offlinecyclecountlocationid);
+                        CycleCountLocationCountDataAccess.DeleteClaimedCycleCountOfflineById(0, offlineCycleCount.OfflineCycleCountId);
+                        continue;
+                    }
                     catch (Exception ex)
                     {
-                        // Kept for the next attempt.
+                        // No answer: kept for the next attempt.
                         await App.ReportException(ex, "Failed to send offline cycle count").ConfigureAwait(false);
                         continue;
                     }

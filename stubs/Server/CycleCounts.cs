@@ -22,12 +22,12 @@ namespace Server
                     var user = CurrentUser(c);
                     var asked = (Get(body, "locations") as JArray)?.Select(l => (int)l).ToList() ?? new List<int>();
                     var locations = asked.SelectMany(id => SubTree(state, id)).Distinct()
-                        .Where(id => state.WarehouseOf(id) == user.WarehouseId && state.Stock.Any(s => s.LocationId == id && s.Quantity != 0)).ToList();
+                        .Where(id => state.WarehouseOf(id) == user.WarehouseId).ToList();
                     var busy = locations.FirstOrDefault(state.InOpenCycleCount);
                     if (busy != 0)
                         throw new ApiError(409, "LOCATION_IN_CYCLE_COUNT", $"{state.Location(busy)?.Name} is already in an open cycle count", busy.ToString());
                     if (locations.Count == 0)
-                        throw new ApiError(400, "NO_LOCATIONS", "None of the locations has stock to count");
+                        throw new ApiError(400, "NO_LOCATIONS", "None of the locations is in your warehouse");
                     var count = new CycleCountRow { Id = state.NewId(), WarehouseId = user.WarehouseId, CreatedBy = user.Id, ClaimerId = (int?)Get(body, "claimerId") ?? 0, DateStarted = DateTime.Now };
                     count.Locations = locations.Select(id => new CycleCountLocationRow { Id = state.NewId(), LocationId = id, Expected = Snapshot(state, id) }).ToList();
                     state.CycleCounts.Add(count);

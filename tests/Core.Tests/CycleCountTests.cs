@@ -348,6 +348,50 @@ public class CycleCountTests : IDisposable
         Assert.Equal(new[] { B011, C01 }, NewCount.Locations.Select(l => l.LocationId).OrderBy(id => id));
     }
 
+    /// <summary>A count made by another user, straight on the server.</summary>
+    void CountOnServer(int locationId) => Server(s =>
+    {
+        s.CycleCounts.Add(new CycleCountRow { Id = s.NewId(), WarehouseId = 1, CreatedBy = AdminId, DateStarted = DateTime.Now,
+            Locations = { new CycleCountLocationRow { Id = s.NewId(), LocationId = locationId } } });
+        return ++s.InventoryVersion;
+    });
+
+    /// <summary>Back online, an offline count that the server refuses (C-01 was taken by another count meanwhile) is
+    /// dropped with its counted location, so nothing stays queued and pulling the list reloads it again.</summary>
+    [Fact]
+    public async Task OfflineACountTheServerRefusesIsDroppedWithItsCountsAndTheListRefreshesAgain()
+    {
+        await OpenListAsync();
+        await app.Do("offline");
+        try
+        {
+            await SaveNewCountAsync();
+            await app.Do("tap Cycle Count (offline)");
+            await app.WaitFor(() => app.Phone.CurrentPage is CycleCountLocationPage && !LocationList.IsBusy && LocationList.Locations.Count == 2);
+            var vm = await OpenLocationAsync("B-01-1", fromList: false);
+            await OnMain(() => { foreach (var item in vm.Items) item.Found = item.Expected; });
+            await CompleteAsync();
+            CountOnServer(C01);
+        }
+        finally
+        {
+            await app.Do("online");
+        }
+        await app.WaitFor(() => CycleCountLocationCountDataAccess.GetOfflineCycleCounts(getNewOfflineCycleCounts: true).Count == 0
+            && CycleCountLocationCountDataAccess.GetCycleCountLocationCountsForRest().Count == 0);
+        Assert.Empty(CycleCountLocationCountDataAccess.GetCycleCountLocationCountsForRest());
+        Assert.DoesNotContain(Server(s => s.CycleCounts), c => c.Locations.Any(l => l.LocationId == B011));
+
+        CountOnServer(B011);
+        while (app.Phone.CurrentPage is not CycleCountPage)
+            await app.Do("back");
+        await app.Do("pull");
+
+        var screen = await app.WaitFor(() => !List.IsBusy && List.CycleCounts.Any(r => r.LocationNames.Contains("B-01-1")));
+
+        Assert.Contains("B-01-1", screen);
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
