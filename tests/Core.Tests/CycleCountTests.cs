@@ -291,6 +291,17 @@ public class CycleCountTests : IDisposable
         await app.Do("tap Cancel");
     }
 
+    /// <summary>Offline, a new count of B-01-1 and C-01 with B-01-1 counted.</summary>
+    async Task CountB011InANewCountOfflineAsync()
+    {
+        await SaveNewCountAsync();
+        await app.Do("tap Cycle Count (offline)");
+        await app.WaitFor(() => app.Phone.CurrentPage is CycleCountLocationPage && !LocationList.IsBusy && LocationList.Locations.Count == 2);
+        var vm = await OpenLocationAsync("B-01-1", fromList: false);
+        await OnMain(() => { foreach (var item in vm.Items) item.Found = item.Expected; });
+        await CompleteAsync();
+    }
+
     /// <summary>Offline, a new count whose other location is removed once one is counted has nothing left to count
     /// and leaves the list at once.</summary>
     [Fact]
@@ -300,12 +311,7 @@ public class CycleCountTests : IDisposable
         await app.Do("offline");
         try
         {
-            await SaveNewCountAsync();
-            await app.Do("tap Cycle Count (offline)");
-            await app.WaitFor(() => app.Phone.CurrentPage is CycleCountLocationPage && !LocationList.IsBusy && LocationList.Locations.Count == 2);
-            var vm = await OpenLocationAsync("B-01-1", fromList: false);
-            await OnMain(() => { foreach (var item in vm.Items) item.Found = item.Expected; });
-            await CompleteAsync();
+            await CountB011InANewCountOfflineAsync();
             await RemoveAsync("C-01");
             await app.Do("answer OK");
             while (app.Phone.CurrentPage is not CycleCountPage)
@@ -365,12 +371,7 @@ public class CycleCountTests : IDisposable
         await app.Do("offline");
         try
         {
-            await SaveNewCountAsync();
-            await app.Do("tap Cycle Count (offline)");
-            await app.WaitFor(() => app.Phone.CurrentPage is CycleCountLocationPage && !LocationList.IsBusy && LocationList.Locations.Count == 2);
-            var vm = await OpenLocationAsync("B-01-1", fromList: false);
-            await OnMain(() => { foreach (var item in vm.Items) item.Found = item.Expected; });
-            await CompleteAsync();
+            await CountB011InANewCountOfflineAsync();
             CountOnServer(C01);
         }
         finally
