@@ -59,8 +59,10 @@ namespace Core.Rest
                         // Refused: the server would refuse it again, so the count goes with its
                         // completed location counts, which nothing else could send.
                         await App.ReportException(ex, "Failed to send offline cycle count").ConfigureAwait(false);
-                        foreach (var count in CycleCountLocationCountDataAccess.GetCompletedLocationsByOfflineCycleCountId(offlineCycleCount.OfflineCycleCountId))
-                            CycleCountLocationCountDataAccess.RemoveCycleCountLocationCountsByIds(0, 0, count.offlinecyclecountid, count.offlinecyclecountlocationid);
+                        var countedLocations = CycleCountLocationCountDataAccess.GetCompletedLocationsByOfflineCycleCountId(offlineCycleCount.OfflineCycleCountId)
+                            .Select(c => c.offlinecyclecountlocationid).Distinct();
+                        foreach (var offlineLocationId in countedLocations)
+                            CycleCountLocationCountDataAccess.RemoveCycleCountLocationCountsByIds(0, 0, offlineCycleCount.OfflineCycleCountId, offlineLocationId);
                         CycleCountLocationCountDataAccess.DeleteClaimedCycleCountOfflineById(0, offlineCycleCount.OfflineCycleCountId);
                         continue;
                     }

@@ -37,8 +37,7 @@ public class PickingTests
     /// <summary>Back to the dashboard, signed in as admin, then the Orders tile.</summary>
     async Task<string> OpenOrders()
     {
-        while (app.Phone.CurrentPage is not DashboardPage && app.Phone.CurrentPage is not LoginPage)
-            await app.Do("back");
+        await Leave();
         await app.LoginAsync("admin", "admin123");
         await app.Do("tap Orders");
         return await app.WaitFor(() => app.Phone.CurrentPage is PickingPage && !List.IsBusy && List.Orders.Count > 0);

@@ -45,8 +45,7 @@ public class ReceivingTests
     /// <summary>Signed in as the user, the Receiving tile with its list loaded.</summary>
     async Task<string> OpenReceiving(string user, string password)
     {
-        while (app.Phone.CurrentPage is not DashboardPage && app.Phone.CurrentPage is not LoginPage)
-            await app.Do("back");
+        await Leave();
         await app.LoginAsync(user, password);
         await app.Do("tap Receiving");
         return await app.WaitFor(() => app.Phone.CurrentPage is ReceivePage && !List.IsBusy && List.Receivables.Count > 0);
