@@ -97,13 +97,16 @@ namespace Core
             // Keeps the bundled logo in step with QuaralixMode. An empty skin gets the mode's
             // default, and the other mode's bundled image is swapped over. Any other value, such
             // as a server logo URL, is left as it is.
-            if (StringHelper.StringContainsText(Settings.siteskin) == false)
-                Settings.siteskin = QuaralixMode ? "alloiconsmall.png" : "kabutowhite.png";
-            else if (StringHelper.StringContainsText(Settings.siteskin) && QuaralixMode && Settings.siteskin == "kabutowhite.png")
-                Settings.siteskin = "alloiconsmall.png";
-            else if (StringHelper.StringContainsText(Settings.siteskin) && !QuaralixMode && Settings.siteskin == "alloiconsmall.png")
-                Settings.siteskin = "kabutowhite.png";
-            DeviceSettingsDataAccess.UpdateSettings(Settings);
+            if (Settings != null)
+            {
+                if (StringHelper.StringContainsText(Settings.siteskin) == false)
+                    Settings.siteskin = QuaralixMode ? "alloiconsmall.png" : "kabutowhite.png";
+                else if (StringHelper.StringContainsText(Settings.siteskin) && QuaralixMode && Settings.siteskin == "kabutowhite.png")
+                    Settings.siteskin = "alloiconsmall.png";
+                else if (StringHelper.StringContainsText(Settings.siteskin) && !QuaralixMode && Settings.siteskin == "alloiconsmall.png")
+                    Settings.siteskin = "kabutowhite.png";
+                DeviceSettingsDataAccess.UpdateSettings(Settings);
+            }
             // The host pair is switched here, before the stored URL is compared below, so the
             // http-to-https upgrade matches the active mode's host.
             if (QuaralixMode)
@@ -458,14 +461,23 @@ namespace Core
                 // fresh REST session without prompting.
                 if (status != null && SSOEnabled == true)
                 {// someone is already logged in and we're online, let's log them in automatically
-                    var resp = await RestManager.ssoMobileLogin(userSession.AuthToken ?? "", userSession.AuthNonce ?? "");
-                    if (resp.Session != null)
-                    {// we're good, there is a session
-                        SSOEnabled = true;
-                        restfulSession = resp.Session;
-                        userSession.SessionId = resp.Session.id;
-                        UserSessionDataAccess.UpdateOrSaveSession(userSession);
+                    try
+                    {
+                        var resp = await RestManager.ssoMobileLogin(userSession.AuthToken ?? "", userSession.AuthNonce ?? "");
+                        if (resp?.Session != null)
+                        {// we're good, there is a session
+                            SSOEnabled = true;
+                            restfulSession = resp.Session;
+                            userSession.SessionId = resp.Session.id;
+                            UserSessionDataAccess.UpdateOrSaveSession(userSession);
+                        }
                     }
+                    catch (Exception ex)
+                    {
+                        exception = ex;
+                        await ReportException(exception);
+                    }
+                    exception = null;
                 }
                 else
                 {// we're online and not logged in
@@ -514,14 +526,23 @@ namespace Core
                     // session. Otherwise the previous restfulSession stays.
                     if (Core.App.status != null && Core.App.CanUseSSO)
                     {
-                        var resp = await RestManager.ssoMobileLogin(userSession.AuthToken ?? "", userSession.AuthNonce ?? "");
-                        if (resp.Session != null)
-                        {// we're good, there is a session
-                            SSOEnabled = true;
-                            restfulSession = resp.Session;
-                            userSession.SessionId = resp.Session.id;
-                            UserSessionDataAccess.UpdateOrSaveSession(userSession);
+                        try
+                        {
+                            var resp = await RestManager.ssoMobileLogin(userSession.AuthToken ?? "", userSession.AuthNonce ?? "");
+                            if (resp?.Session != null)
+                            {// we're good, there is a session
+                                SSOEnabled = true;
+                                restfulSession = resp.Session;
+                                userSession.SessionId = resp.Session.id;
+                                UserSessionDataAccess.UpdateOrSaveSession(userSession);
+                            }
                         }
+                        catch (Exception ex)
+                        {
+                            exception = ex;
+                            await ReportException(exception);
+                        }
+                        exception = null;
                     }
                 }
 
