@@ -61,13 +61,14 @@ public static class QuantityLabelUtility
             else if (currentDivisionInDivisionsArray != -1 && currentDivisionInDivisionsArray > 2)
             {
                 // From 1000 upward, the first divisor that gives a quotient from 1 to under 1000
-                // sets the prefix. For example, 12,345 / 1000 = 12.345 gives "12K+".
+                // ends the search, and the prefix is qty in thousands. For example, 12,345 / 1000
+                // = 12.345 gives "12K+".
                 if ((divide < 1000 && divide >= 1))
                 {
                     double remainder = Math.Truncate(divide);
 
                     QtyLabel.Margin = new Microsoft.Maui.Thickness(10, 0, 0, 0);
-                    return Math.Truncate(divide) + "K+";
+                    return Math.Truncate(qty / 1000) + "K+";
                 }
             }
         }
