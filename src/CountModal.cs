@@ -941,7 +941,7 @@ internal class CountModal : ContentPage, INotifyPropertyChanged
         noteEditor.SetAppThemeColor(BackgroundColorProperty, ZenColor.EntryBackground, ZenColor.EntryBackgroundDark);
 
 
-        if (unexpectedFromButton || unexpectedFromSearch)
+        if ((unexpectedFromButton || unexpectedFromSearch) && itemSearchBar == null)
         {
             var config = new ComboBoxActions
             {
@@ -993,6 +993,7 @@ internal class CountModal : ContentPage, INotifyPropertyChanged
 
     private async void SaveBtn_Pressed(object sender, EventArgs e)
     {
+        saveBtn.IsEnabled = false;
         // A stepper entry that still has focus may hold typed text not yet committed to Value.
         // Unfocusing it first makes sure the typed number is the one saved.
         if (foundEntryStepper.EntryFocused)
@@ -1050,6 +1051,7 @@ internal class CountModal : ContentPage, INotifyPropertyChanged
 
                 ZenAlert alert = new(ZenLocalization.ZenStrings.MissingFieldsHeader, missingBody, mOk);
                 await alert.DisplayZenAlert();
+                saveBtn.IsEnabled = true;
                 return;
             }
 
@@ -1153,8 +1155,8 @@ internal class CountModal : ContentPage, INotifyPropertyChanged
                 }
 
                 // LabelSetup, EntrySetup and EntryStepperSetup create new controls, and the grids
-                // below are cleared and refilled with them. EntrySetup also creates a new
-                // itemSearchBar, so the one placed in the page is replaced each time this runs.
+                // below are cleared and refilled with them. EntrySetup keeps the existing
+                // itemSearchBar, so the one placed in the page stays in use.
                 LabelSetup();
                 EntrySetup();
                 EntryStepperSetup();
