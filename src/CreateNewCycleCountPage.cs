@@ -464,7 +464,11 @@ public class CreateNewCycleCountPage : ContentPage
 				}
 			}
 			// When nothing new was ticked, Save does nothing and shows no message, and savePressed
-			// stays set.
+			// is cleared so Save can be tapped again.
+			if (locationIds.Count == 0)
+			{
+				savePressed = false;
+			}
 			if (locationIds.Count > 0)
 			{
 				// Always 0 here, and the offline count and its locations are created with this

@@ -242,11 +242,16 @@ public class CycleCountTests : IDisposable
         Assert.False(Count.Completed);
     }
 
-    /// <summary>The new count's page: ticks B-01-1 and C-01 and saves.</summary>
-    async Task SaveNewCountAsync()
+    /// <summary>The new count's page: ticks B-01-1 and C-01 and saves; first taps Save with nothing ticked, if asked.</summary>
+    async Task SaveNewCountAsync(bool saveNothingFirst = false)
     {
         await app.Do("tap Add New Cycle Counts");
         var screen = await app.WaitFor(() => app.Phone.CurrentPage is CreateNewCycleCountPage);
+        if (saveNothingFirst)
+        {
+            await app.Do("tap Save");
+            Assert.IsType<CreateNewCycleCountPage>(app.Phone.CurrentPage);
+        }
         foreach (var name in new[] { "B-01-1", "C-01" })
             await app.Do("tap " + Regex.Match(screen, $@"\b{name} [^\n]*?\[(\d+)\] \(\+\)").Groups[1].Value);
         await app.Do("tap Save");
@@ -260,7 +265,7 @@ public class CycleCountTests : IDisposable
     {
         await OpenListAsync();
 
-        await SaveNewCountAsync();
+        await SaveNewCountAsync(saveNothingFirst: true);
 
         var count = NewCount;
         Assert.Equal(new[] { B011, C01 }, count.Locations.Select(l => l.LocationId).OrderBy(id => id));
