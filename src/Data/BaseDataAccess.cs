@@ -179,7 +179,10 @@ namespace Core.Data
                     ds.enabledarkmode = 0;
                     // -1 means no user session has been recorded yet.
                     ds.LastUserSessionId = -1;
-                    BaseConn.Insert(ds);
+                    if (BaseConn.Find<DeviceSettings>(1) == null)
+                    {
+                        BaseConn.Insert(ds);
+                    }
                 }
 
                 try
