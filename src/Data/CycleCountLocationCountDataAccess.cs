@@ -203,6 +203,9 @@ namespace Core.Data
 
 					//delete previous
 					DeleteOfflineItemsForCycleCountLocation(cycleCountLocation.CycleCountLocationId, cycleCountLocation.CycleCountId, savedOfflineLocation.OfflineCycleCountId, savedOfflineLocation.offlinecyclecountlocationid);
+					// Item rows written during conversion carry no offline location id yet.
+					BaseConn.Execute("delete from offlineitemmaster where CycleCountId = ? and CycleCountLocationId = ? and OfflineCycleCountId = ? and OfflineCycleCountLocationId = 0 and CompanyId = ?",
+						cycleCountLocation.CycleCountId, cycleCountLocation.CycleCountLocationId, savedOfflineLocation.OfflineCycleCountId, App.Settings.lastcompanyid);
 
 					// This changes the caller's Items list in place; it holds the count items
 					// followed by the default-location items with zero expected.
@@ -391,7 +394,7 @@ namespace Core.Data
 					else if (!currentCycleCount.MadeOffline && publishedCounts.Count > 0)
 					{
 						//if cc was not made offline and has completed locations, mark it completed
-						BaseConn.Query<OfflineCycleCount>("update offlinecyclecount set Completed = true where " + ccWhere + " and LocationCount = " + (currentCycleCount.LocationCount - 1) + " and CompanyId = " + App.Settings.lastcompanyid);
+						BaseConn.Query<OfflineCycleCount>("update offlinecyclecount set Completed = true, LocationCount = " + (currentCycleCount.LocationCount - 1) + " where " + ccWhere + " and CompanyId = " + App.Settings.lastcompanyid);
 
 					}
 					//do nothing on IsCCMadeOffline == true and completedLocations > 0
@@ -763,9 +766,8 @@ namespace Core.Data
 
 					foreach (Core.Rest.ItemMaster item in items)
 					{
-						// The offline count id is not passed, so the new item rows get 0 for
-						// OfflineCycleCountId.
-						var offlineItemMaster = ConvertItemMasterToOffline(item, ccl.CycleCountId, ccl.CycleCountLocationId, ccl.offlinecyclecountlocationid);
+						// The new item rows carry both offline ids of the location.
+						var offlineItemMaster = ConvertItemMasterToOffline(item, ccl.CycleCountId, ccl.CycleCountLocationId, ccl.offlinecyclecountlocationid, ccl.OfflineCycleCountId);
 						BaseConn.Insert(offlineItemMaster);
 					}
 				}
