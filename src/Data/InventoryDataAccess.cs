@@ -155,8 +155,8 @@ namespace Core.Data
 
 
         /// <summary>
-        /// One query per item master row. The having clause keeps only groups whose summed stock is
-        /// below par. When no stock rows exist but par is positive, a synthetic row requests the
+        /// One query per item master row. Only groups whose summed stock is below par are
+        /// returned. When no stock rows exist but par is positive, a synthetic row requests the
         /// full par level.
         /// </summary>
         public static List<InvItem> GetInventoryBelowParLevelForWarhouse(List<ItemMasterWh> itemMasterWhs)
@@ -170,9 +170,9 @@ namespace Core.Data
                 {
                     var invListt = InventoryConn.Query<InvItem>($"select *, sum(stockquantity) as instock from invitems " +
                     $"where whid = {item.warehouseid} and imasterid = {item.imasterid} " +
-                    $"group by imasterid having instock < {item.parlevel}");
+                    $"group by imasterid");
                     
-                    if (invListt.Count > 0)
+                    if (invListt.Count > 0 && invListt[0].instock < item.parlevel)
                     {
                         invListt[0].parlevel = item.parlevel;
                         // Shortfall to reorder. Example: parlevel 10 and instock 3 give
@@ -360,7 +360,7 @@ namespace Core.Data
                     // Fractional stock is truncated by the int cast.
                     invItemLocation.Quantity = (int)item.stockquantity;
                     invItemLocation.Location = LocationDataAccess.GetInvLocation(item.invlocationid).ilname;
-                    invItemLocation.ExpiryDate = invItemLocation.ExpiryDate;
+                    invItemLocation.ExpiryDate = item.expirydate;
                     il.Add(invItemLocation);
                 }
             }
@@ -564,9 +564,10 @@ namespace Core.Data
                         $"values(?, ?, ?, ?, ?, ?, ?, " +
                         $"?, ?, ?, ?, ?, ?, ?, ?, ?, ?" +
                         $")";
-                    // Dates are bound as their default string forms and datelost is always
+                    // Expiry is bound as a DateTime, as the lookup compares it; other dates are
+                    // bound as their default string forms and datelost is always
                     // DateTime.MinValue. Columns not listed take their table defaults.
-                    InventoryConn.Query<InvItem>(q, item.whid, item.imasterid, item.deliveredquantity, $"{item.datedelivered}", $"{item.expirydate}", item.putaway, item.accepted,
+                    InventoryConn.Query<InvItem>(q, item.whid, item.imasterid, item.deliveredquantity, $"{item.datedelivered}", item.expirydate, item.putaway, item.accepted,
                         item.stockquantity, item.invlocationid, item.targetlocationid, item.purchasedprice, item.lotnumber ?? "", item.picked, item.pickedbyuserid, $"{DateTime.MinValue}", item.imastersku ?? "", item.imasterdesc ?? "");
                     // The new id is read back as the row with the highest rowid, which relies on
                     // the lock stopping other inserts in between. Any failure returns 0.
