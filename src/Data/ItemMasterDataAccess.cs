@@ -91,7 +91,14 @@ namespace Core.Data
             }
             else
             {
-                return GetItemMasters(includeKits);
+                if (includeKits)
+                {
+                    return GetItemMasters();
+                }
+                lock (locker)
+                {
+                    return ReferenceConn.Query<ItemMaster>("select * from itemmaster where active = 1 and imasterkit = 0 order by imastersku");
+                }
             } 
         }
         
