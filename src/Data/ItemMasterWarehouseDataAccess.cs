@@ -69,14 +69,15 @@ namespace Core.Data
                 try
                 {
                     // Matches on imasterwhid, the row's own key, so only that one warehouse row
-                    // changes. Errors are only logged, and the caller is not told that the write
-                    // failed.
+                    // changes. Errors are logged and then passed on to the caller, so a failed
+                    // write is not mistaken for a saved one.
                     ReferenceConn.Execute("UPDATE itemmasterwh SET instock = ?, requestqty = ? WHERE imasterwhid = ?",
                         itemMasterWh.instock, itemMasterWh.requestqty, itemMasterWh.imasterwhid);
                 }
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.Message);
+                    throw;
                 }
             }
         }
