@@ -70,11 +70,11 @@ namespace Core.Data
 
 
     /// <summary>
-    /// This class declares PropertyChanged but does not implement INotifyPropertyChanged, so
-    /// bindings are not subscribed to its notifications.
+    /// This class declares PropertyChanged and implements INotifyPropertyChanged, so
+    /// bindings are subscribed to its notifications.
     /// </summary>
     [Table("moveinventorydestination")]
-    public class MoveInventoryDestination
+    public class MoveInventoryDestination : INotifyPropertyChanged
     {
         private List<InvItemsRestObject> _restInvItems;
 
