@@ -158,8 +158,7 @@ namespace Core.Data
 
         
         /// <summary>
-        /// Unlike the overload above, the location comes from the order line itself, so the
-        /// locationId argument is never read.
+        /// Like the overload above, the location comes from the locationId argument.
         /// </summary>
         public static int SaveReceivedItem(PurchaseOrderLine item, double deliveredQuantity, decimal unitCost, int locationId, DateTime expiryDate, string lotNumber)
         {
@@ -169,7 +168,7 @@ namespace Core.Data
                 {
                     polid = item.polid,
                     pohid = item.pohid,
-                    invlocationid = item.locationid,
+                    invlocationid = locationId,
                     delivereduom = item.poluom,
                     deliveredquantity = deliveredQuantity,
                     purchasedprice = unitCost,
@@ -248,7 +247,7 @@ namespace Core.Data
                 try
                 {
                     var query =
-                        $"select ri.*, ifnull(rs.serialno, ''), ifnull(rs.invlocationid, 0) as serialinvlocationid " +
+                        $"select ri.*, ifnull(rs.serialno, '') as serialno, ifnull(rs.invlocationid, 0) as serialinvlocationid " +
                         $"from receiveditem ri left join receivedserial rs on  ri.polid = rs.polid";
                     return InventoryConn.Query<ReceivedItemForRest>(query);
                 }
