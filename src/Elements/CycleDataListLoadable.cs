@@ -89,9 +89,9 @@ namespace Core.Elements
 
 		public override async Task LoadDataListAsync()
 		{
-			// The whole load runs inside a main-thread callback, so the returned task completes
-			// before the data has loaded.
-			MainThread.BeginInvokeOnMainThread(async () =>
+			// The whole load runs inside a main-thread callback, and the returned task completes
+			// once that callback has finished loading the data.
+			await MainThread.InvokeOnMainThreadAsync(async () =>
 			{
 				_Table.BeginRefresh();
 				_Table.ItemsSource = null;
@@ -113,7 +113,11 @@ namespace Core.Elements
 						// When offline, the last locally stored counts are used instead.
 						_CycleCounts = OfflineManager.GetCycleCounts();
 					}
-					catch (Exception e) { }
+					catch (Exception e)
+					{
+						// Any other fetch failure also falls back to the locally stored counts.
+						_CycleCounts = OfflineManager.GetCycleCounts();
+					}
 
 					try
 					{
@@ -124,8 +128,6 @@ namespace Core.Elements
 					// and counts they claimed themselves.
 					if (!UserRoleManager.CheckManageCycleCountClaimRole())
 					{
-						// If the fetch failed with a non-offline error, the list can be null here.
-						// The outer catch then swallows the failure and the table stays empty.
 						_CycleCounts.RemoveAll(cyclecount => cyclecount.Claimer.UserId != App.LoggedInUser.userid && cyclecount.Claimer.UserId != 0);
 					}
 					// Counts whose locations are all completed, e.g. 4 of 4, are dropped.
@@ -246,6 +248,11 @@ namespace Core.Elements
 						_Table.ItemsSource = searchList;
 
 						_Modified = true;
+					}
+					else
+					{
+						ClearSearch();
+						_PreviousSearch = searchTerm;
 					}
 				}
 			}
