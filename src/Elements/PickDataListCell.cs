@@ -25,6 +25,9 @@ public class PickDataListCell : ViewCell
     public ContentView cv;
     public ContentView cvTwo;
 
+    private Action<PickingPage> _landscapeHandler;
+    private Action<PickingPage> _portraitHandler;
+
     public PickDataListCell()
 	{
 		DataListCellGrid grid = new DataListCellGrid
@@ -135,9 +138,9 @@ public class PickDataListCell : ViewCell
 
         View = grid;
 
-        // These subscriptions run for the life of the cell and change the columns of every row
-        // already on screen when the picking page rotates.
-        MessagingCenter.Subscribe<PickingPage>(this, "PickListLandscape", sender =>
+        // These handlers are subscribed while the cell is on screen and change the columns of every
+        // row on screen when the picking page rotates.
+        _landscapeHandler = sender =>
         {
             colThree.IsVisible = true;
             colFour.IsVisible = true;
@@ -145,9 +148,9 @@ public class PickDataListCell : ViewCell
             grid.ColumnDefinitions[2].Width = new GridLength(1, GridUnitType.Star);
             grid.ColumnDefinitions[3].Width = new GridLength(1, GridUnitType.Star);
             grid.ColumnDefinitions[4].Width = new GridLength(1, GridUnitType.Star);
-        }, null);
+        };
 
-        MessagingCenter.Subscribe<PickingPage>(this, "PickListPortrait", sender =>
+        _portraitHandler = sender =>
         {
             colThree.IsVisible = false;
             colFour.IsVisible = false;
@@ -155,7 +158,29 @@ public class PickDataListCell : ViewCell
             grid.ColumnDefinitions[2].Width = new GridLength(0, GridUnitType.Star);
             grid.ColumnDefinitions[3].Width = new GridLength(0, GridUnitType.Star);
             grid.ColumnDefinitions[4].Width = new GridLength(0, GridUnitType.Star);
-        }, null);
+        };
+    }
+
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+        if (PickingPage.ScreenMode != null && PickingPage.ScreenMode == "PickListPortrait")
+        {
+            _portraitHandler(null);
+        }
+        else
+        {
+            _landscapeHandler(null);
+        }
+        MessagingCenter.Subscribe<PickingPage>(this, "PickListLandscape", _landscapeHandler, null);
+        MessagingCenter.Subscribe<PickingPage>(this, "PickListPortrait", _portraitHandler, null);
+    }
+
+    protected override void OnDisappearing()
+    {
+        base.OnDisappearing();
+        MessagingCenter.Unsubscribe<PickingPage>(this, "PickListLandscape");
+        MessagingCenter.Unsubscribe<PickingPage>(this, "PickListPortrait");
     }
 
     protected override void OnBindingContextChanged()
