@@ -15,6 +15,8 @@ namespace Core.Elements
         private double _itemQTY;
         private bool _initialLoading;
         private string _locationName;
+        private string _messageName;
+        private Action<PickCOPage, long[]> _updateHandler;
 
         public PickItemDataListCell()
         {
@@ -65,7 +67,10 @@ namespace Core.Elements
             // The message name carries the item id and the order item id together. The handler
             // checks both values from the payload again, so a message meant for another line
             // leaves this card unchanged.
-            MessagingCenter.Subscribe<PickCOPage, long[]>(this, "updatePickItem" + _itemID + item.CustomerOrderItemId, (sender, arg) =>
+            if (_messageName != null)
+                MessagingCenter.Unsubscribe<PickCOPage, long[]>(this, _messageName);
+            _messageName = "updatePickItem" + _itemID + item.CustomerOrderItemId;
+            _updateHandler = (sender, arg) =>
             {
                 if (_itemID == arg[0] && item.CustomerOrderItemId == arg[1])
                 {
@@ -87,13 +92,24 @@ namespace Core.Elements
                     };
                     _itemCard.BuildCard(card);
                 }
-            }, null);
+            };
+            MessagingCenter.Subscribe<PickCOPage, long[]>(this, _messageName, _updateHandler, null);
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            if (_messageName == null || _updateHandler == null)
+                return;
+            MessagingCenter.Unsubscribe<PickCOPage, long[]>(this, _messageName);
+            MessagingCenter.Subscribe<PickCOPage, long[]>(this, _messageName, _updateHandler, null);
         }
 
         protected override void OnDisappearing()
         {
             base.OnDisappearing();
-            MessagingCenter.Unsubscribe<PickCOPage, long[]>(this, "updatePickItem");
+            if (_messageName != null)
+                MessagingCenter.Unsubscribe<PickCOPage, long[]>(this, _messageName);
         }
 
 
