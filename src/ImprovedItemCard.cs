@@ -295,7 +295,10 @@ namespace Core
                 if (!_expLabel.IsVisible && _serialLabel.IsVisible)
                     Grid.SetColumnSpan(_serialLabel, 2);
                 else
-                    Grid.SetColumnSpan(_expLabel, 2);
+                {
+                    Grid.SetColumnSpan(_serialLabel, 1);
+                    Grid.SetColumnSpan(_expLabel, 1);
+                }
             }
 
             _overlay.IsVisible = data.ShowOpacityOverlay;
