@@ -102,14 +102,13 @@ namespace Core.Rest
         /// </summary>
         /// <param name="endPoint">End point for service url. ServiceUrl + endPoint</param>
         /// <returns></returns>
-        private static Task<string> RequestAsync(string endPoint, HttpMethodType methodtype, bool expectedStatusCode = false, bool useNewApi = false, string content = "", bool usePublicApi = false, bool oldApiPublic = false)
+        private static async Task<string> RequestAsync(string endPoint, HttpMethodType methodtype, bool expectedStatusCode = false, bool useNewApi = false, string content = "", bool usePublicApi = false, bool oldApiPublic = false)
         {
             try
             {
-                // The async method is returned without awaiting, so these catch blocks only see
-                // exceptions thrown synchronously before its first await; failures after that
-                // surface from the returned task itself.
-                return ActualRequestAsync(endPoint, methodtype, content, expectedStatusCode, useNewApi, usePublicApi, oldApiPublic);
+                // The async method is awaited, so these catch blocks see exceptions thrown both
+                // before and after its first await.
+                return await ActualRequestAsync(endPoint, methodtype, content, expectedStatusCode, useNewApi, usePublicApi, oldApiPublic).ConfigureAwait(false);
             }
             catch (SocketException ex)
             {
