@@ -43,7 +43,7 @@ namespace Core.SimpleViews.CycleCount
                 ZenColor.PageBackgroundDark);  // Dark
 
             // Subscribed here and removed in OnUnloaded. If the page is loaded again after an
-            // unload, it is not re-subscribed, because the constructor does not run a second time.
+            // unload, OnLoaded subscribes it again.
             _vm.EditItemRequested += OnEditItemRequested;
 
             BuildUI();
@@ -63,6 +63,9 @@ namespace Core.SimpleViews.CycleCount
         /// </summary>
         private async void OnLoaded(object sender, EventArgs e)
         {
+            _vm.EditItemRequested -= OnEditItemRequested;
+            _vm.EditItemRequested += OnEditItemRequested;
+
             if (_initialLoadDone)
                 return;
 
