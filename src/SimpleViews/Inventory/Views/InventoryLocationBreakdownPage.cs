@@ -706,6 +706,14 @@ public class InventoryLocationBreakdownPage : ContentPage
                 return;
             }
 
+            // Stock in a location under an active cycle count cannot be adjusted.
+            if (CycleCountLocationCountDataAccess.IsLocationInActiveCycleCount(selectedLocation.ilid))
+            {
+                await DisplayAlert("Invalid Selection", "The selected location is undergoing a cycle count", "Ok");
+                page.IsEnabled = true;
+                return;
+            }
+
             // Validate serial number if serialized
             if (_vm.IsSerialized && string.IsNullOrWhiteSpace(serialEntry?.Text))
             {
