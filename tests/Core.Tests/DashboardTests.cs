@@ -227,6 +227,38 @@ public class DashboardTests
     }
 
     [Fact]
+    public async Task AChangeOfWarehouseThatFailsIsReportedAndTheUserStaysWhereHeWas()
+    {
+        await app.LoginAsync("store", "store123");
+        int from;
+        string toName;
+        lock (app.State.Lock)
+        {
+            from = app.State.User(StoreId).WarehouseId;
+            toName = app.State.Warehouses.First(w => w.Id == app.State.User(StoreId).AllowedWarehouses.First(id => id != from)).Name;
+        }
+        await app.Do("tap Change Warehouse");
+        await app.Do("scan " + toName);
+
+        await app.Do("offline");
+        try
+        {
+            var screen = await app.Do("tap Switch Warehouse");
+
+            Assert.Contains($"Failed switch to {toName}?", screen);
+            await app.Do("answer Ok");
+            Assert.IsType<ChangeWarehouseModal>(app.Phone.CurrentPage);
+            Assert.Equal(from, App.LoggedInUser.whid);
+        }
+        finally
+        {
+            await app.Do("online");
+            while (app.Phone.CurrentPage is ChangeWarehouseModal)
+                await app.Do("tap Cancel");
+        }
+    }
+
+    [Fact]
     public async Task LogoutAsksFirstAndTheNextStartShowsTheLoginPage()
     {
         await app.LoginAsync("store", "store123");

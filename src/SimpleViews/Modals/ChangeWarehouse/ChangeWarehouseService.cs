@@ -19,6 +19,7 @@ namespace Core.SimpleViews.Modals.ChangeWarehouse
             {
                 App.LoggedInUser.whid = oldWhid;
                 Console.WriteLine($"Error changing warehouse: {ex.Message}");
+                throw;
             }
             finally
             {
