@@ -60,13 +60,15 @@ public class MoveInventoryViewModel : ZenViewModel
             // Auto-expand the card so the operator can see the new origin context.
             IsLocationExpanded = true;
             // Clear any items loaded for the old location and fetch fresh for the new one.
+            _allItems.Clear();
             Items.Clear();
+            OnPropertyChanged(nameof(CanMove));
             LocationItemMasters = new List<ItemMaster>();
             OnPropertyChanged(nameof(LocationItemMasters));
             OnPropertyChanged(nameof(EmptyMessage));
             OnPropertyChanged(nameof(EmptyIcon));
-            // Fire-and-forget: an exception here is unobserved, and a slower earlier load can
-            // finish after a later one and overwrite its rows.
+            // Fire-and-forget: an exception here is unobserved; a load that finishes after the
+            // origin has changed discards its rows.
             if (value != null) _ = LoadItemsAsync(value.ilid);
         }
     }
@@ -226,6 +228,7 @@ public class MoveInventoryViewModel : ZenViewModel
         try
         {
             var apiItems = await _service.GetItemsForLocationAsync(locationId);
+            if (_fromLocation?.ilid != locationId) return;
 
             _allItems.Clear();
             Items.Clear();
