@@ -561,7 +561,8 @@ public class ReceivableDetailsModel : ZenModel
             IsTrackLot = IsTrackLot,
             IsPerishable = IsPerishable,
             SerialsPerUnit = SerialsPerUnit,
-            UnitPrice = UnitPrice
+            UnitPrice = UnitPrice,
+            ReceivedQuantity = ReceivedQuantity
         };
         // Location is set after construction because its setter runs the reverse syncs, which
         // depend on the source type and tracking flags set above.
@@ -639,6 +640,7 @@ public class ReceivableDetailsModel : ZenModel
 
     public static ReceivableDetailsModel FromTransferOrderItem(Rest.TransferOrderItemReceive item)
     {
+        App.ItemMasterLookup.TryGetValue(item.ItemId, out var itemMaster);
         var (defaultLocationId, defaultLocationName) = ResolveDefaultLocation(item.ItemId);
 
         return new ReceivableDetailsModel
@@ -654,7 +656,8 @@ public class ReceivableDetailsModel : ZenModel
             AlreadyReceivedQuantity = item.DeliveredQuantity,
             ReceivedQuantity = item.DeliveredQuantity,
             LocationId = defaultLocationId,
-            LocationName = defaultLocationName
+            LocationName = defaultLocationName,
+            IsSerialized = itemMaster?.serialized == 1
         };
     }
 
