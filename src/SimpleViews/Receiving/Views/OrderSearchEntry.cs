@@ -121,9 +121,14 @@ public class OrderSearchEntry : ContentView
         frame.Content = grid;
         Content = frame;
         
-        // The scanner event is static, so every OrderSearchEntry instance raises OrderSearched for
-        // each barcode, whether or not its entry has focus.
-        BarcodeHelperScanner.BarcodeReceived += OnBarcodeReceived;
+        // The scanner event is static, so every loaded OrderSearchEntry instance raises OrderSearched
+        // for each barcode, whether or not its entry has focus.
+        Loaded += (s, e) =>
+        {
+            BarcodeHelperScanner.BarcodeReceived -= OnBarcodeReceived;
+            BarcodeHelperScanner.BarcodeReceived += OnBarcodeReceived;
+        };
+        Unloaded += (s, e) => BarcodeHelperScanner.BarcodeReceived -= OnBarcodeReceived;
     }
 
     private void UpdateClearButtonVisibility()
