@@ -56,9 +56,8 @@ public class RequestTransferOrderDetailsPage : ContentPage
 
     private void OnUnloaded(object sender, EventArgs e)
     {
-        // Loaded and Unloaded stay attached, but the edit event and size handler are removed here,
-        // so a page that is unloaded and shown again no longer reacts to size changes or edit
-        // requests.
+        // Loaded and Unloaded stay attached, but the edit event and size handler are removed here
+        // and attached again in OnLoaded when the page is shown again.
         _vm.EditQuantityRequested -= OnEditQuantityRequested;
         SizeChanged -= OnSizeChanged;
     }
@@ -149,6 +148,10 @@ public class RequestTransferOrderDetailsPage : ContentPage
 
     private async void OnLoaded(object sender, EventArgs e)
     {
+        _vm.EditQuantityRequested -= OnEditQuantityRequested;
+        _vm.EditQuantityRequested += OnEditQuantityRequested;
+        SizeChanged -= OnSizeChanged;
+        SizeChanged += OnSizeChanged;
         // Set before the await so a second Loaded during loading cannot start a second load.
         if (_initialLoadDone)
             return;
