@@ -132,11 +132,21 @@ namespace Core.SimpleViews.RequestTransferOrder
             // settings or user are missing; without that it would keep spinning.
             _refreshView.Refreshing += async (s, e) =>
             {
-                if (App.Settings != null && App.LoggedInUser != null)
+                try
                 {
-                    await _vm.LoadAsync(App.Settings.lastcompanyid, App.LoggedInUser.whid);
+                    if (App.Settings != null && App.LoggedInUser != null)
+                    {
+                        await _vm.LoadAsync(App.Settings.lastcompanyid, App.LoggedInUser.whid);
+                    }
                 }
-                _refreshView.IsRefreshing = false;
+                catch (Exception ex)
+                {
+                    System.Diagnostics.Debug.WriteLine(ex);
+                }
+                finally
+                {
+                    _refreshView.IsRefreshing = false;
+                }
             };
 
             var buttonShadow = new Shadow
