@@ -114,6 +114,7 @@ namespace Core
 					}
 					catch (Exception ex)
 					{
+						Data.InventoryDataAccess.ResetConnection();
 						await App.ReportException(ex, "Inventory Install Error");
 					}
 				}
@@ -198,6 +199,7 @@ namespace Core
                 catch (Exception ex1)
                 {
                     ex = ex1;
+                    Data.ReferenceDataAccess.ResetConnection();
                     if (!string.IsNullOrEmpty(dbs.ReferenceData.Database))
                     {
                         Messager.SendMessage(SyncMessager.DownloadDatabasesFailure);
@@ -240,6 +242,7 @@ namespace Core
                 catch (Exception ex1)
                 {
                     ex = ex1;
+                    Data.InventoryDataAccess.ResetConnection();
 					if (!string.IsNullOrEmpty(dbs.InvData.Database))
 					{
 						Messager.SendMessage(SyncMessager.DownloadInventoryFailure);
@@ -267,6 +270,7 @@ namespace Core
                 catch (Exception ex1)
                 {
                     ex = ex1;
+                    Data.CoreDataAccess.ResetConnection();
                     if (!string.IsNullOrEmpty(dbs.CoreData.Database))
                     {
                         Messager.SendMessage(SyncMessager.DownloadCoreFailure);
@@ -324,6 +328,10 @@ namespace Core
 					// Offline errors propagate to the caller before changes are purged, so they
 					// can be retried; other upload errors only send a failure message.
 					await Rest.RestManager.ProcessInvDb(b64, md5);
+
+					// Runs only after a successful upload, so failed changes stay queued locally.
+					Data.InventoryDataAccess.PurgeChanges();
+					Messager.SendMessage(SyncMessager.ProcessInventorySuccess);
                 }
 				catch (OfflineException)
 				{
@@ -334,11 +342,6 @@ namespace Core
                 {
                     Messager.SendMessage(SyncMessager.ProcessInventoryFailure);
                 }
-
-				// Runs after any non-offline upload failure too, so those local changes are
-				// discarded.
-				Data.InventoryDataAccess.PurgeChanges();
-                Messager.SendMessage(SyncMessager.ProcessInventorySuccess);
 			}
             else
             {
@@ -354,7 +357,7 @@ namespace Core
         /// <summary>
         /// Downloads a gzip file into {AppDataDirectory}/{lastcompanyid}/{name}.sqlite. It writes
         /// to a ".download" temp file first, so a failed download or checksum leaves the existing
-        /// database in place. Errors are reported, not rethrown.
+        /// database in place. Errors are reported, then rethrown.
         /// </summary>
         private static async Task SaveDatabase(string databaseUri, string databaseMD5, string databaseName)
         {
@@ -402,6 +405,7 @@ namespace Core
             catch (Exception ex)
             {
                 await App.ReportException(ex, $"Failed downloading {dbFilename}");
+                throw;
             }
         }
 
