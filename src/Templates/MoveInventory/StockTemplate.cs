@@ -340,9 +340,13 @@ namespace Core.Templates.MoveInventory
                 picker.PickerEntry.Unfocus();
 
                 bool shownSerialPanel = false;
-                // int.Parse throws if the entry holds text that is not a whole number; the value
+                // Text that is not a whole number leaves the popup open; otherwise the value
                 // is taken as entered.
-                item.quantity = int.Parse(picker.PickerEntry.Text);
+                if (!int.TryParse(picker.PickerEntry.Text, out int enteredQuantity))
+                {
+                    return;
+                }
+                item.quantity = enteredQuantity;
                 item.moveAll = (item.quantity == item.stock);
 
                 MoveInventorySerialLayout serialLayout;
