@@ -77,8 +77,8 @@ public class TransferOrderRequestPage : ContentPage, INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Replenishment choice passed to the detail page. It stays true until the Manually button is
-    /// pressed, and it is not reset when the popup reopens.
+    /// Replenishment choice passed to the detail page. It is set back to true each time the popup
+    /// opens, and stays true until the Manually button is pressed.
     /// </summary>
     bool autoSelected = true;
     /// <summary>
@@ -582,7 +582,7 @@ public class TransferOrderRequestPage : ContentPage, INotifyPropertyChanged
 
         datePicker = new DatePicker()
         {
-            Date = !isEdit ? DateTime.Today : (toRequest != null ? toRequest.RequiredBy : DateTime.Parse(toReceive.RequiredBy?.DateTime.ToString())),
+            Date = !isEdit ? DateTime.Today : (toRequest != null ? toRequest.RequiredBy : (toReceive.RequiredBy != null ? DateTime.Parse(toReceive.RequiredBy?.DateTime.ToString()) : DateTime.Today)),
             Format = "MM/dd/yyyy",
             HorizontalOptions = LayoutOptions.Fill,
         };
@@ -596,7 +596,7 @@ public class TransferOrderRequestPage : ContentPage, INotifyPropertyChanged
         if(isEdit)
         {
             DateTime dateTime = DateTime.Today;
-            if (toReceive != null)
+            if (toReceive?.RequiredBy != null)
             {
                 dateTime = DateTime.Parse(toReceive.RequiredBy?.DateTime.ToString());
             }
@@ -650,6 +650,7 @@ public class TransferOrderRequestPage : ContentPage, INotifyPropertyChanged
         // Clears any id left from an earlier popup, so a submit relies only on this popup's
         // choice.
         selectedWarehouseId = 0;
+        autoSelected = true;
 
         transferContainer.RowSpacing = 10;
         var popup = new PopupElement(new ScrollView
@@ -836,12 +837,17 @@ public class TransferOrderRequestPage : ContentPage, INotifyPropertyChanged
             TransferOrderReceiveOffline order = null;
             if (item.isRequest)
             {
-                // A request row is removed locally without a list reload here.
+                // A request row is removed locally, then the list is reloaded.
                 TransferOrderRequestDataAccess.DeleteTransferOrderRequestById(item.offlineId);
+                await ReloadList();
             }
             else
             {
                 order = TransferOrderReceiveDataAccess.GetOfflineTransferOrderReceive(0, App.Settings.lastcompanyid, item.offlineId);
+                if (order == null)
+                {
+                    return;
+                }
                 // Cancellation fields are set on the local copy first, so the offline path can
                 // save the same object.
                 order.Cancelled = true;
@@ -1156,8 +1162,7 @@ public class TransferOrderRequestPage : ContentPage, INotifyPropertyChanged
             await this.Dispatcher.DispatchAsync(() =>
             {
                 // Each receive is shown as a TransferOrderRequest row marked isRequest = false. A
-                // receive without RequiredBy reaches DateTime.Parse with no value and ends up in
-                // the catch below, which stops the remaining receives from being added.
+                // receive without RequiredBy keeps the default requiredBy value.
                 foreach (TransferOrderReceive toReceive in offlineReceives)
                 {
                     token.ThrowIfCancellationRequested();
@@ -1167,7 +1172,7 @@ public class TransferOrderRequestPage : ContentPage, INotifyPropertyChanged
                         originWarehouseName = toReceive.OriginWarehouse.WarehouseName,
                         destinationWarehouseId = toReceive.DestinationWarehouse.WarehouseId,
                         destinationWarehouseName = toReceive.DestinationWarehouse.WarehouseName,
-                        requiredBy = DateTime.Parse(toReceive.RequiredBy?.DateTime.ToString()),
+                        requiredBy = toReceive.RequiredBy != null ? DateTime.Parse(toReceive.RequiredBy?.DateTime.ToString()) : default,
                         TransferOrderId = toReceive.TransferOrderId.ToString(),
                         RequestOrReceive = new TransferOrderRequestOrReceive()
                         {
