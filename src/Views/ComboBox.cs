@@ -32,9 +32,10 @@ namespace Core.Views
 			set
 			{
 				list = value;
-				// ItemsSource is assigned directly rather than bound, and HeightRequest is not
-				// recomputed here, so the height stays as it was at construction.
+				// ItemsSource is assigned directly rather than bound, and HeightRequest is
+				// recomputed here with the same three-row cap used at construction.
 				pickerView.ItemsSource = list;
+				pickerView.HeightRequest = pickerView.RowHeight * Math.Min(list?.Count ?? 0, 3);
 				OnPropertyChanged(nameof(ListItems));
 			}
 		}
