@@ -39,23 +39,23 @@ namespace Core.Views.Elements {
 
         public static readonly BindableProperty CornerRadiusProperty =
             BindableProperty.Create(nameof(CornerRadius), typeof(float), typeof(EntryStepper), 12f,
-                BindingMode.OneWay);
+                BindingMode.OneWay, propertyChanged: OnCornerRadiusChanged);
 
         public static readonly BindableProperty ButtonWidthProperty =
             BindableProperty.Create(nameof(ButtonWidth), typeof(double), typeof(EntryStepper), 75d,
-                BindingMode.OneWay);
+                BindingMode.OneWay, propertyChanged: OnButtonWidthChanged);
 
         public static readonly BindableProperty EntryWidthProperty =
             BindableProperty.Create(nameof(EntryWidth), typeof(double), typeof(EntryStepper), 100d,
-                BindingMode.OneWay);
+                BindingMode.OneWay, propertyChanged: OnEntryWidthChanged);
 
         public static readonly BindableProperty ButtonHeightProperty =
             BindableProperty.Create(nameof(ButtonHeight), typeof(double), typeof(EntryStepper), 75d,
-                BindingMode.OneWay);
+                BindingMode.OneWay, propertyChanged: OnButtonHeightChanged);
 
         public static readonly BindableProperty FontSizeProperty =
             BindableProperty.Create(nameof(FontSize), typeof(double), typeof(EntryStepper), 24d,
-                BindingMode.OneWay, propertyChanged: null);
+                BindingMode.OneWay, propertyChanged: OnFontSizeChanged);
 
         public static readonly BindableProperty EnabledProperty =
             BindableProperty.Create(nameof(Enabled), typeof(bool), typeof(EntryStepper), true, propertyChanged: OnEnabledChanged);
@@ -128,8 +128,8 @@ namespace Core.Views.Elements {
         Grid container;
 
         /// <summary>
-        /// This handler and the size, radius and placeholder handlers below are not attached to any
-        /// bindable property, so later changes to those properties do not reach the child views.
+        /// The placeholder handler below is not attached to any bindable property, so later
+        /// changes to Placeholder do not reach the entry.
         /// </summary>
         private static void OnButtonWidthChanged(BindableObject b, object o, object n) {
             var s = (EntryStepper)b;
@@ -150,6 +150,14 @@ namespace Core.Views.Elements {
         private static void OnEntryWidthChanged(BindableObject b, object o, object n) {
             var s = (EntryStepper)b;
             s._entry.WidthRequest = (double)n;
+        }
+
+        private static void OnFontSizeChanged(BindableObject b, object o, object n) {
+            var s = (EntryStepper)b;
+            var f = (double)n;
+            s._minusBtn.FontSize = f;
+            s._plusBtn.FontSize = f;
+            s._entry.FontSize = f;
         }
 
         private static void OnCornerRadiusChanged(BindableObject b, object o, object n) {
@@ -277,7 +285,6 @@ namespace Core.Views.Elements {
         // ---------- Property handlers ----------
         static void OnValueChanged(BindableObject bindable, object oldValue, object newValue) {
             var c = (EntryStepper)bindable;
-            c.CoerceValueWithinRange();
             c.PaintFromValue();
         }
 
@@ -301,8 +308,9 @@ namespace Core.Views.Elements {
         }
 
         /// <summary>
-        /// Computes the clamped and rounded value but never writes it back. Value itself is only
-        /// coerced by PaintFromValue's display, Nudge, and the entry handlers.
+        /// Runs when Minimum or Maximum changes: clamps and rounds Value and writes the result back,
+        /// so Value and any bound source stay within the new range. A Value set out of range is
+        /// only shown clamped, because a binding can set it before the range that goes with it.
         /// </summary>
         private void CoerceValueWithinRange() {
             if (_updating) return;
@@ -312,6 +320,7 @@ namespace Core.Views.Elements {
             if (v > Maximum) v = Maximum;
             if (IsInteger)
                 v = Math.Round(v, 0, MidpointRounding.AwayFromZero);
+            Value = v;
         }
 
         /// <summary>
