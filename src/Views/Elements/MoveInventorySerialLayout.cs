@@ -36,7 +36,7 @@ namespace Core.Views.Elements
             }
             // Upper-casing makes matching case-insensitive on the typed side only; available
             // serials must already be stored upper-case to match.
-            var serialNo = SerialScan.Text.ToUpper();
+            var serialNo = SerialScan.Text?.ToUpper();
             // The box is cleared before any check, so a refused or ignored entry never stays in
             // the field.
             SerialScan.Text = "";
@@ -103,7 +103,7 @@ namespace Core.Views.Elements
 
         public async Task RemoveSearchFocus()
         {
-            await Task.Run(() =>
+            await MainThread.InvokeOnMainThreadAsync(() =>
             {
                 SerialScan.Unfocus();
             });
