@@ -15,6 +15,8 @@ namespace Core.Views;
 public class ReceiveWOPOGeneralPage : ContentPage
 {
     ReceiveWOPOModel pageModel;
+    MessageHandler<object, MessageHelper<SimpleMessage>> simpleMessageHandler;
+    MessageHandler<object, MessageHelper<ComplexMessage<InvLocation>>> locationMessageHandler;
     int currentIndex = 0;
     bool pageLoaded = false;
 
@@ -73,7 +75,7 @@ public class ReceiveWOPOGeneralPage : ContentPage
 
         // currentIndex is set by hand after each ScrollTo so the Previous and Next buttons count
         // from the step now shown.
-        WeakReferenceMessenger.Default.Register<MessageHelper<SimpleMessage>>(this, (r1, m1) =>
+        WeakReferenceMessenger.Default.Register<MessageHelper<SimpleMessage>>(this, simpleMessageHandler = (r1, m1) =>
         {
             if (m1.Value.Message == "ReceiveWOPOMissingSupplier")
             {
@@ -93,7 +95,7 @@ public class ReceiveWOPOGeneralPage : ContentPage
             }
         });
 
-        WeakReferenceMessenger.Default.Register<MessageHelper<ComplexMessage<InvLocation>>>(this, (r2, m2) =>
+        WeakReferenceMessenger.Default.Register<MessageHelper<ComplexMessage<InvLocation>>>(this, locationMessageHandler = (r2, m2) =>
         {
             if (m2.Value.Message == "ReceiveWOPOUpdateGeneralLocation")
             {
@@ -219,13 +221,22 @@ public class ReceiveWOPOGeneralPage : ContentPage
         Content = grid;
     }
 
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+        if (!WeakReferenceMessenger.Default.IsRegistered<MessageHelper<SimpleMessage>>(this))
+            WeakReferenceMessenger.Default.Register<MessageHelper<SimpleMessage>>(this, simpleMessageHandler);
+        if (!WeakReferenceMessenger.Default.IsRegistered<MessageHelper<ComplexMessage<InvLocation>>>(this))
+            WeakReferenceMessenger.Default.Register<MessageHelper<ComplexMessage<InvLocation>>>(this, locationMessageHandler);
+    }
+
     protected override void OnDisappearing()
     {
         base.OnDisappearing();
         WeakReferenceMessenger.Default.Unregister<MessageHelper<SimpleMessage>>(this);
         WeakReferenceMessenger.Default.Unregister<MessageHelper<ComplexMessage<InvLocation>>>(this);
-        // Reset removes every recipient's registrations on the default messenger, not only this
-        // page's, so other live pages stop receiving messages too.
-        WeakReferenceMessenger.Default.Reset();
+        // UnregisterAll removes only this page's registrations on the default messenger, so other
+        // live pages keep receiving messages.
+        WeakReferenceMessenger.Default.UnregisterAll(this);
     }
 }
