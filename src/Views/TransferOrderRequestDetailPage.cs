@@ -518,8 +518,11 @@ public partial class TransferOrderRequestDetailPage : ContentPage, INotifyProper
             if (buttonPressed)
                 return;
 
+            if (!double.TryParse(itemPicker.PickerEntry.Text, out double requestCount))
+                return;
+
             buttonPressed = true;
-            item.requestCount = Convert.ToDouble(itemPicker.PickerEntry.Text);
+            item.requestCount = requestCount;
             await Navigation.PopModalAsync();
             MainThread.BeginInvokeOnMainThread(() =>
             {
