@@ -421,11 +421,11 @@ public class CustomerOrderPickDataAccess : BaseDataAccess
             if (customerOrderId > 0)
             {
                 // The deletes run through Query, so the returned lists are not used for anything.
-                var offlineOrders = BaseConn.Query<OfflineOrder>("delete from offlineorder where CustomerOrderId = ? and CompanyId = ?", customerOrderId, App.Settings.lastcompanyid);
+                BaseConn.Query<OfflineOrder>("delete from offlineorder where CustomerOrderId = ? and CompanyId = ?", customerOrderId, App.Settings.lastcompanyid);
 
-                var offlineItems = BaseConn.Query<OfflineCustomerOrderItem>("delete from offlinecustomerorderitem where CustomerOrderId = ? and CompanyId = ?", customerOrderId, App.Settings.lastcompanyid);
+                BaseConn.Query<OfflineCustomerOrderItem>("delete from offlinecustomerorderitem where CustomerOrderId = ? and CompanyId = ?", customerOrderId, App.Settings.lastcompanyid);
 
-                var offlineSerialsForCustomer = BaseConn.Query<OfflineSerial>("delete from offlineserial where AvailableForCustomerOrderId = ? and CompanyId = ?", customerOrderId, App.Settings.lastcompanyid);
+                BaseConn.Query<OfflineSerial>("delete from offlineserial where AvailableForCustomerOrderId = ? and CompanyId = ?", customerOrderId, App.Settings.lastcompanyid);
             }
         }
     }
@@ -441,11 +441,11 @@ public class CustomerOrderPickDataAccess : BaseDataAccess
             //Verify that the transfer order id is valid
             if (transferOrderId > 0)
             {
-                var offlineOrders = BaseConn.Query<OfflineOrder>("delete from offlineorder where TransferOrderId = ? and CompanyId = ?", transferOrderId, App.Settings.lastcompanyid);
+                BaseConn.Query<OfflineOrder>("delete from offlineorder where TransferOrderId = ? and CompanyId = ?", transferOrderId, App.Settings.lastcompanyid);
 
-                var offlineItems = BaseConn.Query<OfflineTransferOrderItem>("delete from offlinetransferorderitem where TransferOrderId = ? and CompanyId = ?", transferOrderId, App.Settings.lastcompanyid);
+                BaseConn.Query<OfflineTransferOrderItem>("delete from offlinetransferorderitem where TransferOrderId = ? and CompanyId = ?", transferOrderId, App.Settings.lastcompanyid);
 
-                var offlineSerialsForCustomer = BaseConn.Query<OfflineSerial>("delete from offlineserial where AvailableForTransferOrderId = ? and CompanyId = ?", transferOrderId, App.Settings.lastcompanyid);
+                BaseConn.Query<OfflineSerial>("delete from offlineserial where AvailableForTransferOrderId = ? and CompanyId = ?", transferOrderId, App.Settings.lastcompanyid);
             }
         }
     }

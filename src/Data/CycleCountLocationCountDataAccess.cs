@@ -118,9 +118,8 @@ namespace Core.Data
 						.Select(r => r.locationid)
 						.ToList();
 				}
-				catch (System.Exception ex)
+				catch (System.Exception)
 				{
-					var msg = ex.Message;
 					return new List<int>();
 				}
 			}
@@ -403,16 +402,16 @@ namespace Core.Data
 			}
 		}
 
-		public static void DeleteStockAdjustmentById(int said)
+		public static void DeleteStockAdjustmentById(int offlineStockAdjustmentId)
 		{
 			lock (locker)
 			{
 				// Ids of zero or less are ignored, so nothing is deleted for a stock adjustment
 				// that was never saved.
-				if (said > 0)
+				if (offlineStockAdjustmentId > 0)
 				{
-					BaseConn.Query<OfflineStockAdjustment>("delete from offlinestockadjustment where offlinestockadjustmentid = " + said + " and CompanyId = " + App.Settings.lastcompanyid);
-					BaseConn.Query<OfflineCycleCountItemCount>("delete from offlinecyclecountitemcount where offlinestockadjustmentid = " + said + " and CompanyId = " + App.Settings.lastcompanyid);
+					BaseConn.Query<OfflineStockAdjustment>("delete from offlinestockadjustment where offlinestockadjustmentid = " + offlineStockAdjustmentId + " and CompanyId = " + App.Settings.lastcompanyid);
+					BaseConn.Query<OfflineCycleCountItemCount>("delete from offlinecyclecountitemcount where offlinestockadjustmentid = " + offlineStockAdjustmentId + " and CompanyId = " + App.Settings.lastcompanyid);
 				}
 			}
 		}
@@ -446,14 +445,14 @@ namespace Core.Data
 		/// </summary>
 		public static bool IsCycleCountSavedOffline(int cycleCountId, int offCcId = 0)
 		{
-			var clID = new List<OfflineCycleCount>();
+			var matchingCounts = new List<OfflineCycleCount>();
 			var whereClause = cycleCountId != 0 ? "CycleCountId = " + cycleCountId : "offlinecyclecountid = " + offCcId;
 
 			lock (locker)
 			{
-				clID = BaseConn.Query<OfflineCycleCount>("select * from offlinecyclecount where " + whereClause);
+				matchingCounts = BaseConn.Query<OfflineCycleCount>("select * from offlinecyclecount where " + whereClause);
 			}
-			if (clID != null && clID.Count > 0)
+			if (matchingCounts != null && matchingCounts.Count > 0)
 			{
 				return true;
 			}
@@ -462,13 +461,13 @@ namespace Core.Data
 
 		public static bool IsCycleCountLocationSavedOffline(int cycleCountLocationId, int offCclId = 0)
 		{
-			var clID = new List<OfflineCycleCountLocation>();
+			var matchingLocations = new List<OfflineCycleCountLocation>();
 			var whereClause = cycleCountLocationId != 0 ? "CycleCountLocationId = " + cycleCountLocationId : "offlinecyclecountlocationid = " + offCclId;
 			lock (locker)
 			{
-				clID = BaseConn.Query<OfflineCycleCountLocation>("select * from offlinecyclecountlocation where " + whereClause + " and CompanyId = " + App.Settings.lastcompanyid);
+				matchingLocations = BaseConn.Query<OfflineCycleCountLocation>("select * from offlinecyclecountlocation where " + whereClause + " and CompanyId = " + App.Settings.lastcompanyid);
 			}
-			if (clID != null && clID.Count > 0)
+			if (matchingLocations != null && matchingLocations.Count > 0)
 			{
 				return true;
 			}
@@ -480,14 +479,14 @@ namespace Core.Data
 		/// </summary>
 		public static bool LastLocationInCycleCount(int cycleCountId, int offlineCycleCountId = 0)
 		{
-			var clId = new List<OfflineCycleCountLocation>();
+			var openLocations = new List<OfflineCycleCountLocation>();
 			var whereClause = cycleCountId != 0 ? "CycleCountId = " + cycleCountId : "OfflineCycleCountId = " + offlineCycleCountId;
 
 			lock (locker)
 			{
-				clId = BaseConn.Query<OfflineCycleCountLocation>("select * from offlinecyclecountlocation where " + whereClause + " and CompanyId = " + App.Settings.lastcompanyid + " and Completed = 0");
+				openLocations = BaseConn.Query<OfflineCycleCountLocation>("select * from offlinecyclecountlocation where " + whereClause + " and CompanyId = " + App.Settings.lastcompanyid + " and Completed = 0");
 			}
-			if (clId != null && clId.Count == 1)
+			if (openLocations != null && openLocations.Count == 1)
 			{
 				return true;
 			}
@@ -496,14 +495,14 @@ namespace Core.Data
 		//Check if OfflineCycleCount is saved and contains locations (not just empty CC)
 		public static bool AreCycleCountLocationsSavedOffline(int cycleCountId, int offlineCycleCountId = 0)
 		{
-			var clId = new List<OfflineCycleCountLocation>();
+			var locations = new List<OfflineCycleCountLocation>();
 			var whereClause = cycleCountId != 0 ? "CycleCountId = " + cycleCountId : "OfflineCycleCountId = " + offlineCycleCountId;
 
 			lock (locker)
 			{
-				clId = BaseConn.Query<OfflineCycleCountLocation>("select * from offlinecyclecountlocation where " + whereClause + " and CompanyId = " + App.Settings.lastcompanyid);
+				locations = BaseConn.Query<OfflineCycleCountLocation>("select * from offlinecyclecountlocation where " + whereClause + " and CompanyId = " + App.Settings.lastcompanyid);
 			}
-			if (clId != null && clId.Count > 0)
+			if (locations != null && locations.Count > 0)
 			{
 				return true;
 			}
@@ -524,9 +523,8 @@ namespace Core.Data
 				{
 					offlineCycleCounts = BaseConn.Query<OfflineCycleCount>("select * from offlinecyclecount where CompanyId = " + App.Settings.lastcompanyid + " and WarehouseId = " + App.LoggedInUser.whid + " " + whereMadeOffline);
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
-					var something = ex.Message;
 				}
 
 			}
@@ -548,9 +546,8 @@ namespace Core.Data
 				{
 					return BaseConn.Query<CycleCountRowVm>("select * from offlinecyclecount where CompanyId = " + App.Settings.lastcompanyid + " and WarehouseId = " + App.LoggedInUser.whid);
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
-					var something = ex.Message;
 					return new List<CycleCountRowVm>();
 				}
 			}
@@ -596,9 +593,8 @@ namespace Core.Data
 						.Select(r => r.locationid)
 						.ToList();
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
-					var something = ex.Message;
 					return new List<int>();
 				}
 			}
@@ -633,9 +629,8 @@ namespace Core.Data
 				{
 					accountedItems = BaseConn.Query<InvItem>(query, App.Settings.lastcompanyid, App.LoggedInUser.whid);
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
-					var something = ex.Message;
 				}
 			}
 			// A failed query leaves the list null; this returns an empty list instead.
@@ -677,35 +672,35 @@ namespace Core.Data
 			{
 				includeCompleted = true;
 			}
-			var offlineCycleCounts = new List<OfflineCycleCountLocation>();
-			var restCycleCounts = new List<CycleCountLocation>();
-			var and = onlyCompleted ? "Completed = " + 1 + "" : "(Completed = " + 1 + " or Completed = " + 0 + ")";
-			var and2 = includeCompleted ? and : "Completed = " + 0;
+			var offlineLocations = new List<OfflineCycleCountLocation>();
+			var restLocations = new List<CycleCountLocation>();
+			var completedFilter = onlyCompleted ? "Completed = " + 1 + "" : "(Completed = " + 1 + " or Completed = " + 0 + ")";
+			var statusFilter = includeCompleted ? completedFilter : "Completed = " + 0;
 			lock (locker)
 			{
 				//GROUP BY CycleCountLocationId because of errors displaying dupes when finishing locations continuously
 				if (cycleCountId > 0)
 				{
-					offlineCycleCounts = BaseConn.Query<OfflineCycleCountLocation>("select * from offlinecyclecountlocation where CycleCountId = " + cycleCountId + " and CompanyId = " + App.Settings.lastcompanyid + " and " + and2 + " group by CycleCountLocationId order by CycleCountLocationId");
+					offlineLocations = BaseConn.Query<OfflineCycleCountLocation>("select * from offlinecyclecountlocation where CycleCountId = " + cycleCountId + " and CompanyId = " + App.Settings.lastcompanyid + " and " + statusFilter + " group by CycleCountLocationId order by CycleCountLocationId");
 				}
 				else if (cycleCountId == 0 && offlineCycleCountId > 0)
 				{
-					offlineCycleCounts = BaseConn.Query<OfflineCycleCountLocation>("select * from offlinecyclecountlocation where OfflineCycleCountId = " + offlineCycleCountId + " and CompanyId = " + App.Settings.lastcompanyid + " and " + and2 + " group by offlinecyclecountlocationid order by offlinecyclecountlocationid");
+					offlineLocations = BaseConn.Query<OfflineCycleCountLocation>("select * from offlinecyclecountlocation where OfflineCycleCountId = " + offlineCycleCountId + " and CompanyId = " + App.Settings.lastcompanyid + " and " + statusFilter + " group by offlinecyclecountlocationid order by offlinecyclecountlocationid");
 				}
 				else
 				{
-					offlineCycleCounts = BaseConn.Query<OfflineCycleCountLocation>("select * from offlinecyclecountlocation where " + and2 + " and CompanyId = " + App.Settings.lastcompanyid + " group by offlinecyclecountlocationid order by offlinecyclecountlocationid");
+					offlineLocations = BaseConn.Query<OfflineCycleCountLocation>("select * from offlinecyclecountlocation where " + statusFilter + " and CompanyId = " + App.Settings.lastcompanyid + " group by offlinecyclecountlocationid order by offlinecyclecountlocationid");
 				}
 			}
-			if (offlineCycleCounts != null)
+			if (offlineLocations != null)
 			{
-				foreach (var occl in offlineCycleCounts)
+				foreach (var occl in offlineLocations)
 				{
 					var restOCCL = ConvertOfflineToCycleCountLocation(occl);
-					restCycleCounts.Add(restOCCL);
+					restLocations.Add(restOCCL);
 				}
 			}
-			return restCycleCounts;
+			return restLocations;
 		}
 		public static List<CycleCountLocationRowVm> GetCycleCountLocationsMVVM(int cycleCountId = 0, int offlineCycleCountId = 0, bool includeCompleted = false, bool onlyCompleted = false)
 		{
@@ -714,27 +709,27 @@ namespace Core.Data
 				includeCompleted = true;
 			}
 
-			var offlineCycleCounts = new List<OfflineCycleCountLocation>();
-			var and = onlyCompleted ? "Completed = " + 1 + "" : "(Completed = " + 1 + " or Completed = " + 0 + ")";
-			var and2 = includeCompleted ? and : "Completed = " + 0;
+			var offlineLocations = new List<OfflineCycleCountLocation>();
+			var completedFilter = onlyCompleted ? "Completed = " + 1 + "" : "(Completed = " + 1 + " or Completed = " + 0 + ")";
+			var statusFilter = includeCompleted ? completedFilter : "Completed = " + 0;
 
 			lock (locker)
 			{
 				//GROUP BY CycleCountLocationId because of errors displaying dupes when finishing locations continuously
 				if (cycleCountId > 0)
 				{
-					offlineCycleCounts = BaseConn.Query<OfflineCycleCountLocation>("select * from offlinecyclecountlocation where CycleCountId = " + cycleCountId + " and CompanyId = " + App.Settings.lastcompanyid + " and " + and2 + " group by CycleCountLocationId order by CycleCountLocationId");
+					offlineLocations = BaseConn.Query<OfflineCycleCountLocation>("select * from offlinecyclecountlocation where CycleCountId = " + cycleCountId + " and CompanyId = " + App.Settings.lastcompanyid + " and " + statusFilter + " group by CycleCountLocationId order by CycleCountLocationId");
 				}
 				else if (cycleCountId == 0 && offlineCycleCountId > 0)
 				{
-					offlineCycleCounts = BaseConn.Query<OfflineCycleCountLocation>("select * from offlinecyclecountlocation where OfflineCycleCountId = " + offlineCycleCountId + " and CompanyId = " + App.Settings.lastcompanyid + " and " + and2 + " group by offlinecyclecountlocationid order by offlinecyclecountlocationid");
+					offlineLocations = BaseConn.Query<OfflineCycleCountLocation>("select * from offlinecyclecountlocation where OfflineCycleCountId = " + offlineCycleCountId + " and CompanyId = " + App.Settings.lastcompanyid + " and " + statusFilter + " group by offlinecyclecountlocationid order by offlinecyclecountlocationid");
 				}
 				else
 				{
-					offlineCycleCounts = BaseConn.Query<OfflineCycleCountLocation>("select * from offlinecyclecountlocation where " + and2 + " and CompanyId = " + App.Settings.lastcompanyid + " group by offlinecyclecountlocationid order by offlinecyclecountlocationid");
+					offlineLocations = BaseConn.Query<OfflineCycleCountLocation>("select * from offlinecyclecountlocation where " + statusFilter + " and CompanyId = " + App.Settings.lastcompanyid + " group by offlinecyclecountlocationid order by offlinecyclecountlocationid");
 				}
 			}
-			return offlineCycleCounts.Select(offlineLoc => new CycleCountLocationRowVm(offlineLoc)).ToList();
+			return offlineLocations.Select(offlineLoc => new CycleCountLocationRowVm(offlineLoc)).ToList();
 		}
 
 
@@ -1222,9 +1217,8 @@ namespace Core.Data
 					var count = BaseConn.ExecuteScalar<int>(sql, locationId, App.Settings.lastcompanyid, App.LoggedInUser.whid);
 					return count > 0;
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
-					var something = ex.Message;
 					// Errors count as the location not being in an active count.
 					return false;
 				}

@@ -168,19 +168,19 @@ namespace Core.Data
             {
                 foreach (var item in itemMasterWhs)
                 {
-                    var invListt = InventoryConn.Query<InvItem>($"select *, sum(stockquantity) as instock from invitems " +
+                    var stockRows = InventoryConn.Query<InvItem>($"select *, sum(stockquantity) as instock from invitems " +
                     $"where whid = {item.warehouseid} and imasterid = {item.imasterid} " +
                     $"group by imasterid");
                     
-                    if (invListt.Count > 0 && invListt[0].instock < item.parlevel)
+                    if (stockRows.Count > 0 && stockRows[0].instock < item.parlevel)
                     {
-                        invListt[0].parlevel = item.parlevel;
+                        stockRows[0].parlevel = item.parlevel;
                         // Shortfall to reorder. Example: parlevel 10 and instock 3 give
                         // requestCount 7.
-                        invListt[0].requestCount = invListt[0].parlevel - invListt[0].instock;
-                        invList.Add(invListt[0]);
+                        stockRows[0].requestCount = stockRows[0].parlevel - stockRows[0].instock;
+                        invList.Add(stockRows[0]);
                     }
-                    else if (invListt.Count == 0 && item.parlevel > 0)
+                    else if (stockRows.Count == 0 && item.parlevel > 0)
                     {
                         InvItem i = new InvItem()
                         {
@@ -639,11 +639,11 @@ namespace Core.Data
             // Step 1: clone entire existing database file
 
             var slimDb = GetDatabasePath(true);
-            FileStream outstream = new FileStream(GetDatabasePath(false), FileMode.Open, FileAccess.Read);
+            FileStream source = new FileStream(GetDatabasePath(false), FileMode.Open, FileAccess.Read);
             // OpenOrCreate does not truncate, so a larger existing slim file can keep trailing
             // bytes from a previous copy.
-            FileStream instream = new FileStream(slimDb, FileMode.OpenOrCreate, FileAccess.Write);
-            ReadWriteStream(outstream, instream);
+            FileStream target = new FileStream(slimDb, FileMode.OpenOrCreate, FileAccess.Write);
+            ReadWriteStream(source, target);
 
             // Step 2: Remove tables from database          
 
@@ -733,15 +733,15 @@ namespace Core.Data
         /// </summary>
         private static void ReadWriteStream(Stream read, Stream write)
         {
-            var buffer = 1024;
-            var readBuffer = new byte[buffer];
-            var bytesRead = read.Read(readBuffer, 0, buffer);
+            var bufferSize = 1024;
+            var readBuffer = new byte[bufferSize];
+            var bytesRead = read.Read(readBuffer, 0, bufferSize);
 
             while (bytesRead > 0)
             {
                 write.Write(readBuffer, 0, bytesRead);
 
-                bytesRead = read.Read(readBuffer, 0, buffer);
+                bytesRead = read.Read(readBuffer, 0, bufferSize);
             }
 
             read.Close();

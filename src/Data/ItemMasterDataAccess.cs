@@ -21,16 +21,16 @@ namespace Core.Data
     {
         /// <summary>
         /// Only active items, sorted by SKU. Users with restricted categories see only items in
-        /// their own categories. Despite the parameter name, false removes non-inventory items, not
-        /// kits.
+        /// their own categories. False removes non-inventory items.
+
         /// </summary>
-        public static List<ItemMaster> GetItemMasters(bool includeImasterKits = true)
+        public static List<ItemMaster> GetItemMasters(bool includeNonInventory = true)
         {
             if (App.LoggedInUser?.restrictcategories == true)
             {
                 // The inner join drops items whose category isn't assigned to the user, so a user
                 // with no assigned categories gets an empty list.
-                string query = includeImasterKits ? "select im.* from itemmaster im inner join userrestrictcategories urc on urc.categoryid = im.categoryid where urc.userid = ? and im.active = 1 order by im.imastersku" : "select im.* from itemmaster im inner join userrestrictcategories urc on urc.categoryid = im.categoryid where urc.userid = ? and im.active = 1 and im.noninventory = 0 order by im.imastersku";
+                string query = includeNonInventory ? "select im.* from itemmaster im inner join userrestrictcategories urc on urc.categoryid = im.categoryid where urc.userid = ? and im.active = 1 order by im.imastersku" : "select im.* from itemmaster im inner join userrestrictcategories urc on urc.categoryid = im.categoryid where urc.userid = ? and im.active = 1 and im.noninventory = 0 order by im.imastersku";
 
                 lock (locker)
                 {
@@ -39,7 +39,7 @@ namespace Core.Data
             }
             else
             {
-                string query = includeImasterKits ? "select * from itemmaster where active = 1 order by imastersku" : "select * from itemmaster where noninventory = 0 and active = 1 order by imastersku";
+                string query = includeNonInventory ? "select * from itemmaster where active = 1 order by imastersku" : "select * from itemmaster where noninventory = 0 and active = 1 order by imastersku";
                 lock (locker)
                 {
                     return ReferenceConn.Query<ItemMaster>(query);

@@ -35,11 +35,11 @@ namespace Core.Data
         {
             var sqliteFilename = "zen_reference.sqlite";
             var basePath = Microsoft.Maui.Storage.FileSystem.AppDataDirectory;
-            var lastComapnyId = App.Settings.lastcompanyid.ToString();
+            var lastCompanyId = App.Settings.lastcompanyid.ToString();
 
             // Ensure that a folder of the same name as the last company ID exists.
-            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(basePath, lastComapnyId));
-            return System.IO.Path.Combine(basePath, lastComapnyId, sqliteFilename);
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(basePath, lastCompanyId));
+            return System.IO.Path.Combine(basePath, lastCompanyId, sqliteFilename);
         }
 
         public static void CreateTables()

@@ -502,11 +502,11 @@ WHERE toi.offlineTransferOrderRequestId = ?";
         {
             var Items = new List<Core.Rest.TransferOrderItemReceive>();
             var queryStr = "select * " + "from transferorderitemreceiveoffline " + "where CompanyId = ? and OfflineTransferOrderReceiveId = ?";
-            var restItems = BaseConn.Query<TransferOrderItemReceiveOffline>(queryStr, companyId, offlineTransferOrderReceiveId);
-            foreach (var item in restItems)
+            var offlineItems = BaseConn.Query<TransferOrderItemReceiveOffline>(queryStr, companyId, offlineTransferOrderReceiveId);
+            foreach (var item in offlineItems)
             {
                 // The extended item is returned as its base type.
-                Items.Add((TransferOrderItemReceive)ConvertOfflineTransferOrderItemReceiveToRest(item));
+                Items.Add(ConvertOfflineTransferOrderItemReceiveToRest(item));
             }
 
             return Items;
@@ -519,8 +519,8 @@ WHERE toi.offlineTransferOrderRequestId = ?";
         {
             var Items = new List<Core.Rest.TransferOrderItemReceiveExtra>();
             var queryStr = "select * " + "from transferorderitemreceiveoffline " + "where CompanyId = ? and OfflineTransferOrderReceiveId = ?";
-            var restItems = BaseConn.Query<TransferOrderItemReceiveOffline>(queryStr, companyId, offlineTransferOrderReceiveId);
-            foreach (var item in restItems)
+            var offlineItems = BaseConn.Query<TransferOrderItemReceiveOffline>(queryStr, companyId, offlineTransferOrderReceiveId);
+            foreach (var item in offlineItems)
             {
                 Items.Add(ConvertOfflineTransferOrderItemReceiveToRest(item));
             }
