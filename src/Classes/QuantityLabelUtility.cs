@@ -65,8 +65,6 @@ public static class QuantityLabelUtility
                 // = 12.345 gives "12K+".
                 if ((divide < 1000 && divide >= 1))
                 {
-                    double remainder = Math.Truncate(divide);
-
                     QtyLabel.Margin = new Microsoft.Maui.Thickness(10, 0, 0, 0);
                     return Math.Truncate(qty / 1000) + "K+";
                 }

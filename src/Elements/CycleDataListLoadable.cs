@@ -183,13 +183,11 @@ namespace Core.Elements
 			foreach (CycleCount cycleCount in _OfflineCycleCounts)
 			{
 				bool ccFound = false;
-				int i = 0;
 				foreach (CycleCount _cycleCount in _CycleCounts) {
 					if ((_cycleCount.CycleCountId != 0 && _cycleCount.CycleCountId == cycleCount.CycleCountId) ||
 						(_cycleCount.CycleCountId == 0 && _cycleCount.OfflineCycleCountId == cycleCount.OfflineCycleCountId)) {
 						ccFound = true;
 					}
-					i++;
 				}
 				if(!ccFound)
 					CycleCountLocationCountDataAccess.DeleteClaimedCycleCountOfflineById(cycleCount.CycleCountId, cycleCount.OfflineCycleCountId);
@@ -236,7 +234,7 @@ namespace Core.Elements
 				if (_CycleCounts != null)
 				{
 					// This is a substring match, so "12" matches ids 12, 112 and 1203.
-					List<CycleCount> searchList = _CycleCounts.FindAll(orders => orders.CycleCountId.ToString().Contains(searchTerm));
+					List<CycleCount> searchList = _CycleCounts.FindAll(cycleCount => cycleCount.CycleCountId.ToString().Contains(searchTerm));
 					if (searchList.Count != _CycleCounts.Count)
 					{
 						for (int i = 0; i < searchList.Count; i++)

@@ -54,23 +54,23 @@ namespace Core.Rest
         {
             var settings = DeviceSettingsDataAccess.GetDeviceSettings();
 
-            var oldServiceUrl1 = "http://app.inventory-service.example";
-            var newServiceUrl1 = "https://app.inventory-service.example";
+            var oldServiceUrl = "http://app.inventory-service.example";
+            var newServiceUrl = "https://app.inventory-service.example";
             // In this mode a different service host is used for both the default and the upgrade
             // rule.
             if (App.QuaralixMode)
             {
-                oldServiceUrl1 = "http://app.allocation-service.example";
-                newServiceUrl1 = "https://app.allocation-service.example";
+                oldServiceUrl = "http://app.allocation-service.example";
+                newServiceUrl = "https://app.allocation-service.example";
             }
 
             if (settings != null && settings.webserviceurl != null && settings.webserviceurl != "")
             {
                 // A stored plain-http address is upgraded to https once and saved, so later starts
                 // read the upgraded value directly.
-                if (settings.webserviceurl.Equals(oldServiceUrl1))
+                if (settings.webserviceurl.Equals(oldServiceUrl))
                 {
-                    settings.webserviceurl = newServiceUrl1;
+                    settings.webserviceurl = newServiceUrl;
                     DeviceSettingsDataAccess.UpdateSettings(settings);
                 }
                 ServiceUrl = settings.webserviceurl;
@@ -78,7 +78,7 @@ namespace Core.Rest
             else if (settings != null)
             {
                 // Settings exist but hold no address, so the default is stored for later starts.
-                settings.webserviceurl = newServiceUrl1;
+                settings.webserviceurl = newServiceUrl;
                 ServiceUrl = settings.webserviceurl;
                 DeviceSettingsDataAccess.UpdateSettings(settings);
             }
@@ -86,7 +86,7 @@ namespace Core.Rest
             {
                 // With no settings row at all the default is used in memory only and nothing is
                 // saved.
-                ServiceUrl = newServiceUrl1;
+                ServiceUrl = newServiceUrl;
             }
             
             Cache = new RestCache();
@@ -203,13 +203,8 @@ namespace Core.Rest
                         // e.g. key "k" and token "t" encode "k:t"; a set GainAccessToRest value
                         // replaces this token entirely.
                         string basic = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(App.LoggedInUser.securekey + ":" + App.LoggedInUser.mobiletoken));
-                        var tokenToReturn = basic;
-                        var gainaccestorest = App.GainAccessToRest != null ? App.GainAccessToRest : null;
-                        if (gainaccestorest != null)
-                        {
-                            tokenToReturn = gainaccestorest;
-                        }
-                        client.DefaultRequestHeaders.Add("Authorization", "Basic " + tokenToReturn);
+                        var authToken = App.GainAccessToRest ?? basic;
+                        client.DefaultRequestHeaders.Add("Authorization", "Basic " + authToken);
                         client.DefaultRequestHeaders.Add("X-ZenMobileAuth", "1");
                     }
                     else if (useNewApi == false && usePublicApi == false)
@@ -297,7 +292,7 @@ namespace Core.Rest
                 // Include other DNS-related error messages as necessary
                 throw new OfflineException();
             }
-            catch (Java.IO.IOException exfk)
+            catch (Java.IO.IOException)
             {
 
                 throw new OfflineException();
@@ -394,10 +389,10 @@ namespace Core.Rest
             }
 
            
-            var restrictedCategories = ItemMasterDataAccess.GetRestrictedItemMasterIdsForLoggedInUser(true);
+            var permittedItemMasterIds = ItemMasterDataAccess.GetRestrictedItemMasterIdsForLoggedInUser(true);
             // Keeps only items whose item master appears in the user's permitted list, so anything
             // outside it is removed from the result.
-            items.RemoveAll(item => !restrictedCategories.Contains(item.moveItemObj.itemMaster.imasterid));
+            items.RemoveAll(item => !permittedItemMasterIds.Contains(item.moveItemObj.itemMaster.imasterid));
            
             return items;
         }
@@ -674,10 +669,9 @@ namespace Core.Rest
         {
             string json = null;
             var returnTOItems = new TransferOrderReceiveItem[toItems.Count];
-            var toItemsArr = toItems.ToArray();
             for (int i = 0; i < toItems.Count; i++)
             {
-                returnTOItems[i] = new TransferOrderReceiveItem(toItemsArr[i]);
+                returnTOItems[i] = new TransferOrderReceiveItem(toItems[i]);
             }
 
             // In staging mode the same location is sent both as the staging location and as the
@@ -847,8 +841,8 @@ namespace Core.Rest
                 // marks the body as an error response, which is rethrown as an ApiException.
                 if (orderResponse?.TransferOrderId <= 0)
                 {
-                    ErrorResponse error2 = JsonConvert.DeserializeObject<ErrorResponse>(orderResponseString);
-                    throw new ApiException(error2.Message, error2.Code, error2.Parameter);
+                    ErrorResponse error = JsonConvert.DeserializeObject<ErrorResponse>(orderResponseString);
+                    throw new ApiException(error.Message, error.Code, error.Parameter);
                 }
             }
             catch (OfflineException ex)
@@ -1050,27 +1044,27 @@ namespace Core.Rest
         {
             var json = await RequestAsync("/cyclecounts/" + id.ToString() + "/locations", HttpMethodType.Get).ConfigureAwait(false);
 
-            var cycleCounts = JsonConvert.DeserializeObject<List<CycleCountLocation>>(json);
+            var locations = JsonConvert.DeserializeObject<List<CycleCountLocation>>(json);
 
-            foreach (var restCC in cycleCounts)
+            foreach (var restLocation in locations)
             {
                 // Each returned location is merged into its existing offline copy if one exists,
                 // or saved as a newly claimed location otherwise.
-                var existCC = CycleCountLocationCountDataAccess.IsCycleCountLocationSavedOffline(restCC.CycleCountLocationId);
-                if (existCC)
+                var savedOffline = CycleCountLocationCountDataAccess.IsCycleCountLocationSavedOffline(restLocation.CycleCountLocationId);
+                if (savedOffline)
                 {
-                    var offlinecc = CycleCountLocationCountDataAccess.GetOfflineCycleCountLocation(restCC.CycleCountLocationId, id);
-                    offlinecc = CycleCountLocationCountDataAccess.ConvertCycleCountLocationToOffline(restCC, offlinecc);
+                    var offlineLocation = CycleCountLocationCountDataAccess.GetOfflineCycleCountLocation(restLocation.CycleCountLocationId, id);
+                    offlineLocation = CycleCountLocationCountDataAccess.ConvertCycleCountLocationToOffline(restLocation, offlineLocation);
 
-                    CycleCountLocationCountDataAccess.UpdateOfflineCycleCountLocation(offlinecc, restCC.Items);
+                    CycleCountLocationCountDataAccess.UpdateOfflineCycleCountLocation(offlineLocation, restLocation.Items);
                 }
                 else
                 {
-                    CycleCountLocationCountDataAccess.SaveClaimedCycleCountLocation(restCC);
+                    CycleCountLocationCountDataAccess.SaveClaimedCycleCountLocation(restLocation);
                 }
 
             }
-            return cycleCounts;
+            return locations;
         }
 
         public static async Task<CycleCountLocation> GetCycleCountLocationAsync(int ccid, int id)
@@ -1118,32 +1112,32 @@ namespace Core.Rest
         public static async Task<List<InventoryStockAdjustItem>> GetItemLocationsSplitAsync(int imasterid)
         {
             var json = await RequestAsync("/inventory/" + imasterid.ToString() + "/locations/split", HttpMethodType.Get).ConfigureAwait(false);
-            var invMasters = new List<InventoryStockAdjustItem>();
+            var stockItems = new List<InventoryStockAdjustItem>();
             try
             {
                 // A body that cannot be parsed leaves the list empty, so nothing is stored and an
                 // empty list is returned.
-                invMasters = JsonConvert.DeserializeObject<List<InventoryStockAdjustItem>>(json);
+                stockItems = JsonConvert.DeserializeObject<List<InventoryStockAdjustItem>>(json);
             }
             catch (Exception ex)
             {
             }
             
-            foreach (var item in invMasters)
+            foreach (var item in stockItems)
             {
-                var invItems = InventoryDataAccess.GetInvItemByInvItemId(item.InvItemId);
+                var invItem = InventoryDataAccess.GetInvItemByInvItemId(item.InvItemId);
                 // An item already stored locally only needs its offline id; unknown ones are
                 // inserted as temporary local records using the expected quantity as stock.
-                if (invItems != null)
+                if (invItem != null)
                 {
 
-                    item.OfflineInvItemId = invItems.offlineinvitemid;
+                    item.OfflineInvItemId = invItem.offlineinvitemid;
                     continue;
                 }
                 else
                 {
                     var iMaster = ItemMasterDataAccess.GetItemMasterById(item.IMasterId);
-                    invItems = new InvItem()
+                    invItem = new InvItem()
                     {
                         invitemid = item.InvItemId,
                         whid = App.LoggedInUser.whid,
@@ -1164,12 +1158,12 @@ namespace Core.Rest
                         temp = 1
                     };
 
-                    var offlineId = InventoryDataAccess.InsertNewInvItem(invItems);
+                    var offlineId = InventoryDataAccess.InsertNewInvItem(invItem);
                     item.OfflineInvItemId = offlineId;
                 }
                 
             }
-            return invMasters;
+            return stockItems;
         }
 
         public static async Task<Dictionary<Tuple<int, int>, List<Serial>>> GetAvailableSerialsForCustomerOrder(int coid)
@@ -1357,7 +1351,6 @@ namespace Core.Rest
 
             catch (Exception ex)
             {
-                var error = ex.Message;
                 await App.ReportException(ex, "");
             }
 
@@ -1384,7 +1377,7 @@ namespace Core.Rest
 
             WeakReferenceMessenger.Default.Send(new SimpleMessage("Reference database download started"));
 
-            var dbs = "";
+            var json = "";
 
 
 
@@ -1392,7 +1385,7 @@ namespace Core.Rest
             {
                 // Request failures are swallowed, leaving an empty body that deserializes to null,
                 // so the caller receives null.
-                dbs = await RequestAsync($"/users/referencedb?sessionId={sessionId}&referenceversion={referenceVersion}&getNext={getNext}", HttpMethodType.Get, false, false, "", true, true);
+                json = await RequestAsync($"/users/referencedb?sessionId={sessionId}&referenceversion={referenceVersion}&getNext={getNext}", HttpMethodType.Get, false, false, "", true, true);
 
             }
             catch (Exception ex)
@@ -1404,11 +1397,10 @@ namespace Core.Rest
                 // The completed message is sent before parsing, so it is also sent when parsing
                 // fails, and then sent again before returning null.
                 WeakReferenceMessenger.Default.Send(new SimpleMessage("Reference database download completed"));
-                return JsonConvert.DeserializeObject<ZenDatabases>(dbs);
+                return JsonConvert.DeserializeObject<ZenDatabases>(json);
             }
             catch (Exception ex)
             {
-                var error = ex.Message;
 
                 stopWatch.Stop();
                 var time = stopWatch.Elapsed.TotalSeconds;
@@ -1440,13 +1432,13 @@ namespace Core.Rest
             stopWatch.Start();
 
 
-            var dbs = "";
+            var json = "";
 
             try
             {
                 // Request failures are swallowed, leaving an empty body that deserializes to null,
                 // so the caller receives null.
-                dbs = await RequestAsync($"/users/inventorydb?sessionId={sessionId}&inventoryversion={inventoryVersion}&getNext={getNext}", HttpMethodType.Get, false, false, "", true, true);
+                json = await RequestAsync($"/users/inventorydb?sessionId={sessionId}&inventoryversion={inventoryVersion}&getNext={getNext}", HttpMethodType.Get, false, false, "", true, true);
             }
             catch (Exception ex)
             {
@@ -1455,12 +1447,11 @@ namespace Core.Rest
             try
             {
                 WeakReferenceMessenger.Default.Send(new SimpleMessage("Inventory download completed"));
-                return JsonConvert.DeserializeObject<ZenDatabases>(dbs);
+                return JsonConvert.DeserializeObject<ZenDatabases>(json);
             }
             catch (Exception ex)
             {
 
-                var error = ex.Message;
                 stopWatch.Stop();
                 var time = stopWatch.Elapsed.TotalSeconds;
                 await App.ReportException(ex, "Inventory Database Error", time);
@@ -1487,14 +1478,14 @@ namespace Core.Rest
             stopWatch.Start();
 
 
-            var dbs = "";
+            var json = "";
 
 
             try
             {
                 // Request failures are swallowed, leaving an empty body that deserializes to null,
                 // so the caller receives null.
-                dbs = await RequestAsync($"/users/coredb?sessionId={sessionId}&coreversion={coreVersion}&getNext={getNext}", HttpMethodType.Get, false, false, "", true, true);
+                json = await RequestAsync($"/users/coredb?sessionId={sessionId}&coreversion={coreVersion}&getNext={getNext}", HttpMethodType.Get, false, false, "", true, true);
             }
             catch (Exception ex)
             {
@@ -1503,11 +1494,10 @@ namespace Core.Rest
             try
             {
                 WeakReferenceMessenger.Default.Send(new SimpleMessage("Core download completed"));
-                return JsonConvert.DeserializeObject<ZenDatabases>(dbs);
+                return JsonConvert.DeserializeObject<ZenDatabases>(json);
             }
             catch (Exception ex)
             {
-                var error = ex.Message;
                 stopWatch.Stop();
                 var time = stopWatch.Elapsed.TotalSeconds;
                 await App.ReportException(ex, "Core Database Error", time);

@@ -194,12 +194,12 @@ namespace Core.Templates.MoveInventory
                 return;
             }
 
-            if (e.CurrentSelection.FirstOrDefault() is not InvItemsRestObject item2)
+            if (e.CurrentSelection.FirstOrDefault() is not InvItemsRestObject selectedRow)
             {
                 return;
             }
 
-            MoveInventoryItem item = item2.moveItemObj;
+            MoveInventoryItem item = selectedRow.moveItemObj;
 
             // BindingContext must be a MoveInventoryCarouselObject here; the cast throws
             // otherwise.
@@ -248,7 +248,7 @@ namespace Core.Templates.MoveInventory
                     PopupElement popup = new PopupElement(serialLayout, true, true);
                     popup.AutomationId = MoveInventoryPageIds.SerialPopup;
 
-                    serialLayout.CloseButton.Clicked += async (y, cc) =>
+                    serialLayout.CloseButton.Clicked += async (_, _) =>
                     {
                         WeakReferenceMessenger.Default.Send<SimpleMessage>(new SimpleMessage("removeFocus"));
                         itemComboBox.SearchBar.Focus();
@@ -315,7 +315,7 @@ namespace Core.Templates.MoveInventory
                 AutomationId = MoveInventoryPageIds.MoveAllButton
             };
 
-            allItems.Clicked += (ce, cs) =>
+            allItems.Clicked += (_, _) =>
             {
                 picker.PickerEntry.Text = picker.PickerEntry.Max.ToString();
             };
@@ -335,7 +335,7 @@ namespace Core.Templates.MoveInventory
                 AutomationId = MoveInventoryPageIds.StockSaveButton
             };
 
-            saveItems.Clicked += async (cv, dc) =>
+            saveItems.Clicked += async (_, _) =>
             {
                 picker.PickerEntry.Unfocus();
 
@@ -357,7 +357,7 @@ namespace Core.Templates.MoveInventory
                     serialLayout = new MoveInventorySerialLayout(SerialDataAccess.GetSerialsForItemMasterAndLocationId(item.itemId, model.originLocationId), item.quantity, item.serials);
                     PopupElement popup = new PopupElement(serialLayout, true, true);
 
-                    serialLayout.CloseButton.Clicked += async (b, c) =>
+                    serialLayout.CloseButton.Clicked += async (_, _) =>
                     {
                         WeakReferenceMessenger.Default.Send<SimpleMessage>(new SimpleMessage("removeFocus"));
                         item.AddSerialsForRest();
@@ -369,11 +369,11 @@ namespace Core.Templates.MoveInventory
 
                         // Same rule as the scan path: quantity and serial count must match
                         // exactly, or the item is flagged.
-                        if (item.serials.Count < (int)item.quantity)
+                        if (item.serials.Count < item.quantity)
                         {
                             item.detailMissing = true;
                         }
-                        else if (item.serials.Count > (int)item.quantity)
+                        else if (item.serials.Count > item.quantity)
                         {
                             item.detailMissing = true;
                         }
@@ -413,7 +413,7 @@ namespace Core.Templates.MoveInventory
             };
 
             // Cancel leaves the item's quantity unchanged and only clears the selection state.
-            denyItems.Clicked += async (@do, dt) =>
+            denyItems.Clicked += async (_, _) =>
             {
                 picker.PickerEntry.Unfocus();
 
@@ -433,8 +433,8 @@ namespace Core.Templates.MoveInventory
 
             #region Expiration Date and/or Lot Number
 
-            ZenGrid grid2 = new ZenGrid(true);
-            grid2.AddColumn();
+            ZenGrid lotExpiryGrid = new ZenGrid(true);
+            lotExpiryGrid.AddColumn();
 
             ZenLabel lotLabel = new ZenLabel();
             lotLabel.SetAppThemeColor(BackgroundColorProperty, ZenColor.PageBackground, ZenColor.PageBackgroundDark);
@@ -442,7 +442,7 @@ namespace Core.Templates.MoveInventory
             ZenLabel expLabel = new ZenLabel();
             expLabel.SetAppThemeColor(BackgroundColorProperty, ZenColor.PageBackground, ZenColor.PageBackgroundDark);
 
-            grid2.VerticalOptions = LayoutOptions.Center;
+            lotExpiryGrid.VerticalOptions = LayoutOptions.Center;
 
             bool hasLot = false;
             bool hasExp = false;
@@ -465,17 +465,17 @@ namespace Core.Templates.MoveInventory
 
             if (hasLot && hasExp)
             {
-                grid2.Add(lotLabel, 0, 0);
+                lotExpiryGrid.Add(lotLabel, 0, 0);
                 expLabel.HorizontalTextAlignment = TextAlignment.End;
-                grid2.Add(expLabel, 1, 0);
+                lotExpiryGrid.Add(expLabel, 1, 0);
             }
             else if (hasExp)
             {
-                grid2.Add(expLabel, 0, 0);
+                lotExpiryGrid.Add(expLabel, 0, 0);
             }
             else
             {
-                grid2.Add(lotLabel, 0, 0);
+                lotExpiryGrid.Add(lotLabel, 0, 0);
             }
 
             #endregion
@@ -520,7 +520,7 @@ namespace Core.Templates.MoveInventory
             if (hasLot || hasExp)
             {
                 grid.AddRow(1, GridUnitType.Auto);
-                grid.Add(grid2, 0, 2);
+                grid.Add(lotExpiryGrid, 0, 2);
             }
 
             grid.Add(skuLabel, 0, 0);
@@ -724,7 +724,7 @@ namespace Core.Templates.MoveInventory
 
             // The tapped entry is matched by item master id in the filtered list; no match means
             // nothing is selected.
-            InvItemsRestObject? fItem = moveInventoryCarouselObject.Model.filteredInventoryItems.Find(item2 => item2.imasterid == item.Id);
+            InvItemsRestObject? fItem = moveInventoryCarouselObject.Model.filteredInventoryItems.Find(row => row.imasterid == item.Id);
 
             if (fItem is not null)
             {

@@ -1,7 +1,7 @@
 namespace Core.Templates.ReceiveWOPO
 {
-    // The steps of ReceiveWOPOGeneralPage's carousel. The first commit names them and holds no
-    // content for them; each is bound to its ReceiveWOPOCarouselObject.
+    // The steps of ReceiveWOPOGeneralPage's carousel, placeholders with no content; each is bound
+    // to its ReceiveWOPOCarouselObject.
 
     /// <summary>
     /// Step 1: supplier and location.
