@@ -81,11 +81,8 @@ namespace Core.SimpleViews.MoveInventory
         {
             if (request.Accept != null)
             {
-                // The completion source is captured before the await so the same instance is
-                // completed when the dialog closes.
-                var tcs = request.Completion;
                 var result = await DisplayAlert(request.Title, request.Message, request.Accept, request.Cancel);
-                tcs.TrySetResult(result);
+                request.Completion.TrySetResult(result);
             }
             else
             {
@@ -149,7 +146,7 @@ namespace Core.SimpleViews.MoveInventory
             _toCombo.SetBinding(MVVMComboBox.SelectedItemProperty, new Binding("ToLocation", BindingMode.TwoWay));
             // The destination picker stays disabled until an origin is chosen, because its list
             // (ToLocations) is bound separately from Locations.
-            _toCombo.SetBinding(VisualElement.IsEnabledProperty, new Binding("FromLocation", converter: new NullToBoolInverter()));
+            _toCombo.SetBinding(VisualElement.IsEnabledProperty, new Binding("FromLocation", converter: new NotNullToBoolConverter()));
             _toCombo.SelectionChanged += (s, e) =>
             {
                 // As with the origin picker, focus moves on to item search only for a real
@@ -167,7 +164,7 @@ namespace Core.SimpleViews.MoveInventory
             };
             // The collapse link appears only once a destination is set, so the collapsed card
             // never shows an empty destination.
-            collapseHint.SetBinding(IsVisibleProperty, new Binding("ToLocation", converter: new NullToBoolInverter()));
+            collapseHint.SetBinding(IsVisibleProperty, new Binding("ToLocation", converter: new NotNullToBoolConverter()));
             collapseHint.Add(new Label
             {
                 FontFamily = "GoogleIcons",
@@ -587,7 +584,7 @@ namespace Core.SimpleViews.MoveInventory
             {
                 // The sender is the row, which inherits the item as its binding context from the
                 // card. Anything else is ignored.
-                if (sender is not VisualElement label || label.BindingContext is not MoveInventoryModel m) return;
+                if (sender is not VisualElement row || row.BindingContext is not MoveInventoryModel m) return;
                 // Toggles the model directly. The two-way Switch binding then updates the switch
                 // to match.
                 m.MoveAll = !m.MoveAll;
@@ -845,15 +842,15 @@ namespace Core.SimpleViews.MoveInventory
 
             var rootLayout = new VerticalStackLayout { Spacing = 14 };
 
-            var stub = new Label
+            var titleLabel = new Label
             {
                 Text = $"Scan Serials — {item.Sku}",
                 FontSize = 18,
                 FontAttributes = FontAttributes.Bold,
                 HorizontalTextAlignment = TextAlignment.Center,
             };
-            stub.SetAppThemeColor(Label.TextColorProperty, ZenColor.LabelText, ZenColor.LabelTextDark);
-            rootLayout.Add(stub);
+            titleLabel.SetAppThemeColor(Label.TextColorProperty, ZenColor.LabelText, ZenColor.LabelTextDark);
+            rootLayout.Add(titleLabel);
 
             var counterLabel = new Label
             {
@@ -958,10 +955,9 @@ namespace Core.SimpleViews.MoveInventory
                 {
                     // Each chip's remove action is bound to its own serial. After removing it, the
                     // whole set is rebuilt.
-                    var captured = serial;
-                    chipsLayout.Add(BuildSerialChip(captured, () =>
+                    chipsLayout.Add(BuildSerialChip(serial, () =>
                     {
-                        item.RemoveSerial(captured);
+                        item.RemoveSerial(serial);
                         RebuildChips();
                     }));
                 }

@@ -262,7 +262,6 @@ public class MoveInventoryViewModel : ZenViewModel
                 .Where(i => seenMasterIds.Add(i.ItemMasterId))
                 .Select(i => App.ItemMasters.FirstOrDefault(im => im.imasterid == i.ItemMasterId))
                 .Where(im => im != null)
-                .Cast<ItemMaster>()
                 .ToList();
             OnPropertyChanged(nameof(LocationItemMasters));
         }

@@ -85,13 +85,12 @@ public class RequestTransferOrderDetailsPage : ContentPage
         // falls through to the portrait branch.
         var isLandscape = Width > Height;
         var isTablet = Width > 600;
-        // Despite its name this only tests height; a landscape phone is usually under 500 high, so
-        // it takes the first branch.
-        var isWideTablet = Height > 500;
+        // A landscape phone is usually under 500 high, so it takes the first branch.
+        var isTall = Height > 500;
 
         // Short landscape screens hide the header and shrink margins and the save button so the
         // two-column list keeps as much height as possible.
-        if (isLandscape && !isWideTablet)
+        if (isLandscape && !isTall)
         {
             _itemsCollectionView.ItemsLayout = new GridItemsLayout(2, ItemsLayoutOrientation.Vertical)
             {
@@ -104,7 +103,7 @@ public class RequestTransferOrderDetailsPage : ContentPage
             _saveButton.Margin = new Thickness(12, 4, 12, 8);
             _saveButton.HeightRequest = 40;
         }
-        else if (isLandscape && isTablet && isWideTablet)
+        else if (isLandscape && isTablet && isTall)
         {
             _itemsCollectionView.ItemsLayout = new GridItemsLayout(2, ItemsLayoutOrientation.Vertical)
             {
@@ -134,7 +133,7 @@ public class RequestTransferOrderDetailsPage : ContentPage
 
         // Caps content at about 860 wide by padding both sides equally; for a width of 1200 the
         // padding is (1200 - 860) / 2 = 170 on each side.
-        if (Width > 900 && isWideTablet)
+        if (Width > 900 && isTall)
         {
             // Only reached when Width exceeds 900, so the padding is always at least 20.
             var horizontalPadding = (Width - 860) / 2;

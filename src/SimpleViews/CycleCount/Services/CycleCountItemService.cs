@@ -42,7 +42,7 @@ public class CycleCountItemService : ICycleCountItemService
                     LotNumber = item.LotNumber ?? "",
                     Serial = item.Serial ?? "",
                     ExpirationDate = item.ExpirationDate,
-                    Expected = (int)item.Expected,
+                    Expected = item.Expected,
                     IsUnexpected = false
                 };
                 FillFromItemMaster(row);

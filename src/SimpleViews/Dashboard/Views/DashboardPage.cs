@@ -353,9 +353,9 @@ public class DashboardPage : ContentPage
             if (page != null)
                 await Navigation.PushAsync(page);
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            _ = ex; // Suppress warning
+
             await DisplayAlert("Error", "Unable to open this page. Please try again.", ZenLocalization.ZenStrings.Ok);
         }
     }

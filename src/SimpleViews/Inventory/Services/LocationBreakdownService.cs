@@ -81,8 +81,8 @@ public class LocationBreakdownService : ILocationBreakdownService
             SerialNumber = item.SerialNo ?? "",
             LotNumber = item.LotNumber ?? "",
             ExpirationDate = item.ExpiryDate == DateTime.MinValue ? null : item.ExpiryDate,
-            InStock = (int)item.Expected,
-            Found = (int)item.Expected,
+            InStock = item.Expected,
+            Found = item.Expected,
             Damaged = 0,
             Notes = "",
             IsUnexpected = false

@@ -883,18 +883,18 @@ public class InventoryLocationBreakdownPage : ContentPage
             }
             else if (item.ExpirationDate.HasValue)
             {
-                // DateTime.MinValue is treated as "no expiry", the same as DateStringConverter's
+                // DateTime.MinValue is treated as "no expiry", the same as DateHasValueConverter's
                 // rule for the list cards, so no date is shown for it.
                 if(item.ExpirationDate.Value != DateTime.MinValue)
                 {
-                    var lotLabel = new Label
+                    var expiryLabel = new Label
                     {
                         Text = $"Exp: {item.ExpirationDate}",
                         FontSize = 12,
                         TextColor = Colors.Gray,
                         HorizontalTextAlignment = TextAlignment.Center
                     };
-                    popupLayout.Add(lotLabel);
+                    popupLayout.Add(expiryLabel);
                 }
             }
         }

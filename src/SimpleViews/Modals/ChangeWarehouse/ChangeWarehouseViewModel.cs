@@ -80,8 +80,7 @@ namespace Core.SimpleViews.Modals.ChangeWarehouse
                 await _service.ChangeWarehouseAsync(SelectedWarehouse.whid);
                 // The modal is closed before the current page reloads with the new warehouse data.
                 RaiseModalClose();
-                var refreshment = new SettingsToolBarMenu();
-                refreshment.RefreshCurrentPage();
+                new SettingsToolBarMenu().RefreshCurrentPage();
             }
             catch (Exception ex)
             {

@@ -25,7 +25,7 @@ namespace Core.SimpleViews.Picking.ViewModels
         public event Action RequestEntryFocus;
         public event Func<string, string[], Task<string>> RequestSelection;
         public event Action<PickItemModel> RequestScrollToItem;
-        public event Action<string, string, string> RequestShowNoMatchingItemAlert;
+        public event Action<string, string, string> RequestShowAlert;
         public event Action<PickItemModel> RequestOpenSerialPicker;
 
         public PickItemViewModel(IPickItemService service)
@@ -108,7 +108,7 @@ namespace Core.SimpleViews.Picking.ViewModels
             catch (Exception ex)
             {
                 ErrorMessage = ex.Message;
-                RequestShowNoMatchingItemAlert?.Invoke("Error", ex.Message, "OK");
+                RequestShowAlert?.Invoke("Error", ex.Message, "OK");
             }
             finally
             {
@@ -135,12 +135,12 @@ namespace Core.SimpleViews.Picking.ViewModels
                 Order.PickClaimerId = claimerId;
                 CanPick = claimerId != 0 && claimerId == userId;
                 if (claimerId != 0 && claimerId != userId)
-                    RequestShowNoMatchingItemAlert?.Invoke("", "This order is claimed by another user.", "OK");
+                    RequestShowAlert?.Invoke("", "This order is claimed by another user.", "OK");
             }
             catch (Exception ex)
             {
                 ErrorMessage = ex.Message;
-                RequestShowNoMatchingItemAlert?.Invoke("Error", ex.Message, "OK");
+                RequestShowAlert?.Invoke("Error", ex.Message, "OK");
             }
             finally
             {
@@ -164,7 +164,7 @@ namespace Core.SimpleViews.Picking.ViewModels
             var picked = Items.Where(i => i.SessionPickQuantity > 0).ToList();
             if (picked.Count == 0)
             {
-                RequestShowNoMatchingItemAlert?.Invoke("Nothing Picked", "Scan or enter a quantity for at least one line before confirming.", "OK");
+                RequestShowAlert?.Invoke("Nothing Picked", "Scan or enter a quantity for at least one line before confirming.", "OK");
                 return;
             }
 
@@ -172,7 +172,7 @@ namespace Core.SimpleViews.Picking.ViewModels
             if (serialMismatch != null)
             {
                 RequestScrollToItem?.Invoke(serialMismatch);
-                RequestShowNoMatchingItemAlert?.Invoke("Missing Serials",
+                RequestShowAlert?.Invoke("Missing Serials",
                     $"{serialMismatch.SKU} needs one serial for each picked unit.", "OK");
                 return;
             }
@@ -187,7 +187,7 @@ namespace Core.SimpleViews.Picking.ViewModels
             {
                 ErrorMessage = ex.Message;
                 IsBusy = false;
-                RequestShowNoMatchingItemAlert?.Invoke("Pick Failed", ex.Message, "OK");
+                RequestShowAlert?.Invoke("Pick Failed", ex.Message, "OK");
                 return;
             }
             IsBusy = false;
@@ -214,7 +214,7 @@ namespace Core.SimpleViews.Picking.ViewModels
             if (matches.Count == 0)
             {
                 var name = args.selectedItem is Core.Data.ItemMaster im ? im.imastersku : text;
-                RequestShowNoMatchingItemAlert?.Invoke("Not Found", $"{name} is not on this order.", "OK");
+                RequestShowAlert?.Invoke("Not Found", $"{name} is not on this order.", "OK");
                 RequestEntryFocus?.Invoke();
                 return;
             }
@@ -250,7 +250,7 @@ namespace Core.SimpleViews.Picking.ViewModels
             {
                 if (!item.CanAddEntry)
                 {
-                    RequestShowNoMatchingItemAlert?.Invoke("Complete", $"{item.SKU} has all its serials picked.", "OK");
+                    RequestShowAlert?.Invoke("Complete", $"{item.SKU} has all its serials picked.", "OK");
                     RequestEntryFocus?.Invoke();
                     return;
                 }
@@ -261,7 +261,7 @@ namespace Core.SimpleViews.Picking.ViewModels
 
             if (item.SessionPickQuantity >= item.MaxPickable)
             {
-                RequestShowNoMatchingItemAlert?.Invoke("Complete", $"{item.SKU} is already fully picked.", "OK");
+                RequestShowAlert?.Invoke("Complete", $"{item.SKU} is already fully picked.", "OK");
             }
             else
             {

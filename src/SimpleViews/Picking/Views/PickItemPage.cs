@@ -60,7 +60,7 @@ namespace Core.SimpleViews.Picking.Views
             _vm.RequestUnfocus += OnRequestUnfocus;
             _vm.RequestSelection += OnRequestSelection;
             _vm.RequestScrollToItem += OnRequestScrollToItem;
-            _vm.RequestShowNoMatchingItemAlert += OnRequestShowNoMatchingItemAlert;
+            _vm.RequestShowAlert += OnRequestShowAlert;
             _vm.RequestEntryFocus += OnRequestEntryFocus;
             _vm.RequestOpenSerialPicker += OnRequestOpenSerialPicker;
 
@@ -96,7 +96,7 @@ namespace Core.SimpleViews.Picking.Views
             _searchCombo.SetEntryFocus();
         }
 
-        private async void OnRequestShowNoMatchingItemAlert(string title, string message, string cancel)
+        private async void OnRequestShowAlert(string title, string message, string cancel)
         {
             await DisplayAlert(title, message, cancel);
         }
@@ -117,7 +117,7 @@ namespace Core.SimpleViews.Picking.Views
             _vm.RequestUnfocus -= OnRequestUnfocus;
             _vm.RequestSelection -= OnRequestSelection;
             _vm.RequestScrollToItem -= OnRequestScrollToItem;
-            _vm.RequestShowNoMatchingItemAlert -= OnRequestShowNoMatchingItemAlert;
+            _vm.RequestShowAlert -= OnRequestShowAlert;
             _vm.RequestEntryFocus -= OnRequestEntryFocus;
             _vm.RequestOpenSerialPicker -= OnRequestOpenSerialPicker;
         }

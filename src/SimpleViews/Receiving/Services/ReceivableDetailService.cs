@@ -115,11 +115,11 @@ public class ReceivableDetailService : IReceivableDetailService
         // order.
         var offlineMap = offlineItems.ToDictionary(x => x.OfflineTransferOrderItemId);
 
-        var items3 = offlineItems.Select(i => 
+        var restItems = offlineItems.Select(i => 
                 TransferOrderReceiveDataAccess.ConvertOfflineTransferOrderItemReceiveToRest(i))
             .ToList();
         
-        var restMap = items3.ToDictionary(x => x.OfflineTransferOrderItemId);
+        var restMap = restItems.ToDictionary(x => x.OfflineTransferOrderItemId);
         
         var payloadItems = new List<TransferOrderItemReceiveExtra>();
 

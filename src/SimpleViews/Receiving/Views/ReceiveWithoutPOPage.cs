@@ -633,7 +633,7 @@ public class ReceiveWithoutPOPage : ContentPage
 
         // The stepper does not allow quantities below 1. A line is removed only through the Remove
         // chip.
-        var qtyTapHandler = new EntryStepper
+        var qtyStepper = new EntryStepper
         {
             Minimum = 1,
             Step = 1,
@@ -645,7 +645,7 @@ public class ReceiveWithoutPOPage : ContentPage
             CornerRadius = 8,
             VerticalOptions = LayoutOptions.Center
         };
-        qtyTapHandler.SetBinding(EntryStepper.ValueProperty, "Quantity");
+        qtyStepper.SetBinding(EntryStepper.ValueProperty, "Quantity");
 
         var qtyRow = new Grid
         {
@@ -658,7 +658,7 @@ public class ReceiveWithoutPOPage : ContentPage
             ColumnSpacing = 8
         };
         qtyRow.Add(qtyHeaderLabel, 0, 0);
-        qtyRow.Add(qtyTapHandler, 2, 0);
+        qtyRow.Add(qtyStepper, 2, 0);
         detailSection.Add(qtyRow);
 
         // Lot number — only visible when item is lot-tracked
@@ -1022,10 +1022,10 @@ public class ReceiveWithoutPOPage : ContentPage
             emptyLabel.IsVisible = item.SelectedSerials.Count == 0;
             foreach (var serial in item.SelectedSerials)
             {
-                var captured = serial;
-                chipsLayout.Add(BuildSerialChip(captured, () =>
+                chipsLayout.Add(BuildSerialChip(serial, () =>
                 {
-                    item.RemoveSerial(captured);
+                    item.RemoveSerial(serial);
+
                     RebuildChips();
                 }));
             }

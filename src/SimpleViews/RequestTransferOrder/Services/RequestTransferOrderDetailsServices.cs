@@ -114,10 +114,6 @@ public class RequestTransferOrderDetailsServices : IRequestTransferOrderDetialsS
         int originId,
         int destinationId)
     {
-        // The warehouse record fetched here is not used; all stock figures come from the par-level
-        // item itself.
-        warehouseDataMap.TryGetValue(item.imasterid, out var whData);
-        
         return new RequestTransferOrderDetailsRowVm
         {
             ItemId = item.imasterid,

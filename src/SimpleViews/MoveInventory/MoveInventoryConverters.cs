@@ -2,10 +2,9 @@ using Core.Classes;
 using Core.Data;
 namespace Core.SimpleViews.MoveInventory;
 /// <summary>
-/// Despite the name, this returns true for any non-null value and false for null; it does not
-/// invert. One-way only: ConvertBack throws.
+/// Returns true for any non-null value and false for null. One-way only: ConvertBack throws.
 /// </summary>
-internal class NullToBoolInverter : IValueConverter
+internal class NotNullToBoolConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => value != null;
     public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => throw new NotSupportedException();
