@@ -151,10 +151,10 @@ namespace Core
             else
             {
                 BaseDataAccess.ResetAllConnections();
-                var b = UserDataAccess.GetUser(userSession.UserId);
+                var storedUser = UserDataAccess.GetUser(userSession.UserId);
                 // A stored user with a positive clientid is not resumed. The session is dropped
                 // and login is shown instead.
-                if (b?.clientid > 0)
+                if (storedUser?.clientid > 0)
                 {
                     userSession = null;
                     MainPage = new NavigationPage(loginPage)
@@ -165,7 +165,7 @@ namespace Core
                 }
                 else
                 {
-                    LoggedInUser = b;
+                    LoggedInUser = storedUser;
 
                     // The sync is not awaited, so the dashboard appears at once while data
                     // refreshes in the background.
@@ -495,7 +495,7 @@ namespace Core
                     exception = null;
 
                     if (Core.App.status != null && Core.App.status.Domain != null)
-                    {// if we're connected, onion client will always be null, so for now just attempt to set it up anytime we're connected
+                    {// if we're connected, Auth0 client will always be null, so for now just attempt to set it up anytime we're connected
                         Core.App._auth0Client = new Auth0Client(new Auth0ClientOptions
                         {
                             Domain = Core.App.status.Domain,
@@ -579,7 +579,7 @@ namespace Core
             }
             else if (e.NetworkAccess != NetworkAccess.Internet && LoggedInUser != null)
             {
-                // we're offline with a session, just force the sso display to false and let the sso button fall back to the normal ocho.
+                // we're offline with a session, just force the sso display to false and let the sso button fall back to the normal login.
                 CanUseSSO = false;
                 // Offline with a user: SSO is hidden so the login falls back to the normal method.
                 GenericPageRefresh.RefreshPage(false);
@@ -588,12 +588,12 @@ namespace Core
             {
                 // we're online and let's reset the login page to see if sso is possibly enabled.
                 if (subdomainSSOEnabled)
-                {// if we were sso only and we end up online, need to set up the onion client again.
+                {// if we were sso only and we end up online, need to set up the Auth0 client again.
                     try
                     {// if connected, let's see if the subdomain has sso only
                         Core.App.status = await RestManager.GetSSOStatusForSubdomain();
                         if (Core.App.status != null && Core.App.status.Domain != null)
-                        {// if we're connected, onion client will always be null, so for now just attempt to set it up anytime we're connected
+                        {// if we're connected, Auth0 client will always be null, so for now just attempt to set it up anytime we're connected
                             // This client is built with only Domain and ClientId, unlike the other
                             // two places, which also set the redirect URIs and scope.
                             Core.App._auth0Client = new Auth0Client(new Auth0ClientOptions

@@ -64,7 +64,7 @@ internal class CountModal : ContentPage, INotifyPropertyChanged
     private string mNotes;
     private string mOk;
     private string mFailedToScan;
-    private string lotNoStr;
+    private string lotOrSerialStr;
     private string mEnterCount;
 
     private bool unexpectedFromSearch;
@@ -145,16 +145,16 @@ internal class CountModal : ContentPage, INotifyPropertyChanged
 
     public string LotOrSerialStr
     {
-        get => lotNoStr;
+        get => lotOrSerialStr;
 
         set
         {
-            lotNoStr = value;
+            lotOrSerialStr = value;
             // A value that is only the field name plus ": " means no lot or serial has been
             // entered, so the entry is opened. Any other value locks the entry and shows the
             // remove icon until it is cleared.
-            if (lotNoStr.Equals($"{Lexicon.GetField("ITEMMASTER", "IMFLOTNO", true)}: ") ||
-                lotNoStr.Equals($"{Lexicon.GetField("ITEMMASTER", "IMFSERIALNO", true)}: "))
+            if (lotOrSerialStr.Equals($"{Lexicon.GetField("ITEMMASTER", "IMFLOTNO", true)}: ") ||
+                lotOrSerialStr.Equals($"{Lexicon.GetField("ITEMMASTER", "IMFSERIALNO", true)}: "))
             {
                 lotOrSerialEntry.IsEnabled = true;
                 removeLotOrSerial.IsVisible = false;
@@ -1206,9 +1206,9 @@ internal class CountModal : ContentPage, INotifyPropertyChanged
         if (itemMaster != null)
         {
             //Add the pictures from the website into the view
-            string itemSKUbarcode = Core.Data.ItemMasterDataAccess.GetItemImageById(itemMaster.imasterid);
+            string imageFileName = Core.Data.ItemMasterDataAccess.GetItemImageById(itemMaster.imasterid);
             string imgPath = App.Settings.webserviceurl + "/customer/" + App.Settings.lastcompanyid.ToString() +
-                             "/images/items/" + itemSKUbarcode;
+                             "/images/items/" + imageFileName;
 
             //Add the source to the item image
             ItemImage.Source = imgPath; // Item Image

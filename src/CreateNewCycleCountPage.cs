@@ -256,11 +256,10 @@ public class CreateNewCycleCountPage : ContentPage
 			{
 				if (locationSearchSelected)
 				{
-					var locationList = locations;
 					// Matches case-insensitively on either the name or the description, for
 					// example "a1" matches a location named "A1-02". The search always starts from
 					// the full location list.
-					List<InvLocation> filteredInvList = locationList.FindAll(loc => loc.ilname.ToLower().Contains(textToLower) || loc.ildescription.ToLower().Contains(textToLower));
+					List<InvLocation> filteredInvList = locations.FindAll(loc => loc.ilname.ToLower().Contains(textToLower) || loc.ildescription.ToLower().Contains(textToLower));
 					await Dispatcher.DispatchAsync(() =>
 					{
 						locationListView.ItemsSource = filteredInvList;
@@ -513,7 +512,7 @@ public class CreateNewCycleCountPage : ContentPage
 						CompletedLocationCount = 0,
 						MadeOffline = true,
 					};
-					List<CycleCountLocation> lst = new List<CycleCountLocation> { };
+					List<CycleCountLocation> countLocations = new List<CycleCountLocation> { };
 					// The tree list for the chosen ids may include locations beyond those ids. Any
 					// that are already in a cycle count are removed from the result.
 					List<InvLocation> treeInvLoc = LocationDataAccess.GetTreeListForIdList(locationIds);
@@ -527,7 +526,7 @@ public class CreateNewCycleCountPage : ContentPage
 						// Takes the stored stock rows for this location. Each row becomes an item
 						// with its expected quantity, and found, damaged and anomaly all start at
 						// 0.
-						List<InventoryStockAdjustItem> items = InventoryDataAccess.GetSplitLocationInvItems().FindAll(items => Convert.ToInt32(items.LocationId) == location.ilid);
+						List<InventoryStockAdjustItem> items = InventoryDataAccess.GetSplitLocationInvItems().FindAll(row => Convert.ToInt32(row.LocationId) == location.ilid);
 						List<Core.Rest.ItemMaster> invItems = new List<Core.Rest.ItemMaster> { };
 						foreach (InventoryStockAdjustItem itm in items)
 						{
@@ -569,15 +568,15 @@ public class CreateNewCycleCountPage : ContentPage
 									Name = location.ilname
 								}
 							};
-							lst.Add(loc);
+							countLocations.Add(loc);
 						}
 					}
 					// If none of the chosen locations holds stock, nothing is saved, and the user
 					// is told why and can pick again.
-					if (lst.Count > 0)
+					if (countLocations.Count > 0)
 					{
-						cycleCount.CycleCountLocations = lst;
-						cycleCount.LocationCount = lst.Count;
+						cycleCount.CycleCountLocations = countLocations;
+						cycleCount.LocationCount = countLocations.Count;
 						OfflineManager.SaveCycleCountOffline(cycleCount);
 						MainThread.BeginInvokeOnMainThread(async () =>
 						{

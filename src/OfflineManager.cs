@@ -241,7 +241,7 @@ namespace Core
                         continue;
                     }
 
-                    // DEX-809: Getting an array array of serials, but need a flat array
+                    // Getting an array array of serials, but need a flat array
                     var coOfflineSerials = coSerials.SelectMany((x) =>
                     {
                         return (x.Value);
@@ -295,7 +295,7 @@ namespace Core
                         continue;
                     }
 
-                    // DEX-809: Getting an array array of serials, but need a flat array
+                    // Getting an array array of serials, but need a flat array
                     var toOfflineSerials = toSerials.SelectMany((x) =>
                     {
                         return (x.Value);
@@ -853,7 +853,7 @@ namespace Core
             }
             catch(Exception ex)
             {
-                //Will be using slqlite connector so not much can go wrong with this code, won't implement exception handling
+                //Will be using SQLite connector so not much can go wrong with this code, won't implement exception handling
             }
         }
 

@@ -156,7 +156,7 @@ namespace Core
         {
             // Holds the most recent failure; each catch overwrites it before reporting.
             Exception ex;
-            var Errors = false;
+            var hasErrors = false;
 
             if (App.LoggedInUser != null && !fromReconnect)
             {
@@ -203,7 +203,7 @@ namespace Core
                     if (!string.IsNullOrEmpty(dbs.ReferenceData.Database))
                     {
                         Messager.SendMessage(SyncMessager.DownloadDatabasesFailure);
-                        Errors = true;
+                        hasErrors = true;
                     }
 
                     await App.ReportException(ex, "Reference Install Error");
@@ -228,7 +228,7 @@ namespace Core
             }
 
             // The order is reference, inventory, core; each step fails independently and sets
-            // Errors without stopping the later ones.
+            // hasErrors without stopping the later ones.
             if (Helpers.StringHelper.StringContainsText(dbs?.InvData?.Database))
             {
                 try
@@ -246,7 +246,7 @@ namespace Core
 					if (!string.IsNullOrEmpty(dbs.InvData.Database))
 					{
 						Messager.SendMessage(SyncMessager.DownloadInventoryFailure);
-						Errors = true;
+						hasErrors = true;
 					}
 
 					await App.ReportException(ex, "Inventory Install Error");
@@ -274,7 +274,7 @@ namespace Core
                     if (!string.IsNullOrEmpty(dbs.CoreData.Database))
                     {
                         Messager.SendMessage(SyncMessager.DownloadCoreFailure);
-                        Errors = true;
+                        hasErrors = true;
                     }
 
                     await App.ReportException(ex, "Core Install Error");
@@ -291,7 +291,7 @@ namespace Core
 
             // This sends an overall result after the per-database messages; a reference failure
             // sends DownloadDatabasesFailure twice.
-            if (Errors)
+            if (hasErrors)
             {
                 Messager.SendMessage(SyncMessager.DownloadDatabasesFailure);
             }
@@ -435,8 +435,7 @@ namespace Core
         private static string GetCheckSum(byte[] input) 
         { 
             System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create(); 
-            byte[] inputBytes = input;
-            byte[] hash = md5.ComputeHash(inputBytes); 
+            byte[] hash = md5.ComputeHash(input); 
             System.Text.StringBuilder sb = new System.Text.StringBuilder(); 
             
             for (int i = 0; i < hash.Length;  i++) { 
@@ -487,7 +486,7 @@ namespace Core
 		public static async Task<bool> CheckValidWarehouse()
 		{
             bool invalidSession = false;
-            List<int> raccessWh = new List<int>();
+            List<int> allowedWarehouseIds = new List<int>();
 			// Redownload any warehouse restrictions in case they've been updated.
 			if (App.LoggedInUser == null)
 			{
@@ -495,10 +494,10 @@ namespace Core
 			}
             else
             {
-				raccessWh = Data.UserDataAccess.GetUserRestrictWarehouseIds(App.LoggedInUser.userid);
+				allowedWarehouseIds = Data.UserDataAccess.GetUserRestrictWarehouseIds(App.LoggedInUser.userid);
 				// Only users flagged restrictwarehouses can be invalidated; unrestricted users
 				// pass even with an empty list.
-				invalidSession = App.LoggedInUser.restrictwarehouses == true && raccessWh.Count == 0;
+				invalidSession = App.LoggedInUser.restrictwarehouses == true && allowedWarehouseIds.Count == 0;
 			}
 
             if (invalidSession)
@@ -547,11 +546,11 @@ namespace Core
 				return true;
 			}
 			
-			// Reaching here means the user is non-null, and for restricted users raccessWh is
+			// Reaching here means the user is non-null, and for restricted users allowedWarehouseIds is
 			// non-empty, so FirstOrDefault returns a real id.
-			if(App.LoggedInUser.restrictwarehouses && !raccessWh.Contains(App.LoggedInUser.whid))
+			if(App.LoggedInUser.restrictwarehouses && !allowedWarehouseIds.Contains(App.LoggedInUser.whid))
 			{
-				var firstAcessWarehouseId = raccessWh.FirstOrDefault();
+				var firstAcessWarehouseId = allowedWarehouseIds.FirstOrDefault();
 
 				try
 				{

@@ -187,7 +187,8 @@ public class TransferOrderRequestPage : ContentPage, INotifyPropertyChanged
         content.Add(refreshView, 0, 0);
         content.Add(requestTransfer, 0, 1);
         // The indicator spans both rows so it sits over the list and the button.
-        content.AddWithSpan((IView)activityIndicator, 0, 0, 2, 1);
+        content.AddWithSpan(activityIndicator, 0, 0, 2, 1);
+
 
         Content = content;
 
@@ -797,7 +798,7 @@ public class TransferOrderRequestPage : ContentPage, INotifyPropertyChanged
         };
         deleteAction.SetAppThemeColor(Border.StrokeProperty, ZenColor.PageBackground, ZenColor.PageBackgroundDark);
 
-        SwipeItemView viewItem = new SwipeItemView
+        SwipeItemView editItem = new SwipeItemView
         {
             Content = editAction
         };
@@ -808,17 +809,17 @@ public class TransferOrderRequestPage : ContentPage, INotifyPropertyChanged
         };
 
         // Edit reuses the popup handler, which then finds the record from the bound parameter.
-        viewItem.Invoked += RequestTransfer_Clicked;
+        editItem.Invoked += RequestTransfer_Clicked;
         deleteItem.Invoked += Delete_Invoked;
 
-        viewItem.SetBinding(SwipeItemView.CommandParameterProperty, bindingPath);
+        editItem.SetBinding(SwipeItemView.CommandParameterProperty, bindingPath);
         deleteItem.SetBinding(SwipeItemView.CommandParameterProperty, bindingPath);
         // Create a SwipeItems object
-        SwipeItems workOrdersButtons = new SwipeItems();
+        SwipeItems swipeItems = new SwipeItems();
         // Cancel is added before Edit, so it appears first among the left items.
-        workOrdersButtons.Add(deleteItem);
-        workOrdersButtons.Add(viewItem);
-        return workOrdersButtons;
+        swipeItems.Add(deleteItem);
+        swipeItems.Add(editItem);
+        return swipeItems;
     }
 
     /// <summary>
@@ -941,7 +942,7 @@ public class TransferOrderRequestPage : ContentPage, INotifyPropertyChanged
                 swipeItem.SwipeBehaviorOnInvoked = SwipeBehaviorOnInvoked.Close;
                 swInner.LeftItems = swipeItem;
 
-                Grid grid2 = new Grid
+                Grid rowGrid = new Grid
                 {
                     RowDefinitions = new RowDefinitionCollection
                     {
@@ -1044,17 +1045,17 @@ public class TransferOrderRequestPage : ContentPage, INotifyPropertyChanged
 
                 rightArrowLabel.SetAppThemeColor(Label.BackgroundColorProperty, ZenColor.PageBackground, ZenColor.PageBackgroundDark);
 
-                grid2.Add(transferOrderNoLabel, 0, 0);
-                grid2.Add(transferOrderIdLabel, 1, 0);
+                rowGrid.Add(transferOrderNoLabel, 0, 0);
+                rowGrid.Add(transferOrderIdLabel, 1, 0);
 
-                grid2.Add(requiredByLeftLabel, 0, 1);
-                grid2.Add(requiredByLabel, 1, 1);
+                rowGrid.Add(requiredByLeftLabel, 0, 1);
+                rowGrid.Add(requiredByLabel, 1, 1);
 
-                grid2.Add(originLabel, 0, 2);
-                grid2.Add(originWarehouseNameLabel, 1, 2);
+                rowGrid.Add(originLabel, 0, 2);
+                rowGrid.Add(originWarehouseNameLabel, 1, 2);
 
-                grid2.AddWithSpan(rightArrowLabel, 0, 2, 3, 1);
-                grid2.SetAppThemeColor(Grid.BackgroundColorProperty, ZenColor.PageBackground, ZenColor.PageBackgroundDark);
+                rowGrid.AddWithSpan(rightArrowLabel, 0, 2, 3, 1);
+                rowGrid.SetAppThemeColor(Grid.BackgroundColorProperty, ZenColor.PageBackground, ZenColor.PageBackgroundDark);
 
                 Border holder = new Border
                 {
@@ -1064,7 +1065,7 @@ public class TransferOrderRequestPage : ContentPage, INotifyPropertyChanged
                     VerticalOptions = LayoutOptions.Fill,
                     Stroke = ZenColor.CancelButtonBackground,
                     BackgroundColor = ZenColor.SaveButtonBackground,
-                    Content = grid2
+                    Content = rowGrid
                 };
                 holder.SetAppThemeColor(Border.StrokeProperty, ZenColor.GridCellBackground, ZenColor.GridCellBackgroundDark);
                 holder.SetAppThemeColor(Border.BackgroundColorProperty, ZenColor.PageBackground, ZenColor.PageBackgroundDark);

@@ -133,9 +133,9 @@ namespace Core
             return roleExists;
         }
 
-        public static bool CheckTransferRole(List<Roles> rolecodes)
+        public static bool CheckTransferRole(List<Roles> userRoles)
         {
-            var roleExists = rolecodes.Exists(r => r.rolecode == AdminRoleCode || r.rolecode == OperationGroupRoleCode || r.rolecode == TransferRoleCode);
+            var roleExists = userRoles.Exists(r => r.rolecode == AdminRoleCode || r.rolecode == OperationGroupRoleCode || r.rolecode == TransferRoleCode);
             return roleExists;
         }
 

@@ -75,31 +75,31 @@ public class ReceiveWOPOGeneralPage : ContentPage
 
         // currentIndex is set by hand after each ScrollTo so the Previous and Next buttons count
         // from the step now shown.
-        WeakReferenceMessenger.Default.Register<MessageHelper<SimpleMessage>>(this, simpleMessageHandler = (r1, m1) =>
+        WeakReferenceMessenger.Default.Register<MessageHelper<SimpleMessage>>(this, simpleMessageHandler = (recipient, message) =>
         {
-            if (m1.Value.Message == "ReceiveWOPOMissingSupplier")
+            if (message.Value.Message == "ReceiveWOPOMissingSupplier")
             {
                 carouselView.ScrollTo(0, position: ScrollToPosition.MakeVisible);
                 currentIndex = 0;
             }
-            if (m1.Value.Message == "updateTitle")
+            if (message.Value.Message == "updateTitle")
             {
                 // Assumes a supplier has already been picked; it throws if this message arrives
                 // while Supplier is still null.
                 Title = String.Format(ZenLocalization.ZenStrings.ReceivingFrom, pageModel.Supplier.suppliername);
             }
-            if (m1.Value.Message == "stayOnPage")
+            if (message.Value.Message == "stayOnPage")
             {
                 carouselView.ScrollTo(1, position: ScrollToPosition.MakeVisible);
                 currentIndex = 1;
             }
         });
 
-        WeakReferenceMessenger.Default.Register<MessageHelper<ComplexMessage<InvLocation>>>(this, locationMessageHandler = (r2, m2) =>
+        WeakReferenceMessenger.Default.Register<MessageHelper<ComplexMessage<InvLocation>>>(this, locationMessageHandler = (recipient, message) =>
         {
-            if (m2.Value.Message == "ReceiveWOPOUpdateGeneralLocation")
+            if (message.Value.Message == "ReceiveWOPOUpdateGeneralLocation")
             {
-                pageModel.Location = m2.Value.Data;
+                pageModel.Location = message.Value.Data;
             }
         });
 

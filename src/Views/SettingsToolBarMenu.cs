@@ -132,16 +132,16 @@ public class SettingsToolBarMenu
     }
     ToolbarItem SyncItem(ContentPage page = null)
     {
-        ToolbarItem queueItem = new ToolbarItem
+        ToolbarItem syncItem = new ToolbarItem
         {
             AutomationId = ToolbarIds.QuickSyncToolbar,
             Text = ZenLocalization.ZenStrings.QuickSync,
             Order = ToolbarItemOrder.Secondary
         };
-        queueItem.Clicked += (sender, e) => { 
+        syncItem.Clicked += (sender, e) => { 
             SyncSetting_Clicked(sender, e, page); 
         };
-        return queueItem;
+        return syncItem;
     }
     void OneToOne_Clicked(object sender, EventArgs e, ContentPage page = null)
     {
@@ -157,13 +157,13 @@ public class SettingsToolBarMenu
         // setting have to stay in step.
         if (item.Text == this.mDisableOneToOne)
         {
-            App.Settings.enableonetoonescanning = Convert.ToByte(0);
+            App.Settings.enableonetoonescanning = 0;
             Core.Data.DeviceSettingsDataAccess.UpdateSettings(App.Settings);
             item.Text = this.mEnableOneToOne;
         }
         else
         {
-            App.Settings.enableonetoonescanning = Convert.ToByte(1);
+            App.Settings.enableonetoonescanning = 1;
             Core.Data.DeviceSettingsDataAccess.UpdateSettings(App.Settings);
             item.Text = this.mDisableOneToOne;
             // Handle cross-platform related Device focus change
@@ -224,13 +224,13 @@ public class SettingsToolBarMenu
         var item = (ToolbarItem)sender;
         if (item.Text == this.mDisableBarcodeScanner)
         {
-            App.Settings.enablebarcodeapplication = Convert.ToByte(0);
+            App.Settings.enablebarcodeapplication = 0;
             Core.Data.DeviceSettingsDataAccess.UpdateSettings(App.Settings);
             item.Text = this.mEnableBarcodeScanner;
         }
         else
         {
-            App.Settings.enablebarcodeapplication = Convert.ToByte(1);
+            App.Settings.enablebarcodeapplication = 1;
             Core.Data.DeviceSettingsDataAccess.UpdateSettings(App.Settings);
             item.Text = this.mDisableBarcodeScanner;
         }

@@ -349,10 +349,10 @@ public partial class TransferOrderRequestDetailPage : ContentPage, INotifyProper
         await MainThread.InvokeOnMainThreadAsync(() => { activityIndicator.IsRunning = true; });
         pageButtonTapped = true;
 
-        var isTransferred = toRequest != null || toReceive != null;
+        var isEdit = toRequest != null || toReceive != null;
         var itemsToSend = new List<TransferOrderRequestItem>();
         
-        if (!isTransferred)
+        if (!isEdit)
         {
             await MainThread.InvokeOnMainThreadAsync(() =>
             {
@@ -361,14 +361,14 @@ public partial class TransferOrderRequestDetailPage : ContentPage, INotifyProper
                 toRequestItems.RemoveAll(i => i.requestCount == 0);
             });
 
-            var wo = WarehouseDataAccess.GetWarehouse(warehouseId);
-            var dwo = WarehouseDataAccess.GetWarehouse(App.LoggedInUser.whid);
+            var originWarehouse = WarehouseDataAccess.GetWarehouse(warehouseId);
+            var destinationWarehouse = WarehouseDataAccess.GetWarehouse(App.LoggedInUser.whid);
             var toReq = new TransferOrderRequest()
             {
-                originWarehouseId = wo.whid,
-                originWarehouseName = wo.whname,
-                destinationWarehouseId = dwo.whid,
-                destinationWarehouseName = dwo.whname,
+                originWarehouseId = originWarehouse.whid,
+                originWarehouseName = originWarehouse.whname,
+                destinationWarehouseId = destinationWarehouse.whid,
+                destinationWarehouseName = destinationWarehouse.whname,
                 requiredBy = requiredBy,
                 offlineItems = toRequestItems.ToList(),
                 notes = notes.Text.StringContainsText() ? notes.Text : string.Empty
@@ -666,13 +666,13 @@ public partial class TransferOrderRequestDetailPage : ContentPage, INotifyProper
         {
             if (!comboBox.ListItems.Contains(item))
             {
-                int listItem = comboBox.ListItems.IndexOf(comboBox.ListItems.Find(x =>
+                int insertIndex = comboBox.ListItems.IndexOf(comboBox.ListItems.Find(x =>
                     string.Compare(x.RowText, item.RowText, StringComparison.Ordinal) > 0));
                 comboBox.ListItems.Add(item);
                 int newCbItemsIndex = comboBox.ListItems.IndexOf(item);
-                if (listItem >= 0)
+                if (insertIndex >= 0)
                 {
-                    comboBox.ListItems.Move(newCbItemsIndex, listItem);
+                    comboBox.ListItems.Move(newCbItemsIndex, insertIndex);
                 }
             }
         }

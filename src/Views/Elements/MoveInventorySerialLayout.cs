@@ -61,7 +61,7 @@ namespace Core.Views.Elements
             {
                 // Matching is exact against serialno, so a stored value with different case or
                 // spacing is reported as not found.
-                var foundItem = AvailableSerials.FirstOrDefault(Serial => Serial.serialno == serialNo);
+                var foundItem = AvailableSerials.FirstOrDefault(s => s.serialno == serialNo);
                 if (foundItem == null)
                 {
                    ResultLabel.Text = mSerialNotFound;
