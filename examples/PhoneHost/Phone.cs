@@ -279,8 +279,7 @@ namespace PhoneHost
 
         async Task<string> Back()
         {
-            var page = CurrentPage;
-            if (page.SendBackButtonPressed())
+            if (CurrentPage.SendBackButtonPressed())
                 return "";
             if (Window.Page.Navigation.ModalStack.Count > 0)
                 await Window.Page.Navigation.PopModalAsync();
@@ -496,7 +495,7 @@ namespace PhoneHost
             return candidates.FirstOrDefault(c => c is Element e && string.Equals(e.AutomationId, target, StringComparison.OrdinalIgnoreCase))
                 ?? candidates.FirstOrDefault(c => string.Equals(TextOf(c), target, StringComparison.OrdinalIgnoreCase))
                 ?? candidates.FirstOrDefault(c => TextOf(c)?.Contains(target, StringComparison.OrdinalIgnoreCase) == true && c is not Label)
-                ?? (object)rowMatch
+                ?? rowMatch
                 ?? candidates.FirstOrDefault(c => TextOf(c)?.Contains(target, StringComparison.OrdinalIgnoreCase) == true);
         }
 

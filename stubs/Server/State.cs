@@ -120,11 +120,7 @@ namespace Server
 
         [JsonIgnore] public readonly object Lock = new();
 
-        public static State Load(string path)
-        {
-            var state = JsonConvert.DeserializeObject<State>(File.ReadAllText(path));
-            return state;
-        }
+        public static State Load(string path) => JsonConvert.DeserializeObject<State>(File.ReadAllText(path));
 
         public int NewId() => ++nextId;
 

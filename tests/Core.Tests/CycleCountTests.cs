@@ -122,9 +122,9 @@ public class CycleCountTests : IDisposable
     async Task<string> CompleteAsync(string email = null)
     {
         await app.Do("tap Complete Count");
-        var screen = await app.Do("answer Complete");
+        await app.Do("answer Complete");
         if (email != null)
-            screen = await app.Do($"answer {email}");
+            await app.Do($"answer {email}");
         return await app.WaitFor(() => app.Phone.CurrentPage is not CycleCountItemPage);
     }
 

@@ -54,15 +54,6 @@ public class DashboardTests
         }
     }
 
-    /// <summary>Taps the numbered element that the pattern follows on the screen (a tile or a list row).</summary>
-    async Task Tap(string pattern)
-    {
-        var screen = await app.Do("show");
-        var match = System.Text.RegularExpressions.Regex.Match(screen, @"\[(\d+)\] " + pattern);
-        Assert.True(match.Success, screen);
-        await app.Do("tap " + match.Groups[1].Value);
-    }
-
     async Task QuickSync()
     {
         await app.WaitFor(() => !SyncManager.IsSyncing);

@@ -62,8 +62,8 @@ public class InventoryTests
         Assert.Equal(first, List.Items.Select(i => i.Sku));
         Assert.False(List.HasMore);
 
-        var screen = await app.Do("tap Show Zero Stock");
-        screen = await app.WaitFor(() => !List.IsBusy && List.Items.Any(i => i.Sku == "WIRE-2"));
+        await app.Do("tap Show Zero Stock");
+        var screen = await app.WaitFor(() => !List.IsBusy && List.Items.Any(i => i.Sku == "WIRE-2"));
         Assert.Contains("WIRE-2 Wire 2 m 0", screen);
         Assert.Contains("Hide Zero Stock", screen);
     }

@@ -351,7 +351,7 @@ public class PickingTests
             await OpenOrders();
             await OpenOrder("TO-7001");
             ClaimTo(7001, CounterId);
-            var screen = await app.Do("tap Claim");
+            await app.Do("tap Claim");
             await app.WaitFor(() => !Pick.IsBusy);
 
             Assert.Contains("claimed by another user", await app.Do("show"));

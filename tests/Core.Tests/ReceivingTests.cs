@@ -101,9 +101,9 @@ public class ReceivingTests
         var scannerBefore = StockAt(Scanner, 13);
         var (boltLineBefore, scannerLineBefore) = (PoLine(BoltPoLine).Received, PoLine(ScannerPoLine).Received);
         await OpenReceiving("admin", "admin123");
-        var screen = await OpenOrder("PO-1001");
+        await OpenOrder("PO-1001");
 
-        screen = await app.Do("tap Bolt 10 mm");
+        var screen = await app.Do("tap Bolt 10 mm");
         screen = await ChooseLocation(screen, "A-01", "C-01");
         Assert.Contains("(📍 C-01)", screen);
         await app.Do($"type {Num(screen, @"0: ""0""")} 4");
@@ -242,8 +242,8 @@ public class ReceivingTests
     public async Task ASerialThatTheChecksRefuseIsNotAdded(string serial, string refusal)
     {
         await OpenReceiving("admin", "admin123");
-        var screen = await OpenOrder("PO-1001");
-        screen = await app.Do("tap Handheld scanner");
+        await OpenOrder("PO-1001");
+        var screen = await app.Do("tap Handheld scanner");
         var serialEntry = Num(screen, @"Serial #1\.\.\.");
         if (serial == "SN-TWICE")
             await app.Do($"type {serialEntry} {serial}");
@@ -265,14 +265,14 @@ public class ReceivingTests
     {
         var receivedBefore = To7002Line().Received;
         await OpenReceiving("store", "store123");
-        var screen = await OpenOrder("7002");
+        await OpenOrder("7002");
         var offlineId = Detail.Order.OfflineTransferOrderId;
         var line = () => TransferOrderReceiveDataAccess.GetOfflineTransferOrderItemReceives(App.Settings.lastcompanyid, offlineId).Single();
         var localBefore = line().ReceivedQuantity;
         await app.Do("offline");
         try
         {
-            screen = await app.Do("tap Nut 10 mm");
+            var screen = await app.Do("tap Nut 10 mm");
             await app.Do($"type {Num(screen, @"0: ""0""")} 1");
             await app.Do("tap Receive");
             await app.WaitFor(() => app.Phone.CurrentPage is ReceivePage);

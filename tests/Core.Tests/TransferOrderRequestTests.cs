@@ -371,8 +371,8 @@ public class TransferOrderRequestTests
                 Order(id).Shipped = 1;                       // the warehouse ships it meanwhile
 
             await SwipeAsync(id, "Delete");
-            var screen = await app.Do("answer Yes");
-            screen = await app.WaitFor(() => !List.IsBusy);
+            await app.Do("answer Yes");
+            var screen = await app.WaitFor(() => !List.IsBusy);
 
             Assert.Contains($"TRANSFER_ORDER_SHIPPED: Transfer order {id} has been shipped and can't be cancelled", screen);
             Assert.False(Order(id).Cancelled);
