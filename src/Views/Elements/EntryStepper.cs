@@ -30,7 +30,7 @@ namespace Core.Views.Elements {
 
         public static readonly BindableProperty PlaceholderProperty =
             BindableProperty.Create(nameof(Placeholder), typeof(string), typeof(EntryStepper), "0",
-                BindingMode.OneWay);
+                BindingMode.OneWay, propertyChanged: OnPlaceholderChanged);
 
         // "G" = shortest round-trippable double representation; good default for Value.
         public static readonly BindableProperty FormatProperty =
@@ -127,11 +127,8 @@ namespace Core.Views.Elements {
         private CancellationTokenSource? _repeatCts;
         Grid container;
 
-        /// <summary>
-        /// The placeholder handler below is not attached to any bindable property, so later
-        /// changes to Placeholder do not reach the entry.
-        /// </summary>
-        private static void OnButtonWidthChanged(BindableObject b, object o, object n) {
+        private static void OnButtonWidthChanged(
+BindableObject b, object o, object n) {
             var s = (EntryStepper)b;
             var w = (double)n;
             s._minusBtn.WidthRequest = w;
