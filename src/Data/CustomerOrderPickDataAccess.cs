@@ -1028,10 +1028,7 @@ public class CustomerOrderPickDataAccess : BaseDataAccess
         }
 
         offlineitem.CustomerOrderItemId = item.CustomerOrderItemId;
-        // The stored CustomerOrderId comes from the nested CustomerOrder's CompanyId property, and
-        // ConvertOfflineItemToCustomerOrderItem writes it back to the same property, so the round
-        // trip preserves it.
-        offlineitem.CustomerOrderId = item.CustomerOrder.CompanyId;
+        offlineitem.CustomerOrderId = item.CustomerOrder.CustomerOrderId;
 
         //Account for internal too
         offlineitem.CompanyId = item.Company.CompanyId;
@@ -1071,7 +1068,7 @@ public class CustomerOrderPickDataAccess : BaseDataAccess
         var coi = new CustomerOrderItemAllocation();
         var co = new CustomerOrderMini();
 
-        co.CompanyId = offlineItem.CustomerOrderId;
+        co.CustomerOrderId = offlineItem.CustomerOrderId;
 
         var c = new CompanyMini();
         c.CompanyId = offlineItem.CompanyId;

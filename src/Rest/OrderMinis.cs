@@ -12,9 +12,7 @@ namespace Core.Rest
     }
 
     /// <summary>
-    /// The order reference nested in a customer order allocation. The app keeps the line's
-    /// customer order id in CompanyId when it stores the line offline and reads it back from
-    /// there, so the web service sends the order id in both members.
+    /// The order reference nested in a customer order allocation.
     /// </summary>
     public class CustomerOrderMini
     {

@@ -28,7 +28,7 @@ namespace Server
                 var order = CustomerOrder(state, id);
                 return order.Lines.Select(l => new CustomerOrderItem
                 {
-                    CustomerOrderItemId = l.Id, CustomerOrder = new CustomerOrderMini { CustomerOrderId = order.Id, CompanyId = order.Id },
+                    CustomerOrderItemId = l.Id, CustomerOrder = new CustomerOrderMini { CustomerOrderId = order.Id, CompanyId = state.Company.Id },
                     ItemMaster = ItemMini(state, l.ItemId), OrderQuantity = l.Quantity, OrderUOM = state.Item(l.ItemId)?.Uom, Quantity = l.Quantity,
                     PickedQuantity = l.Picked, ShippedQuantity = l.Shipped,
                 }).ToList();
@@ -168,7 +168,7 @@ namespace Server
         static List<CustomerOrderItemAllocation> CustomerAllocations(State state, CustomerOrderRow order) =>
             order.Lines.SelectMany(l => l.Allocations.Select(a => new CustomerOrderItemAllocation
             {
-                CustomerOrderItemId = l.Id, CustomerOrder = new CustomerOrderMini { CustomerOrderId = order.Id, CompanyId = order.Id },
+                CustomerOrderItemId = l.Id, CustomerOrder = new CustomerOrderMini { CustomerOrderId = order.Id, CompanyId = state.Company.Id },
                 Company = new CompanyMini { CompanyId = state.Company.Id }, ItemMaster = ItemMini(state, l.ItemId), OrderQuantity = l.Quantity,
                 OrderUOM = state.Item(l.ItemId)?.Uom, Quantity = l.Quantity, CustomerPrice = l.Price, Warehouse = WarehouseMini(state, order.WarehouseId),
                 Location = LocationMini(state, a.LocationId), AllocatedQuantity = a.Quantity - a.Picked, PickedQuantity = a.Picked, ShippedQuantity = l.Shipped,

@@ -469,6 +469,26 @@ public class PickingTests
         await Leave();
     }
 
+    /// <summary>Offline, an order's lines are read back from the phone's store under that order alone.</summary>
+    [Fact]
+    public async Task OfflineAnOrderListsItsOwnStoredLines()
+    {
+        await Leave();
+        await app.LoginAsync("admin", "admin123");
+        await PhoneHost.Phone.Main.RunAsync(() => OfflineManager.SaveOfflineTableData(ordersOnly: true));
+
+        await app.Do("offline");
+        try
+        {
+            var lines = await PhoneHost.Phone.Main.RunAsync(() => Service<IPickItemService>().GetItemsAsync(Co("CO-5002").Id, 0));
+            Assert.Equal(new[] { 21 }, lines.Select(l => l.CustomerOrderItemId));
+        }
+        finally
+        {
+            await app.Do("online");
+        }
+    }
+
     /// <summary>Reads the phone's saved transfer-order picks (the data layer has no reader of its own).</summary>
     class SavedPicks : BaseDataAccess
     {
