@@ -83,7 +83,7 @@ namespace Core
                     else
                     {
                         //Attempt to update serials in case they were updated
-                        CustomerOrderPickDataAccess.UpdateOfflineOrderSerial(s, coId: order.CustomerOrderId);
+                        CustomerOrderPickDataAccess.UpdateOfflineOrderSerial(serial, coId: order.CustomerOrderId);
                     }
                 }
             }
@@ -148,7 +148,7 @@ namespace Core
                     else
                     {
                         //Attempt to update serials in case they were updated
-                        CustomerOrderPickDataAccess.UpdateOfflineOrderSerial(s, toId: order.TransferOrderId);
+                        CustomerOrderPickDataAccess.UpdateOfflineOrderSerial(serial, toId: order.TransferOrderId);
                     }
                 }
             }
@@ -936,12 +936,12 @@ namespace Core
         {
             if (stock != null)
             {
+                StockInvItemsDataAccess.DeleteStockItemSerials(invLocationId);
                 foreach (InvItemsRestObject item in stock)
                 {
                     item.imasterid = item.item.id;
                     if (item.serials != null)
                     {
-                        StockInvItemsDataAccess.DeleteStockItemSerials(invLocationId);
                         foreach (var serial in item.serials)
                         {
                             serial.companyid = App.Settings.lastcompanyid;
@@ -966,7 +966,7 @@ namespace Core
                 StockInvItemsDataAccess.DeleteStockItemsBeta();
             }catch(Exception ex){}
             // While we have more than one page, download them all
-            while(items == null || items.Count == perPage){
+            while(currentPage == 0 || items?.Count == perPage){
                 items = await RestManager.GetItemsAsync(currentPage, perPage);
                 if(items != null){
                     try{

@@ -98,6 +98,7 @@ public class TransferOrderRequestPage : ContentPage, INotifyPropertyChanged
     public new event PropertyChangedEventHandler PropertyChanged;
     protected override void OnPropertyChanged(string propertyName)
     {
+        base.OnPropertyChanged(propertyName);
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
 

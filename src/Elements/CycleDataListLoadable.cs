@@ -161,8 +161,9 @@ namespace Core.Elements
 						_Table.ItemsSource = _CycleCounts;
 					});
 				}
-				catch (Exception)
+				catch (Exception ex)
 				{
+					await App.ReportException(ex, "Failed to load cycle counts");
 				}
 				MainThread.BeginInvokeOnMainThread(() =>
 				{

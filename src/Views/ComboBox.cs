@@ -119,8 +119,6 @@ namespace Core.Views
 			};
 			pickerView.ItemSelected += actions.ItemSelected;
 
-			// Only focus loss is forwarded to actions here; gaining focus is handled internally
-			// alone.
 			searchView.Entry.Focused += delegate
 			{
 				pickerView.IsVisible = !overrideView || pickerView.IsVisible == true;
@@ -133,6 +131,7 @@ namespace Core.Views
 
 			searchView.Entry.TextChanged += actions.TextChanged;
 			searchView.Entry.Unfocused += actions.SearchLostFocus;
+			searchView.Entry.Focused += actions.SearchGainedFocus;
 
 			pickerView.VerticalOptions = LayoutOptions.Start;
 

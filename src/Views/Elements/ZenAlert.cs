@@ -277,6 +277,9 @@ namespace Core.Views.Elements
         {
             // Auto-reset event released by the Disappearing handler below.
             EventWaitHandle waitEvent = new EventWaitHandle(false, EventResetMode.AutoReset);
+            // Attached before the page is shown, so a close during the open animations still ends
+            // the wait.
+            Disappearing += (s, e) => waitEvent.Set();
 
             await App.Current!.MainPage.Navigation.PushModalAsync(this);
             // Plays the open animation; the checks below retry the fade and scale on their own in
@@ -316,7 +319,6 @@ namespace Core.Views.Elements
             }
 
             // Should wait until popup has been disposed before returning answer
-            Disappearing += (s, e) => waitEvent.Set();
             await Task.Run(() => waitEvent.WaitOne());
 
             // Holds whatever the closing path set; false unless accept was pressed.
